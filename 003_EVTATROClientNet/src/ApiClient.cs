@@ -64,13 +64,11 @@ namespace EVTATRO.Client.Net
             return _fileUrl;
         }
 
-        /// <summary>Hardcoded target: the release server (M15). The value is
-        /// fixed per build; setting it has no effect.</summary>
+        /// <summary>The release server (M15), unless StreamingAssets/server-url.txt names
+        /// another; setting it has no effect.</summary>
         public static string ServerUrl
         {
-            // Always the release URL; DefaultServerUrl, ServerConfigKey and FileUrl are not
-            // consulted here.
-            get { return ReleaseServerUrl; }
+            get { string file = FileUrl(); return file.Length > 0 ? file : ReleaseServerUrl; }
             set { /* M15: hardcoded — no config UI, not persisted */ }
         }
 
@@ -119,7 +117,7 @@ namespace EVTATRO.Client.Net
         /// <summary>Drops the session without a new request (§8.3).</summary>
         internal void RaiseSessionExpired() { SessionExpired?.Invoke(); }
 
-        public async Awaitable<ApiResult<TResp>> PostAsync<TResp>(string path, object body, bool auth = false) where TResp : class
+        public async Awaitable<ApiResult<TResp>> PostAsync<TResp>(string path, object body = null, bool auth = true) where TResp : class
         {
             // A null body still sends "{}", so POST and PUT always carry a JSON body and a
             // Content-Type header.
@@ -127,13 +125,13 @@ namespace EVTATRO.Client.Net
             return await SendAsync<TResp>("POST", path, json, auth);
         }
 
-        public async Awaitable<ApiResult<TResp>> PutAsync<TResp>(string path, object body, bool auth = false) where TResp : class
+        public async Awaitable<ApiResult<TResp>> PutAsync<TResp>(string path, object body, bool auth = true) where TResp : class
         {
             string json = body == null ? "{}" : JsonUtility.ToJson(body);
             return await SendAsync<TResp>("PUT", path, json, auth);
         }
 
-        public async Awaitable<ApiResult<TResp>> GetAsync<TResp>(string path, bool auth = false) where TResp : class
+        public async Awaitable<ApiResult<TResp>> GetAsync<TResp>(string path, bool auth = true) where TResp : class
         {
             // GET passes null json, so no upload handler and no Content-Type header are set.
             return await SendAsync<TResp>("GET", path, null, auth);

@@ -83,7 +83,7 @@ namespace EVTATRO.Client.Net
             // refetch.
             if (Data != null && !force) return new ApiResult<GameDataDto> { Ok = true, StatusCode = 200, Data = Data };
             // Game data is fetched unauthenticated, so it can load before sign-in.
-            var r = await _api.GetAsync<GameDataDto>("/game-data", authenticated: false);
+            var r = await _api.GetAsync<GameDataDto>("/game-data", auth: false);
             // Only a response with a non-empty positions array replaces the cached data. A failed
             // or empty reply is still returned to the caller, but the earlier Data stays in place.
             if (r.Ok && r.Data != null && r.Data.positions != null && r.Data.positions.Length > 0) Data = r.Data;
