@@ -98,11 +98,13 @@ namespace EVTATRO.Client.UI
       // mode rather than the default.
       DisplayPrefs.Apply();                                   // restore saved display mode
       _root.schedule.Execute(DisplayPrefs.Enforce).Every(1000); // hold it if the OS strips fullscreen
-      Audio.AudioManager.Music(Audio.MusicId.Title);
+      Audio.AudioManager.Music(Audio.MusicId.Menu);
       Wire();
-      // The auth modal opens on the login tab at start, after Wire has found every element it
-      // uses.
-      OpenAuth(startOnLogin: true);
+      // The opening plays over the landing first; the auth modal opens on the login tab when it
+      // finishes, after Wire has found every element it uses.
+      var intro = new IntroScreen();
+      intro.Finished += () => OpenAuth(startOnLogin: true);
+      _root.Add(intro);
     }
 
     private static void QuitGame() => Application.Quit();
@@ -238,7 +240,7 @@ namespace EVTATRO.Client.UI
       if (_activeModal != null && _activeModal != modal)
       { _activeModal.AddToClassList("modal-hidden"); _activeModal.AddToClassList("modal-gone"); }
       _activeModal = modal;
-      Audio.AudioManager.Play(Audio.Sfx.Open, 0.8f);
+      Audio.AudioManager.Play(Audio.Sfx.UiOpen, 0.8f);
       Show(_overlay, "overlay-hidden", "overlay-gone");
       Show(modal, "modal-hidden", "modal-gone");
     }
@@ -250,7 +252,7 @@ namespace EVTATRO.Client.UI
       // The active modal is cleared before the fade so Escape or a second close during the
       // animation does nothing.
       _activeModal = null;
-      Audio.AudioManager.Play(Audio.Sfx.Close, 0.7f);
+      Audio.AudioManager.Play(Audio.Sfx.UiClose, 0.7f);
       Hide(modal, "modal-hidden", "modal-gone", 240);
       Hide(_overlay, "overlay-hidden", "overlay-gone", 260);
     }
@@ -276,7 +278,7 @@ namespace EVTATRO.Client.UI
     private void Toast(string text, long ms = 2600)
     {
       _toast.text = text;
-      Audio.AudioManager.Play(Audio.Sfx.Toast, 0.8f);
+      Audio.AudioManager.Play(Audio.Sfx.UiNotify, 0.8f);
       _toast.RemoveFromClassList("toast-hidden");
       _toastHide?.Pause();
       // Pausing the previous hide item before scheduling a new one keeps an older timer from
@@ -488,8 +490,8 @@ namespace EVTATRO.Client.UI
     private static void SetMsg(Label label, string text, string kind)
     {
       label.text = text ?? "";
-      if (kind == "error" && !string.IsNullOrEmpty(text)) Audio.AudioManager.Play(Audio.Sfx.Error, 0.8f);
-      else if (kind == "ok" && !string.IsNullOrEmpty(text)) Audio.AudioManager.Play(Audio.Sfx.Ok, 0.8f);
+      if (kind == "error" && !string.IsNullOrEmpty(text)) Audio.AudioManager.Play(Audio.Sfx.UiError, 0.8f);
+      else if (kind == "ok" && !string.IsNullOrEmpty(text)) Audio.AudioManager.Play(Audio.Sfx.UiSuccess, 0.8f);
       label.EnableInClassList("message-error", kind == "error");
       label.EnableInClassList("message-ok", kind == "ok");
     }
@@ -750,8 +752,8 @@ namespace EVTATRO.Client.UI
     {
       // Re-showing the current screen is skipped so it does not fade out and back in.
       if (_currentScreen == target) return;
-      Audio.AudioManager.Play(Audio.Sfx.Transition, 0.6f);
-      Audio.AudioManager.Music(target == _dashboard ? Audio.MusicId.Dashboard : Audio.MusicId.Title);
+      Audio.AudioManager.Play(Audio.Sfx.UiWhoosh, 0.6f);
+      Audio.AudioManager.Music(target == _dashboard ? Audio.MusicId.Hub : Audio.MusicId.Menu);
       // The old screen fades over 360 ms before it is taken out of layout.
       if (_currentScreen != null) Hide(_currentScreen, "screen-hidden", "screen-gone", 360);
       _currentScreen = target;
@@ -934,7 +936,7 @@ namespace EVTATRO.Client.UI
       // Master scales everything; the category toggles override it per sound type.
       _setVolume.RegisterValueChangedCallback(e => AudioListener.volume = e.newValue);
       _setMusic.RegisterValueChangedCallback(e => Audio.AudioManager.MusicVolume = e.newValue);
-      _setSfx.RegisterValueChangedCallback(e => { Audio.AudioManager.SfxVolume = e.newValue; Audio.AudioManager.Play(Audio.Sfx.Tap, 0.8f); });
+      _setSfx.RegisterValueChangedCallback(e => { Audio.AudioManager.SfxVolume = e.newValue; Audio.AudioManager.Play(Audio.Sfx.UiClick, 0.8f); });
       _setCrowd.RegisterValueChangedCallback(e => Audio.AudioManager.CrowdVolume = e.newValue);
       // Toggles apply at once.
       _setMusicOn.RegisterValueChangedCallback(e => Audio.AudioManager.MusicOn = e.newValue);

@@ -86,7 +86,7 @@ namespace EVTATRO.Client.UI
 				// Each button captures its own copy of the key, so a click selects that board even
 				// after the loop moves on. Render clears both containers first, so redrawing from
 				// inside a handler replaces the button that was clicked.
-				btn.RegisterCallback<ClickEvent>(ce => { AudioManager.Play(Sfx.Tab, 0.7f); _key = key; Render(); });
+				btn.RegisterCallback<ClickEvent>(ce => { AudioManager.Play(Sfx.UiTab, 0.7f); _key = key; Render(); });
 				_cats.Add(btn);
 			}
 		}
@@ -112,7 +112,7 @@ namespace EVTATRO.Client.UI
 			// Rows with no id get no handler, so RowClicked only ever fires with a non-empty id.
 			if (_clickable && !string.IsNullOrEmpty(id))
 			{
-				row.RegisterCallback<ClickEvent>(ce => { AudioManager.Play(Sfx.Click, 0.7f); RowClicked?.Invoke(id); });
+				row.RegisterCallback<ClickEvent>(ce => { AudioManager.Play(Sfx.UiClick, 0.7f); RowClicked?.Invoke(id); });
 			}
 			return row;
 		}

@@ -88,7 +88,7 @@ namespace EVTATRO.Client.UI
             var text = (_input.value ?? "").Trim();
             if (text.Length == 0) return;
             _input.value = "";
-            AudioManager.Play(Sfx.Tick, 0.7f);
+            AudioManager.Play(Sfx.UiType, 0.7f);
             SendRequested?.Invoke(text, _replyTo);
             // The reply target is cleared only after the event has carried it, so the send still
             // reports which message it answered.

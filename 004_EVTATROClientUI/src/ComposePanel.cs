@@ -74,7 +74,7 @@ namespace EVTATRO.Client.UI
             // A second press hides the picker without reloading; each open fetches the friends
             // list again.
             if (_picker.style.display == DisplayStyle.Flex) { _picker.style.display = DisplayStyle.None; return; }
-            AudioManager.Play(Sfx.UiTap, 0.6f);
+            AudioManager.Play(Sfx.UiClick, 0.6f);
             _picker.Clear();
             _picker.Add(TeamUi.Text("Loading your friends...", "hint"));
             _picker.style.display = DisplayStyle.Flex;
@@ -158,10 +158,10 @@ namespace EVTATRO.Client.UI
                 if (!r.Ok)
                 {
                     ToastRequested?.Invoke(string.IsNullOrEmpty(r.ErrorMessage) ? "Could not send the email." : r.ErrorMessage);
-                    AudioManager.Play(Sfx.Back, 0.7f);
+                    AudioManager.Play(Sfx.UiError, 0.7f);
                     return;
                 }
-                AudioManager.Play(Sfx.UiConfirm, 0.8f);
+                AudioManager.Play(Sfx.UiSuccess, 0.8f);
                 ToastRequested?.Invoke("Email sent.");
                 // Reset runs before Sent so listeners see an empty panel; it is skipped on failure
                 // so the player can retry without retyping.

@@ -148,7 +148,7 @@ namespace EVTATRO.Client.UI {
             if (name == "worldcup" && _worldCup == null) CreateWorldCup();
             if (name == "arena" && _arena == null) CreateArena();
             if (name == "society" && _society == null) CreateSociety();
-            EVTATRO.Client.Audio.AudioManager.Play(EVTATRO.Client.Audio.Sfx.Whoosh, 0.35f);
+            EVTATRO.Client.Audio.AudioManager.Play(EVTATRO.Client.Audio.Sfx.UiWhoosh, 0.35f);
 
             // The panel slides along the menu order: forward moves the content
             // out to the left, back moves it out to the right.
@@ -344,7 +344,7 @@ namespace EVTATRO.Client.UI {
         /// </summary>
         void UpdateBadge(int unread) {
             if (_lastUnread >= 0 && unread > _lastUnread && UiPrefs.NotifySound)
-                EVTATRO.Client.Audio.AudioManager.Play(EVTATRO.Client.Audio.Sfx.Notify, 0.8f);
+                EVTATRO.Client.Audio.AudioManager.Play(EVTATRO.Client.Audio.Sfx.UiNotify, 0.8f);
             _lastUnread = unread;
             // Counts above 99 show as "99+", for example 150. Zero or a negative count hides the
             // badge.

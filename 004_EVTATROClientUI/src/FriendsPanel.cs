@@ -168,7 +168,7 @@ namespace EVTATRO.Client.UI
 
         void Select(string id, string name)
         {
-            AudioManager.Play(Sfx.Tap, 0.7f);
+            AudioManager.Play(Sfx.UiClick, 0.7f);
             // Clearing the signature forces the rebuild, since the highlighted row depends on the
             // selection.
             _sel = id; _selName = name; _listSig = "";
@@ -218,7 +218,7 @@ namespace EVTATRO.Client.UI
             var to = _sel;
             if (to == null) return;
             var res = await _game.SendFriendChatAsync(to, text);
-            if (!res.Ok) { ToastRequested?.Invoke(res.ErrorMessage); AudioManager.Play(Sfx.Locked, 0.7f); }
+            if (!res.Ok) { ToastRequested?.Invoke(res.ErrorMessage); AudioManager.Play(Sfx.UiError, 0.7f); }
             // Reloads after both success and failure, so the pane always matches what the server
             // holds.
             await LoadChatAsync();
@@ -232,7 +232,7 @@ namespace EVTATRO.Client.UI
             _busy = true;
             var res = await _game.FriendActionAsync(id, action);
             if (!res.Ok) ToastRequested?.Invoke(res.ErrorMessage);
-            else AudioManager.Play(Sfx.Promote, 0.7f);
+            else AudioManager.Play(Sfx.UiLevelUp, 0.7f);
             // Declining, cancelling or removing the friend who is open in chat closes the pane,
             // even when the server call failed, so no chat stays bound to a removed id.
             if (_sel == id && action == "remove")

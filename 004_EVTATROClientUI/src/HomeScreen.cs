@@ -481,7 +481,7 @@ namespace EVTATRO.Client.UI
             tile.EnableInClassList("home-tile-hot", hot);
             tile.Add(UI.TeamUi.Text(value, "home-tile-value"));
             tile.Add(UI.TeamUi.Text(key, "home-tile-key"));
-            tile.RegisterCallback<ClickEvent>(ce => { AudioManager.Play(Sfx.Click, 0.6f, 1f); click?.Invoke(); });
+            tile.RegisterCallback<ClickEvent>(ce => { AudioManager.Play(Sfx.UiClick, 0.6f, 1f); click?.Invoke(); });
             return tile;
         }
 
@@ -724,7 +724,7 @@ namespace EVTATRO.Client.UI
             // Opening is idempotent, so a second EXPAND click does not stack windows.
             if (_chatOpen) return;
             _chatOpen = true;
-            AudioManager.Play(Sfx.Open, 0.8f, 1f);
+            AudioManager.Play(Sfx.UiOpen, 0.8f, 1f);
             _chatWindow = UI.TeamUi.Div("card", "wc-window", "wc-window-in");
             var head = UI.TeamUi.Div("wc-window-head");
             var titles = UI.TeamUi.Div();
@@ -750,7 +750,7 @@ namespace EVTATRO.Client.UI
         {
             if (!_chatOpen) return;
             _chatOpen = false;
-            AudioManager.Play(Sfx.Back, 0.7f, 1f);
+            AudioManager.Play(Sfx.UiClose, 0.7f, 1f);
             // References are cleared first, so chat loads still in flight see _chat null and drop
             // their result. The old window stays until its 200 ms exit animation ends.
             var win = _chatWindow;
@@ -779,7 +779,7 @@ namespace EVTATRO.Client.UI
             if (!res.Ok)
             {
                 ToastRequested?.Invoke(string.IsNullOrEmpty(res.ErrorMessage) ? "Could not send." : res.ErrorMessage);
-                AudioManager.Play(Sfx.Locked, 0.6f, 1f);
+                AudioManager.Play(Sfx.UiError, 0.6f, 1f);
             }
             // Reloads whether or not sending failed, so the list matches the server either way.
             await LoadChatAsync();

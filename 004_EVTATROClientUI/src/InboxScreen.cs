@@ -72,10 +72,10 @@ namespace EVTATRO.Client.UI
         {
             _root = root;
             _game = game;
-            _list = Req<ScrollView>(root, "inb-list");
-            _detail = Req<ScrollView>(root, "inb-detail");
-            _empty = Req<Label>(root, "inb-empty");
-            _sub = Req<Label>(root, "inb-sub");
+            _list = root.Req<ScrollView>("inb-list");
+            _detail = root.Req<ScrollView>("inb-detail");
+            _empty = root.Req<Label>("inb-empty");
+            _sub = root.Req<Label>("inb-sub");
             ShowPlaceholder();
             BuildSocial(meId);
         }
@@ -217,7 +217,7 @@ namespace EVTATRO.Client.UI
             RefreshTabs();
             // Same navigation cue the portal module tabs use, so switching between
             // MAIL / FRIENDS / WRITE EMAIL sounds like the rest of the console.
-            AudioManager.Play(Sfx.MenuClick, 0.6f);
+            AudioManager.Play(Sfx.UiTab, 0.6f);
             // Entering a tab reloads its data, so switching back to FRIENDS or MAIL never shows
             // stale content.
             if (tab == "friends") _friends.RefreshAsync();

@@ -410,7 +410,7 @@ namespace EVTATRO.Client.UI
             // toggle it closed.
             card.RegisterCallback<ClickEvent>(_ =>
             {
-                AudioManager.Play(Sfx.ClickSoft);
+                AudioManager.Play(Sfx.UiHover);
                 // Whether the card is open is read from the body's display style; there is no
                 // separate flag to keep in sync.
                 var open = body.style.display == DisplayStyle.None;

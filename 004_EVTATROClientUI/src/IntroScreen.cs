@@ -285,7 +285,7 @@ namespace EVTATRO.Client.UI
             // Leaving is one-way. From here Step fades the screen out and ends it.
             _leaving = true; _leaveT = 0f;
             AudioManager.Play(Sfx.UiBack, 0.7f);
-            AudioManager.Play(Sfx.UiConfirm, 0.6f);
+            AudioManager.Play(Sfx.UiSuccess, 0.6f);
         }
 
         private void SkipToTitle()
@@ -363,13 +363,13 @@ namespace EVTATRO.Client.UI
         private void Cues()
         {
             Cue(0, 5f, Sfx.UiBack, 0.8f);
-            Cue(1, 12.599999f, Sfx.UiConfirm, 0.7f);
-            Cue(2, 17.399998f, Sfx.UiConfirm, 0.7f);
-            Cue(3, 18.8f, Sfx.MatchStart, 1.0f);        // the kick
-            Cue(4, 20.599998f, Sfx.Goal, 0.9f);         // the ball hits the net
-            Cue(5, 20.699999f, Sfx.Kick, 0.9f);
-            Cue(6, 20.999998f, Sfx.UiConfirm, 0.9f);
-            Cue(7, 14.8f, Sfx.UiConfirm, 0.7f);
+            Cue(1, 12.599999f, Sfx.UiSuccess, 0.7f);
+            Cue(2, 17.399998f, Sfx.UiSuccess, 0.7f);
+            Cue(3, 18.8f, Sfx.KickHard, 1.0f);          // the kick
+            Cue(4, 20.599998f, Sfx.Net, 0.9f);          // the ball hits the net
+            Cue(5, 20.699999f, Sfx.KickMed, 0.9f);
+            Cue(6, 20.999998f, Sfx.UiSuccess, 0.9f);
+            Cue(7, 14.8f, Sfx.UiSuccess, 0.7f);
         }
 
         // ---- Easing ---------------------------------------------------------------

@@ -454,7 +454,7 @@ namespace EVTATRO.Client.UI
                 _ = LoadNationCountsAsync();
             }
             // With no pick of its own, the picker follows the character's current nationality.
-            if (string.IsNullOrEmpty(_pickedNation)) _nationPicker.SetValue(current);
+            if (string.IsNullOrEmpty(_pickedNation)) _nationPicker.SetValue(current, false);
             _nationBox.Add(_nationPicker);
 
             // A change is offered only when a nation is picked and it differs from the current

@@ -133,9 +133,9 @@ namespace EVTATRO.Client.UI
                 {
                     switch (band)
                     {
-                        case "cheer": AudioManager.Play(Sfx.CrowdCheer, 0.55f); break;
-                        case "boo":   AudioManager.Play(Sfx.CrowdBoo, 0.60f); break;
-                        case "gasp":  AudioManager.Play(Sfx.CrowdGasp, 0.70f); break;
+                        case "cheer": AudioManager.Play(Sfx.CheerSmall, 0.55f); break;
+                        case "boo":   AudioManager.Play(Sfx.Boo, 0.60f); break;
+                        case "gasp":  AudioManager.Play(Sfx.Gasp, 0.70f); break;
                     }
                 }
                 // Updated even while quiet, so a crowd state reached at high speed is not played
@@ -160,7 +160,7 @@ namespace EVTATRO.Client.UI
                     break;
                 case 4:                                              // goal
                     AudioManager.Play(Sfx.WhistleShort, 0.80f);
-                    AudioManager.Play(Sfx.CardFlip, 0.50f);
+                    AudioManager.Play(Sfx.Card, 0.50f);
                     break;
                 case 5: case 13:                                     // foul / offside
                     AudioManager.Play(Sfx.WhistleShort, 0.80f);
@@ -169,18 +169,18 @@ namespace EVTATRO.Client.UI
                     AudioManager.Play(Sfx.WhistleDouble, 0.85f);
                     break;
                 case 12:                                             // goal kick
-                    AudioManager.Play(Sfx.WhistleTriple, 0.80f);
+                    AudioManager.Play(Sfx.WhistleFinal, 0.80f);
                     break;
                 case 2:                                              // yellow
                     AudioManager.Play(Sfx.WhistleShort, 0.70f);
-                    AudioManager.Play(Sfx.CardSlide, 0.80f);
+                    AudioManager.Play(Sfx.Card, 0.80f);
                     break;
                 case 3:                                              // red
                     AudioManager.Play(Sfx.WhistleDouble, 0.80f);
-                    AudioManager.Play(Sfx.CardSlide, 0.90f);
+                    AudioManager.Play(Sfx.Card, 0.90f);
                     break;
                 case 11: case 14:
-                    AudioManager.Play(Sfx.RefSignal, 0.70f);
+                    AudioManager.Play(Sfx.Flag, 0.70f);
                     break;
                 // every other call stays silent
             }
@@ -198,49 +198,49 @@ namespace EVTATRO.Client.UI
             {
                 case "goal":
                     AudioManager.Sting(StingId.Goal, 0.90f);
-                    AudioManager.Play(Sfx.Cash, 0.80f);
-                    AudioManager.Play(Sfx.CrowdRoar, 1.00f);
-                    AudioManager.Play(Sfx.GoalNet, 0.50f);
+                    AudioManager.Play(Sfx.Applause, 0.80f);
+                    AudioManager.Play(Sfx.CheerBig, 1.00f);
+                    AudioManager.Play(Sfx.Net, 0.50f);
                     break;
                 case "save":
-                    AudioManager.Play(Sfx.Whoosh, 0.80f);
-                    AudioManager.Play(Sfx.CrowdGasp, 0.50f);
+                    AudioManager.Play(Sfx.Save, 0.80f);
+                    AudioManager.Play(Sfx.Gasp, 0.50f);
                     break;
                 case "woodwork":
-                    AudioManager.Play(Sfx.Thud, 0.90f);
-                    AudioManager.Play(Sfx.CrowdGasp, 0.70f);
+                    AudioManager.Play(Sfx.PostHit, 0.90f);
+                    AudioManager.Play(Sfx.Gasp, 0.70f);
                     break;
                 case "miss":
-                    AudioManager.Play(Sfx.Miscellaneous, 0.60f);
+                    AudioManager.Play(Sfx.Groan, 0.60f);
                     break;
                 case "block":
-                    AudioManager.Play(Sfx.Tap, 0.50f);
+                    AudioManager.Play(Sfx.Tackle, 0.50f);
                     break;
                 case "foul":
-                    AudioManager.Play(Sfx.Tap, 0.60f);
-                    AudioManager.Play(Sfx.BallBounce, 0.50f);
+                    AudioManager.Play(Sfx.Tackle, 0.60f);
+                    AudioManager.Play(Sfx.Bounce, 0.50f);
                     break;
                 case "red":
-                    AudioManager.Sting(StingId.Upset, 0.80f);
-                    AudioManager.Play(Sfx.CrowdBoo, 0.70f);
+                    AudioManager.Sting(StingId.Card, 0.80f);
+                    AudioManager.Play(Sfx.Boo, 0.70f);
                     break;
                 case "penalty":
                     // Only value 0 makes a sound; other penalty values stay silent.
-                    if (e.value == 0) AudioManager.Play(Sfx.CrowdGasp, 0.60f);   // they win the spot: murmur
+                    if (e.value == 0) AudioManager.Play(Sfx.Gasp, 0.60f);   // they win the spot: murmur
                     break;
                 case "injury":
-                    AudioManager.Play(Sfx.CrowdGasp, 0.40f);
+                    AudioManager.Play(Sfx.Gasp, 0.40f);
                     break;
                 case "half_time":
-                    AudioManager.Sting(StingId.HalfTime, 0.80f);
-                    AudioManager.Play(Sfx.WhistleBreak, 0.70f);
+                    AudioManager.Sting(StingId.Half, 0.80f);
+                    AudioManager.Play(Sfx.WhistleLong, 0.70f);
                     break;
                 case "full_time":
-                    AudioManager.Sting(StingId.FullTime, 0.90f);
-                    AudioManager.Play(Sfx.WhistleBreak, 0.90f);
+                    AudioManager.Sting(StingId.Full, 0.90f);
+                    AudioManager.Play(Sfx.WhistleFinal, 0.90f);
                     break;
                 case "kick_off": case "second_half":
-                    AudioManager.Sting(StingId.PhaseStart, 0.50f);
+                    AudioManager.Sting(StingId.Kickoff, 0.50f);
                     break;
             }
         }
@@ -254,8 +254,8 @@ namespace EVTATRO.Client.UI
             // Thresholds are in the same units as the movement passed in: below 6 taps, 6 up to 14
             // thuds, 14 and above kicks hard.
             if (Quiet || _paused) return;
-            if (change < 6f) AudioManager.Play(Sfx.KickTap, 0.45f);
-            else if (change < 14f) AudioManager.Play(Sfx.KickThud, 0.65f);
+            if (change < 6f) AudioManager.Play(Sfx.KickSoft, 0.45f);
+            else if (change < 14f) AudioManager.Play(Sfx.KickMed, 0.65f);
             else AudioManager.Play(Sfx.KickHard, 0.95f);
         }
     }

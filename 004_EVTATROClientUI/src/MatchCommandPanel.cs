@@ -301,7 +301,7 @@ namespace EVTATRO.Client.UI
         {
             // Without a match id no command is sent and no click sound plays.
             if (string.IsNullOrEmpty(_matchId)) return;
-            AudioManager.Play(Sfx.Click, 0.6f, 1f);
+            AudioManager.Play(Sfx.UiClick, 0.6f, 1f);
             var r = await _game.MatchCommandAsync(_matchId, id);
             // Without reply data, the error message is shown, or a fallback text if it is null.
             if (r.Data == null) { ShowNote(r.ErrorMessage ?? "Could not send the command.", false); return; }

@@ -72,7 +72,7 @@ namespace EVTATRO.Client.UI
                 el.schedule.Execute(() =>
                 {
                     el.RemoveFromClassList("pl-in");
-                    AudioManager.Play(Sfx.TabTap, 0.35f);
+                    AudioManager.Play(Sfx.UiTab, 0.35f);
                 }).ExecuteLater(160 + 140 * i);
             }
             // Places that are not locked breathe; locked places stay still.
@@ -175,7 +175,7 @@ namespace EVTATRO.Client.UI
             var play = TeamUi.Btn(occupied ? "PLAY" : locked ? "LOCKED" : "CREATE",
                 () =>
                 {
-                    AudioManager.Play(Sfx.Tap, 0.8f);
+                    AudioManager.Play(Sfx.UiClick, 0.8f);
                     PlaySlot?.Invoke(slot);
                 }, locked ? "btn-ghost" : "btn-primary", "pl-btn");
             // Disabling the button as well as labelling it LOCKED means PlaySlot is never raised

@@ -142,7 +142,7 @@ namespace EVTATRO.Client.UI
                 cat.Add(TeamUi.Text(lead != null ? lead.name + "  -  " + lead.value : "no entries", "rk-cat-leader"));
                 cat.RegisterCallback<ClickEvent>(ce =>
                 {
-                    AudioManager.Play(Sfx.Select, 0.7f);
+                    AudioManager.Play(Sfx.UiSelect, 0.7f);
                     // Picking a category only re-renders the cached data; it does not reload.
                     _board = key;
                     Render();
@@ -170,7 +170,7 @@ namespace EVTATRO.Client.UI
             string id = r.id;
             row.RegisterCallback<ClickEvent>(ce =>
             {
-                AudioManager.Play(Sfx.Tap, 0.7f);
+                AudioManager.Play(Sfx.UiClick, 0.7f);
                 if (teams) TeamRequested?.Invoke(id);
                 else PlayerRequested?.Invoke(id);
             });

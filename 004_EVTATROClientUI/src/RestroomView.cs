@@ -173,7 +173,7 @@ namespace EVTATRO.Client.UI
             tile.Add(info);
             var state = TeamUi.Text("", "rr-state");
             tile.Add(state);
-            tile.RegisterCallback<PointerDownEvent>(_ => _ = EquipAsync(id));
+            tile.RegisterCallback<PointerDownEvent>(e => _ = EquipAsync(id));
             // Tiles are keyed by id, so the default tile sits under "".
             _tiles[id] = tile;
             SetTileState(tile, state, CurrentOf(_slot) == id);

@@ -420,7 +420,7 @@ namespace EVTATRO.Client.UI
                 return;
             }
             Toast(r.Data.message);
-            AudioManager.Play(Sfx.EquipSuccess);
+            AudioManager.Play(Sfx.UiSuccess);
             // The league list is dropped so RefreshAllAsync fetches it again, with the free place
             // counts updated after the join.
             await RefreshStateAsync();
@@ -601,9 +601,9 @@ namespace EVTATRO.Client.UI
                 c.Add(strip);
 
                 string key = x.key;
-                c.RegisterCallback<ClickEvent>(_ =>
+                c.RegisterCallback<ClickEvent>(e =>
                 {
-                    AudioManager.Play(Sfx.Tap);
+                    AudioManager.Play(Sfx.UiClick);
                     _selLeague = key;
                     UpdateJoinButton();
                     RenderLeagueList(); // 重绘侧栏, 顶栏加入按钮跟着联赛走
@@ -658,7 +658,7 @@ namespace EVTATRO.Client.UI
         /// <summary>选师</summary>
         private void SelectDivision(int tier, int div)
         {
-            AudioManager.Play(Sfx.Tap);
+            AudioManager.Play(Sfx.UiClick);
             _selTier = tier; _selDiv = div;
             _fxRound = 0;
             // Clearing _division and _divLoaded makes the body show the loading state until the
@@ -834,9 +834,9 @@ namespace EVTATRO.Client.UI
                 card.Add(txt);
 
                 string key = k;
-                card.RegisterCallback<ClickEvent>(_ =>
+                card.RegisterCallback<ClickEvent>(e =>
                 {
-                    AudioManager.Play(Sfx.Tap);
+                    AudioManager.Play(Sfx.UiClick);
                     _selComp[tab] = key;
                     UpdateCompSelection(tab);
                     _ = LoadCompetitionAsync(tab);

@@ -818,7 +818,7 @@ namespace EVTATRO.Client.UI
             var th = TeamUi.Div("sim-th");
             var logo = new TeamLogo();
             logo.AddToClassList("sim-th-logo");
-            logo.Set(team.shortName, team.color1, team.color2);
+            logo.Set(team.shortName, team.color1, team.color2, 0);
             th.Add(logo);
             var inf = TeamUi.Div("sim-th-info");
             inf.Add(TeamUi.Text(team.name.ToUpperInvariant(), "sim-th-name"));
@@ -1383,8 +1383,8 @@ namespace EVTATRO.Client.UI
             _cmd?.Reset(_info.id);
             if (startAudio) _audio.Begin(_info.id);
 
-            _logoA.Set(_info.teamA.shortName, _info.teamA.color1, _info.teamA.color2);
-            _logoB.Set(_info.teamB.shortName, _info.teamB.color1, _info.teamB.color2);
+            _logoA.Set(_info.teamA.shortName, _info.teamA.color1, _info.teamA.color2, 0);
+            _logoB.Set(_info.teamB.shortName, _info.teamB.color1, _info.teamB.color2, 0);
             _nameA.text = _info.teamA.name.ToUpperInvariant();
             _nameB.text = _info.teamB.name.ToUpperInvariant();
             _scoreA.text = "0"; _scoreB.text = "0";
@@ -1394,8 +1394,8 @@ namespace EVTATRO.Client.UI
             _tsOvrB.text = "OVERALL " + _info.teamB.overall;
             _tsNameA.text = _info.teamA.name.ToUpperInvariant();
             _tsNameB.text = _info.teamB.name.ToUpperInvariant();
-            _tsLogoA.Set(_info.teamA.shortName, _info.teamA.color1, _info.teamA.color2);
-            _tsLogoB.Set(_info.teamB.shortName, _info.teamB.color1, _info.teamB.color2);
+            _tsLogoA.Set(_info.teamA.shortName, _info.teamA.color1, _info.teamA.color2, 0);
+            _tsLogoB.Set(_info.teamB.shortName, _info.teamB.color1, _info.teamB.color2, 0);
 
             BuildLineups();
             BuildPlayersTables();

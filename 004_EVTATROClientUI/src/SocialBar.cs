@@ -59,11 +59,11 @@ namespace EVTATRO.Client.UI
                 {
                     // A failed call with no message from the server gets a generic toast.
                     _toast?.Invoke(string.IsNullOrEmpty(r.ErrorMessage) ? "That did not work." : r.ErrorMessage);
-                    AudioManager.Play(Sfx.Error, 0.7f);
+                    AudioManager.Play(Sfx.UiError, 0.7f);
                 }
                 else
                 {
-                    AudioManager.Play(Sfx.Tap, 0.7f);
+                    AudioManager.Play(Sfx.UiClick, 0.7f);
                     if (!string.IsNullOrEmpty(r.Data?.message)) _toast?.Invoke(r.Data.message);
                 }
                 await LoadAsync();

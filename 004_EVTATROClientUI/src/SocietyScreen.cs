@@ -144,7 +144,7 @@ namespace EVTATRO.Client.UI
 
                 card.RegisterCallback<ClickEvent>(_ =>
                 {
-                    AudioManager.Play(Sfx.ButtonClick, 0.7f);
+                    AudioManager.Play(Sfx.UiClick, 0.7f);
                     OpenCategory(cat.id, cat.title);
                 });
 
@@ -199,6 +199,7 @@ namespace EVTATRO.Client.UI
                 { _search = search.value; _page = 0; LoadCategoryAsync(); }
             });
             bar.Add(search);
+            bar.Add(TeamUi.Btn("NEW THREAD", ShowNewThread, "btn-primary", "btn-sm"));
             _body.Add(bar);
 
             _body.Add(TeamUi.Text(d.categoryDescription, "hint", "soc-desc"));
@@ -235,7 +236,7 @@ namespace EVTATRO.Client.UI
 
                 card.RegisterCallback<ClickEvent>(_ =>
                 {
-                    AudioManager.Play(Sfx.ButtonClick, 0.7f);
+                    AudioManager.Play(Sfx.UiClick, 0.7f);
                     _threadId = th.id;
                     // Opening a thread clears any pending reply target left over from a previous
                     // thread.
@@ -319,11 +320,11 @@ namespace EVTATRO.Client.UI
                 // The server's message is preferred and the generic text is used only when it is
                 // empty.
                 Toast(string.IsNullOrEmpty(r.ErrorMessage) ? "Could not create the thread." : r.ErrorMessage);
-                AudioManager.Play(Sfx.EditAdvisory, 0.7f);
+                AudioManager.Play(Sfx.UiError, 0.7f);
                 return;
             }
 
-            AudioManager.Play(Sfx.PromoPoint, 0.8f);
+            AudioManager.Play(Sfx.UiLevelUp, 0.8f);
 
             // The server returns the new id as a string. If parsing fails, TryParse sets _threadId
             // to 0.
@@ -465,11 +466,11 @@ namespace EVTATRO.Client.UI
             if (!r.Ok)
             {
                 Toast(string.IsNullOrEmpty(r.ErrorMessage) ? "Could not post the reply." : r.ErrorMessage);
-                AudioManager.Play(Sfx.EditAdvisory, 0.7f);
+                AudioManager.Play(Sfx.UiError, 0.7f);
                 return;
             }
 
-            AudioManager.Play(Sfx.PromoPoint, 0.8f);
+            AudioManager.Play(Sfx.UiLevelUp, 0.8f);
             // The target is cleared only on success. After a failure the quote and the typed text
             // stay in place for another try.
             _replyTo = 0;

@@ -92,7 +92,7 @@ namespace EVTATRO.Client.UI
         public void SetTab(string tab)
         {
             _tab = tab; RefreshTabs();
-            AudioManager.Play(Sfx.UiNav, 0.6f, 1f);
+            AudioManager.Play(Sfx.UiTab, 0.6f, 1f);
             Render();
             // Only the tickets tab reloads on entry; the other tabs render from data already held.
             if (tab == "tickets") _ = RefreshAsync();
@@ -213,9 +213,9 @@ namespace EVTATRO.Client.UI
                 row.Add(TeamUi.Text(t.subject, "sup-subject"));
                 row.Add(TeamUi.Text(t.messages + " messages  -  updated " + SocialUi.Ago(t.updatedAt)
                     + (t.lastBy == "staff" ? "  -  support replied" : ""), "sup-meta"));
-                row.RegisterCallback<ClickEvent>(_ =>
+                row.RegisterCallback<ClickEvent>(e =>
                 {
-                    AudioManager.Play(Sfx.UiNav, 0.7f, 1f);
+                    AudioManager.Play(Sfx.UiTab, 0.7f, 1f);
                     // The old detail is dropped before the refresh so the click shows the loading
                     // hint at once instead of the previous ticket's conversation.
                     _selected = id; _detail = null;

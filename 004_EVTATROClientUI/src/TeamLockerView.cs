@@ -249,17 +249,17 @@ namespace EVTATRO.Client.UI
         /// returns it.</summary>
         public static readonly string[] Sections = { "avatar", "outfit", "profile", "items" };
 
-        /// <summary>The sections actually sold, in display order.</summary>
+        /// <summary>The sections actually sold (those with a slot on sale), in display order.</summary>
         public static string[] ActiveSections()
         {
-            // Until the backend reports its sections, every section is offered.
+            // Until the backend reports its slots, every section is offered.
             if (Present == null) return Sections;
             // The order comes from Sections, not from Present.
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(Sections, s => Present.Contains(s)));
+            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(Sections, s => SlotsOf(s).Length > 0));
         }
 
         /// <summary>
-        /// Any unlisted section is named ITEMS, matching the fallback in AllSlotsOf.
+        /// Any unlisted section is named ITEMS, matching the fallback in SlotsOf.
         /// </summary>
         public static string SectionName(string s) => s switch
         {
@@ -269,14 +269,19 @@ namespace EVTATRO.Client.UI
             _ => "ITEMS",
         };
 
-        /// <summary>Every slot a section covers.</summary>
-        private static string[] AllSlotsOf(string section) => section switch
+        /// <summary>The slots of a section that are on sale, in display order; every slot the
+        /// section covers until the backend reports its slots.</summary>
+        public static string[] SlotsOf(string section)
         {
-            "avatar" => new[] { "model", "hair", "face" },
-            "outfit" => new[] { "shirt", "pants", "hat", "socks", "shoes", "gloves", "accessory" },
-            "profile" => new[] { "frame", "background" },
-            _ => new[] { "kit" },
-        };
+            string[] all = section switch
+            {
+                "avatar" => new[] { "model", "hair", "face" },
+                "outfit" => new[] { "shirt", "pants", "hat", "socks", "shoes", "gloves", "accessory" },
+                "profile" => new[] { "frame", "background" },
+                _ => new[] { "kit" },
+            };
+            return Present == null ? all : System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(all, Present.Contains));
+        }
 
         /// <summary>
         /// Any unlisted slot is named KITS.
@@ -351,7 +356,7 @@ namespace EVTATRO.Client.UI
             return stage;
         }
 
-        /// <summary>The sections the backend actually sells. While null, every section is offered.</summary>
+        /// <summary>The slots the backend actually sells. While null, every section and slot is offered.</summary>
         public static HashSet<string> Present;
     }
 }

@@ -124,35 +124,14 @@ namespace EVTATRO.Client.UI
             if (!string.IsNullOrEmpty(messageId)) _chatInput.Focus();
         }
 
-        async Awaitable SendChatAsync(string text, string emote)
-        {
-            JsonResult r = await Api.TeamChatSend(_auth.Token, text, emote, _replyTo);
-            // The reply is cleared only after the server accepts the message. A failed send keeps
-            // the reply target, so the user can retry.
-            if (r.Ok) { SetReply("", ""); await RefreshChatAsync(true); }
-        }
-
-        async Awaitable ReactAsync(string messageId, string emote)
-        {
-            await Api.TeamChatReact(_auth.Token, messageId, emote);
-            await RefreshChatAsync(true);
-        }
-
         async Awaitable BroadcastAsync()
         {
-            JsonResult r = await Api.TeamBroadcast(_auth.Token, _bcSubject.value, _bcBody.value);
-            if (r.Ok)
-            {
-                _bcSubject.value = "";
-                _bcBody.value = "";
-                // UI updates after the await are marshalled through RunOnUpdate, not touched
-                // directly here.
-                RunOnUpdate(delegate () { ShowMessageDialog("Sent", "Mail sent to " + r.GetInt("sent") + " teammates."); });
-            }
-            else if (r.Error == "cooldown")
-                RunOnUpdate(delegate () { ShowMessageDialog("Mail", "You can broadcast once a day. Try again in " + r.Error2("waitHours") + " hours."); });
-            else
-                RunOnUpdate(delegate () { ShowMessageDialog("Mail failed", r.Error); });
+            var r = await _game.BroadcastAsync(_mailSubject.value, _mailBody.value);
+            if (!r.Ok) { Toast(r.ErrorMessage); return; }
+            _mailSubject.value = "";
+            _mailBody.value = "";
+            Toast("Mail sent to every player's inbox.");
+            ApplyChat(r.Data, false);
         }
 
         TeamDto Team { get { return _state != null ? _state.team : null; } }
@@ -441,45 +420,16 @@ namespace EVTATRO.Client.UI
                 bool isVice = m.role == "vice";
                 Button vc = TeamUi.Btn(isVice ? "REMOVE VC" : "MAKE VC", delegate ()
                 {
-                    _ = SetViceAsync(isVice ? "" : m.accountId);
+                    _ = SetViceCaptainAsync(isVice ? "" : m.accountId);
                 }, "btn-ghost", "btn-sm", "tm-vc-btn");
                 row.Add(vc);
             }
             return row;
         }
 
-        async Awaitable SetViceAsync(string accountId)
-        {
-            JsonResult r = await Api.TeamAppointVice(_auth.Token, accountId);
-            // On success, the parent refreshes the team, which redraws this roster with the new
-            // roles.
-            if (r.Ok) await _parent.RefreshTeamAsync();
-            else ShowMessageDialog("Team", "Could not change the vice-captain: " + (r.Error != "" ? r.Error : "invalid"));
-        }
-
         // ----- Team activity -----------------------------------------------
         // The team's timeline, read-only - who joined or left, roles changed,
         // tactic changed, lineup saved, mails and training kicked off.
-
-        async Awaitable LoadActivityAsync()
-        {
-            JsonResult r = await Api.TeamActivity(_auth.Token);
-            if (!r.Ok)
-            {
-                // "in-progress" is ignored silently, so a load that is already running is not
-                // replaced by an error message.
-                if (r.Error == "in-progress") return;
-                RunOnUpdate(delegate ()
-                {
-                    _dtActivity.Clear();
-                    _dtActivity.Add(TeamUi.Text("Could not load activity: " + r.Error, "hint"));
-                });
-                return;
-            }
-            // A null activity list is treated as empty and shows the "nothing yet" hint.
-            TeamActivityDto[] items = r.Value.activity ?? new TeamActivityDto[0];
-            RunOnUpdate(delegate () { RenderActivity(items); });
-        }
 
         /// <summary>
         /// Unknown kinds fall through to the default grey. Captain and vice changes share one

@@ -167,7 +167,7 @@ namespace EVTATRO.Client.UI
                 UpdateDetails();
                 if (_tab == "details") LoadActivityAsync();
             }
-            if (_teamsBuilt && _tab == "teams") LoadTeamsDirectoryAsync();
+            if (_teamsBuilt && _tab == "teams") LoadTeamsAsync();
             if (_lineupBuilt) UpdateLineupFromState();
             if (_tacticsBuilt) UpdateTactics();
             if (_requestsBuilt && staff) LoadRequestsAsync();
@@ -234,10 +234,10 @@ namespace EVTATRO.Client.UI
             {
                 case "chat":     StartChatPolling(); break;
                 case "chemistry":_chemView?.LoadAsync(); break;
-                case "calendar": LoadCalendarAsync(); break;
+                case "calendar": LoadFixturesAsync(); break;
                 case "locker":   _lockerView?.LoadAsync(Team?.id); break;
                 case "requests": LoadRequestsAsync(); break;
-                case "teams":    LoadTeamsDirectoryAsync(); break;
+                case "teams":    LoadTeamsAsync(); break;
             }
         }
 
@@ -260,35 +260,8 @@ namespace EVTATRO.Client.UI
                 }).ExecuteLater(4000);
                 return;
             }
-            // The leave call is not awaited. LeaveAsync reports its own errors through the notice
-            // label.
-            LeaveAsync();
-        }
-
-        private async Awaitable LeaveAsync()
-        {
-            // The button is disabled during the request so repeated clicks send only one leave.
-            // The finally block re-enables it even when the call fails.
-            _leaveButton?.SetEnabled(false);
-            try
-            {
-                await _game.LeaveTeamAsync();
-                _game.NotifyDataChanged();
-                ClearNotice(_noticeLabel);
-                // After leaving, the screen reloads from the server instead of keeping the old
-                // hub.
-                await LoadAndShowAsync();
-            }
-            catch (ApiException ex)
-            {
-                ShowNotice(_noticeLabel, ex.Message, "notice-bad");
-            }
-            catch (Exception ex)
-            {
-                Debug.LogError("[EVTATRO] leave team failed: " + ex);
-                ShowNotice(_noticeLabel, "Something went wrong, try again.", "notice-bad");
-            }
-            finally { _leaveButton?.SetEnabled(true); }
+            // The leave call is not awaited. LeaveTeamAsync reports its own errors as a toast.
+            LeaveTeamAsync();
         }
 
         // ---------- lineup tab ----------
@@ -486,8 +459,8 @@ namespace EVTATRO.Client.UI
                 jersey.RegisterCallback<PointerDownEvent>(e => e.StopPropagation(), TrickleDown.NoTrickleDown);
                 var id = m.accountId;
                 var before = m.jersey;  // what the server has; lets a failed save restore the number
-                // The handler is not awaited. Errors are reported inside ChangeJerseyAsync.
-                jersey.RegisterValueChangedCallback(e => _ = ChangeJerseyAsync(id, e.newValue, before, jersey));
+                // The handler is not awaited. Errors are reported inside SaveJerseyAsync.
+                jersey.RegisterValueChangedCallback(e => _ = SaveJerseyAsync(id, jersey, before, e.newValue));
                 row.Add(jersey);
             }
             else
@@ -538,36 +511,6 @@ namespace EVTATRO.Client.UI
             l.AddToClassList("ln-cell");
             l.pickingMode = PickingMode.Ignore;
             return l;
-        }
-
-        private async Awaitable ChangeJerseyAsync(string id, string text, int before, TextField field)
-        {
-            // Empty, non-numeric or out-of-range input sends 0. That is shown as a blank field or
-            // "-" elsewhere in this screen.
-            var number = 0;
-            if (!string.IsNullOrWhiteSpace(text)
-                && int.TryParse(text.Trim(), out var parsed) && parsed >= 1 && parsed <= 99)
-            {
-                number = parsed;
-            }
-            try
-            {
-                await _game.SetJerseyAsync(id, number);
-                _game.NotifyDataChanged();
-                ClearNotice(_noticeLabel);
-            }
-            catch (ApiException ex)
-            {
-                ShowNotice(_noticeLabel, ex.Message, "notice-bad");
-                // A server rejection puts the field back to the saved number without firing
-                // another change.
-                field.SetValueWithoutNotify(before > 0 ? before.ToString() : "");
-            }
-            catch (Exception ex)
-            {
-                Debug.LogError("[EVTATRO] jersey change failed: " + ex);
-                ShowNotice(_noticeLabel, "Something went wrong, try again.", "notice-bad");
-            }
         }
 
         // ---------- pitch ----------

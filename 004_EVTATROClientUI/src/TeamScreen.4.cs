@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using Game.Contracts;
 using EVTATRO.Client.Audio;
 using EVTATRO.Client.Net;
@@ -269,7 +267,7 @@ namespace EVTATRO.Client.UI
         {
             TeamMemberDto m = Member(accountId);
             if (m == null) return;
-            AudioManager.Play(Sfx.CoinPickup, 1f, 1f);
+            AudioManager.Play(Sfx.DragPick, 1f, 1f);
             _dragActive = true;
             _dragId = accountId;
 
@@ -359,8 +357,8 @@ namespace EVTATRO.Client.UI
             _lnPitch.HideZone();
             // A cancelled drag, or one whose id was already cleared, redraws the lineup so the
             // token returns to its old place.
-            if (!completed || id == null) { AudioManager.Play(Sfx.Click, 0.6f, 1f); RenderLineup(false); return; }
-            AudioManager.Play(Sfx.ButtonConfirm, 1f, 1f);
+            if (!completed || id == null) { AudioManager.Play(Sfx.UiBack, 0.6f, 1f); RenderLineup(false); return; }
+            AudioManager.Play(Sfx.DragDrop, 1f, 1f);
 
             TeamMemberDto m = Member(id);
             if (m == null) return;
@@ -466,7 +464,7 @@ namespace EVTATRO.Client.UI
                     // group; the result can then fail LineupProblem and Save stays disabled.
                     if (m == null) continue;
                     used.Add(m.accountId);
-                    starters.Add(StarterFor(m, Mathf.Max(1, starters.Count - i)));
+                    starters.Add(StarterFor(m, i));
                 }
             }
             Fill("GK", 1); Fill("DEF", 4); Fill("MID", 4); Fill("FWD", 2);
@@ -483,36 +481,17 @@ namespace EVTATRO.Client.UI
             MarkDirty();
         }
 
-        private async Awaitable SaveLineupAsync()
+        /// <summary>
+        /// A starter slot inside the member's position zone: the n-th player of a line takes one of
+        /// four spots across the zone, and a mirrored zone alternates sides.
+        /// </summary>
+        private LineupSlotDto StarterFor(TeamMemberDto m, int n)
         {
-            foreach (LineupSlotDto s in _starters)
-            {
-                // Coordinates are pulled 2 percent in from every edge before sending, so no
-                // starter is saved on the very border of the pitch.
-                s.x = Mathf.Clamp(s.x, 2f, 98f);
-                s.y = Mathf.Clamp(s.y, 2f, 98f);
-            }
-            PlayerSession session = EVTATRO.Client.Net.EvtatroNetHud.Session;
-            string json = "{\"teamId\":" + Team.teamId +
-                ",\"starters\":" + IntegrationApi.ToJsonArray(_starters) +
-                ",\"subs\":" + IntegrationApi.ToJsonArray(_subs) + "}";
-            using (var http = new HttpClient())
-            using (var content = new StringContent(json, Encoding.UTF8, "application/json"))
-            {
-                if (session != null) http.DefaultRequestHeaders.Add("Authorization", "Bearer " + session.accessToken);
-                using (HttpResponseMessage res = await EvtatroApi.PostAsync(http, "/api/teams/lineup", content))
-                {
-                    string body = await res.Content.ReadAsStringAsync();
-                    if (!res.IsSuccessStatusCode) { Toast(EvtatroApi.BodyMessage(body, res), true); AudioManager.Play(Sfx.Error, 1f, 1f); return; }
-                }
-            }
-            // The dirty flag clears only after a success; a failed post returns early and leaves
-            // the changes marked unsaved.
-            _lineupDirty = false;
-            // Keep the captain in step if he moved into or out of the XI.
-            EvtatroNetHud.Fetch(d => _data.teams = d.teams);
-            Toast("Lineup saved. The match engine will use this shape and these positions.");
-            AudioManager.Play(Sfx.ButtonConfirm, 1f, 1f);
+            PositionZoneDto z = _data.positionZones.FirstOrDefault(q => q.code == m.position);
+            if (z == null) return new LineupSlotDto { accountId = m.accountId, x = 50f, y = 50f };
+            float x = z.minX + (z.maxX - z.minX) * (n % 4 + 1) / 5f;
+            if (z.mirrored && n % 2 == 1) x = 100f - x;
+            return new LineupSlotDto { accountId = m.accountId, x = x, y = (z.minY + z.maxY) / 2f };
         }
 
         // ------------------------------------------------------------------
@@ -602,7 +581,7 @@ namespace EVTATRO.Client.UI
                     // the server in that order.
                     _dirSort = k;
                     RenderDirectory();
-                    LoadTeamsDirectoryAsync();
+                    LoadTeamsAsync();
                 });
                 chip.userData = key;
                 _dirSortChips.Add(chip);
@@ -621,22 +600,6 @@ namespace EVTATRO.Client.UI
             panel.Add(scroll);
             _teamsBuilt = true;
             return panel;
-        }
-
-        private async Awaitable LoadTeamsDirectoryAsync()
-        {
-            TeamDirectoryDto d = await IntegrationApi.GetAuthedAsync<TeamDirectoryDto>(
-                "/api/teams/directory?sort=" + (_dirSort ?? "overall"));
-            if (_profileModal != null) Debug.Log("[TeamUI] ALERT: directory loaded under the profile modal");
-            // A failed load keeps the previous rows and only changes the subtitle.
-            if (d == null)
-            {
-                if (_dirSub != null) _dirSub.text = "Could not load the teams.";
-                return;
-            }
-            if (_dirSub != null)
-                _dirSub.text = d.totalTeams + " teams  ·  " + d.totalPlayers + " players";
-            RenderDirectory(d.rows);
         }
     }
 }

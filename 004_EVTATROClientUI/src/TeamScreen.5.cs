@@ -46,7 +46,7 @@ namespace EVTATRO.Client.UI
                 string key = t.key;
                 card.RegisterCallback<ClickEvent>(_ =>
                 {
-                    AudioManager.Play(Sfx.FormOpen);
+                    AudioManager.Play(Sfx.UiOpen);
                     _tacSelected = key;
                     RefreshTacticSelection();
                     RenderTacticDetail();
@@ -160,18 +160,6 @@ namespace EVTATRO.Client.UI
             return wrap;
         }
 
-        async Awaitable SetTacticAsync(string key)
-        {
-            var res = await _game.TeamSetTacticAsync(key);
-            // The server error "locked" gets its own message; any other error is shown as sent, or
-            // "Failed." when it is null.
-            if (!res.ok) { Toast(res.error == "locked" ? "Tactic locked. Contact moderator if you need to change it." : (res.error ?? "Failed.")); return; }
-            AudioManager.Play(Sfx.Confirm);
-            Toast($"Tactic set to {key.ToUpperInvariant()}.");
-            // Reloads state so the ACTIVE chip and button reflect the new tactic.
-            await RefreshAsync();
-        }
-
         public bool IsNational => _national;
         FixtureDto[] _fixtures = System.Array.Empty<FixtureDto>();
         string _chatSignature = "";
@@ -260,62 +248,31 @@ namespace EVTATRO.Client.UI
 
         public async Awaitable RefreshAsync()
         {
-            var st = await _game.TeamGetAsync();
-            // Not awaited, so RefreshAsync completes before the state has been applied.
-            ApplyStateAsync(st);
+            await LoadMyStateAsync();
         }
 
         async Awaitable ApplyStateAsync(TeamStateDto st)
         {
+            if (st == null) return;
             _state = st;
-            // The failed state is still stored in _state before the message shows, so license
-            // checks then see ok = false data.
-            if (!st.ok) { ShowMessage(st.error ?? "Team service unavailable."); return; }
-
-            _teams = st.teams ?? System.Array.Empty<TeamListItemDto>();
             // National mode never updates the server clock offset.
-            if (!_national && !string.IsNullOrEmpty(st.serverNowUtc) &&
-                System.DateTime.TryParse(st.serverNowUtc, System.Globalization.CultureInfo.InvariantCulture,
-                    System.Globalization.DateTimeStyles.RoundtripKind, out System.DateTime serverUtc))
-                _serverOffset = serverUtc.ToUniversalTime() - System.DateTime.UtcNow;
+            if (!_national) NoteServerNow(st.serverNowUtc);
 
-            // While a full page is open, only that page refreshes; the main view and the profile
-            // modal are left alone.
-            if (_pageHost != null && _pageHost.style.display == DisplayStyle.Flex)
+            // While a full page is open, the main view is left alone.
+            if (_pageHost.style.display == DisplayStyle.Flex) return;
+
+            // A player with a team gets the hub: built afresh for a new team, else refreshed in
+            // place so open tabs and an unsaved lineup survive.
+            if (Team != null)
             {
-                RefreshOpenPageAsync();
+                if (_mode != Mode.Hub || Team.id != _hubTeamId) BuildHub(Team);
+                else UpdateHub(Team);
                 return;
             }
-            if (_profileModal != null)
-            {
-                _profileModal.RemoveFromHierarchy();
-                _profileModal = null;
-                _profileId = null;
-            }
-
-            // The team list redraws in place only in Browse mode when no league page is shown.
-            // Otherwise it falls through, and a league page would be replaced by the full rebuild
-            // below.
-            if (Team != null && !_national && _mode == Mode.Browse && _content.Q(className: "tm-league-page") == null)
-            {
-                RenderTeamList(_teams);
-                return;
-            }
-
-            // Roster mode refreshes in place so a lineup being edited is not rebuilt away.
-            // Members, fixtures and requests are not reassigned on this path.
-            if (_mode == Mode.Roster)
-            {
-                RefreshRosterInPlace();
-                return;
-            }
-
-            _members = st.members ?? System.Array.Empty<TeamMemberDto>();
-            _fixtures = st.fixtures ?? System.Array.Empty<FixtureDto>();
-            _roles = st.roles ?? new System.Collections.Generic.Dictionary<string, TeamMemberDto>();
-            _captainId = st.captainId;
-            _requests = st.joinRequests ?? System.Array.Empty<JoinRequestDto>();
-            BuildTeamContent();
+            // Without a team the create page stays while it is open; otherwise the team list.
+            if (_mode == Mode.Create) { UpdateCreateLicense(); return; }
+            if (_mode != Mode.Browse) BuildBrowse();
+            RenderTeamList(st.teams);
         }
 
         void ShowMessage(string text)
@@ -523,29 +480,15 @@ namespace EVTATRO.Client.UI
             // Only a pending request shows the cancel button; any other status falls back to a
             // join button.
             if (t.myRequest == "pending")
-                btn = TeamUi.Btn("REQUEST SENT  -  CANCEL", () => CancelJoinAsync(id), "btn-ghost", "btn-sm", "btn-block");
+                btn = TeamUi.Btn("REQUEST SENT  -  CANCEL", () => CancelRequestAsync(id), "btn-ghost", "btn-sm", "btn-block");
             else
             {
-                btn = TeamUi.Btn(full ? "TEAM FULL" : "REQUEST TO JOIN", () => JoinAsync(id), "btn-primary", "btn-sm", "btn-block");
+                btn = TeamUi.Btn(full ? "TEAM FULL" : "REQUEST TO JOIN", () => JoinTeamAsync(id), "btn-primary", "btn-sm", "btn-block");
                 btn.SetEnabled(!full);
             }
             btn.style.marginTop = 10;
             card.Add(btn);
             return card;
-        }
-
-        async Awaitable JoinAsync(string teamId)
-        {
-            var res = await _game.TeamJoinRequestAsync(teamId);
-            Toast(res.ok ? "Join request sent." : (res.error ?? "Failed."));
-            await RefreshAsync();
-        }
-
-        async Awaitable CancelJoinAsync(string teamId)
-        {
-            // The cancel result is ignored; the refresh shows whatever the server now holds.
-            await _game.TeamCancelJoinAsync(teamId);
-            await RefreshAsync();
         }
 
         void OpenCreate()

@@ -89,7 +89,7 @@ namespace EVTATRO.Client.UI
             side.Add(TeamUi.Text("You will be the captain. Invite players by accepting their join requests, then set the lineup and tactics.", "hint"));
             _crError = TeamUi.Text("", "message-error");
             side.Add(_crError);
-            _crSubmit = TeamUi.Btn("CREATE TEAM", () => SubmitCreateAsync(), "btn-primary", "btn-block");
+            _crSubmit = TeamUi.Btn("CREATE TEAM", () => CreateTeamAsync(), "btn-primary", "btn-block");
             _crSubmit.style.marginTop = 10;
             side.Add(_crSubmit);
             body.Add(side);
@@ -99,35 +99,10 @@ namespace EVTATRO.Client.UI
             _crLeague = "";
             ShowView(page, Mode.Create);
             UpdateCreatePreview();
-            // Not awaited: the page shows at once, and league names and the licence line update
-            // when the reply arrives.
-            LoadCreateLeagueSpotsAsync();
-        }
-
-        /// <summary>Marks which leagues still have a free place in Tier IV.</summary>
-        private async Awaitable LoadCreateLeagueSpotsAsync()
-        {
-            ApiResult<LeagueBriefListDto> ls = await _game.GetLeaguesAsync();
-            if (!ls.Ok) return;
-            // a league with no free place in Tier IV offers no seat
-            List<LeagueBriefDto> spots = (ls.Data.leagues ?? Array.Empty<LeagueBriefDto>()).Where(l => l.freeTier4 > 0).ToList();
-            // The leagues request is awaited, so the player may have left the create page
-            // meanwhile; the grid belongs to that page and must not be touched once another view
-            // is shown.
-            if (_mode != Mode.Create) return; // the create page is no longer shown
-            foreach (VisualElement child in _crLeagueGrid.Children())
-            {
-                // Only league buttons carry a label named lg-name, so the no-league button is
-                // skipped and always stays visible. A league without a free Tier IV place keeps
-                // its button and flag but hides its name.
-                VisualElement nm = child.Q<Label>("lg-name");
-                // Each button's userData holds its league key, which is matched against the keys
-                // from the server's brief list.
-                if (nm != null) nm.style.display = spots.Any(l => l.key == (string)child.userData) ? DisplayStyle.Flex : DisplayStyle.None;
-            }
-            // Runs only after the leagues load succeeds and the page is still shown; on a failed
-            // request the licence line keeps its built-in text.
             UpdateCreateLicense();
+            // Not awaited: the page shows at once, and the league places update when the reply
+            // arrives.
+            RefreshLeagueAvailabilityAsync();
         }
 
         private void UpdateCreateLicense()
@@ -151,19 +126,6 @@ namespace EVTATRO.Client.UI
             _crLogo.Set(string.IsNullOrEmpty(_crShort.value) ? "EVTATRO" : _crShort.value, col, "#F2F5FF", 0);
             foreach (VisualElement c in _crLeagueGrid.Children())
                 c.EnableInClassList("tm-league-btn-on", (string)c.userData == _crLeague);
-        }
-
-        private async Awaitable SubmitCreateAsync()
-        {
-            ApiResult<GameStateDto> r = await _game.CreateTeamAsync(_crName.value, _crShort.value, _crDesc.value, _crMotto.value, _crLeague);
-            // The server's message is shown as it is, with a generic text when it gives none.
-            if (!r.Ok) { _crError.text = r.ErrorMessage ?? "Could not create the team."; return; }
-            _crError.text = "";
-            // Hand the new state over, like every other action in this screen — the response is
-            // the truth, and re-reading the state right after a write can hand back what the
-            // player just had, which would put them straight back in the browse.
-            NowState(r.Data, "%team.create.done");
-            UpdateCreatePreview();
         }
 
         private async Awaitable BackToBrowseAsync()

@@ -89,7 +89,10 @@ namespace EVTATRO.Client.UI
 
         private async Awaitable LeaveTeamAsync()
         {
+            // The button is disabled during the request so repeated clicks send only one leave.
+            _leaveButton?.SetEnabled(false);
             var result = await _game.LeaveTeamAsync();
+            _leaveButton?.SetEnabled(true);
             if (!result.Ok) { Toast(result.ErrorMessage); return; }
             Toast("You left the team.");
             // Mode is reset before applying state so the screen does not stay in a team-only mode.
@@ -118,7 +121,12 @@ namespace EVTATRO.Client.UI
         private async Awaitable LoadFixturesAsync()
         {
             var result = await _game.GetFixturesAsync();
-            if (!result.Ok) return;
+            // A failed load keeps the fixtures shown and says why under UPCOMING.
+            if (!result.Ok)
+            {
+                if (_calendarBuilt) { _calUpcoming.Clear(); _calUpcoming.Add(TeamUi.Text(result.ErrorMessage, "hint")); }
+                return;
+            }
             _fixtures = result.Data.fixtures ?? Array.Empty<FixtureDto>();
             if (_calendarBuilt) RenderCalendar();
         }
@@ -126,7 +134,9 @@ namespace EVTATRO.Client.UI
         private async Awaitable RefreshLeagueAvailabilityAsync()
         {
             var result = await _game.GetSeasonLeaguesAsync();
-            if (!result.Ok || result.Data?.leagues == null || _crLeagueGrid == null) return;
+            // The create page may have been left while the request was in flight; its grid is then
+            // no longer shown and is not touched.
+            if (!result.Ok || result.Data?.leagues == null || _crLeagueGrid == null || _mode != Mode.Create) return;
             var anyFree = result.Data.leagues.Any(l => l.freeTier4 > 0);
             foreach (var btn in _crLeagueGrid.Children().OfType<Button>())
             {

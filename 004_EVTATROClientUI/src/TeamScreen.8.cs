@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using EVTATRO.Client.Audio;
 using EVTATRO.Client.Net;
 using Game.Contracts;
 using UnityEngine;
@@ -39,7 +40,8 @@ namespace EVTATRO.Client.UI
                 var r = await _game.GetTeamsAsync("", "ALL", _dirSort, 100);
                 // Zeroed on failure so a stale total from an earlier load is not shown.
                 _dirTotal = r.Ok ? r.Data.total : 0;
-                if (!r.Ok) return;
+                // A failed load keeps the previous rows and only changes the subtitle.
+                if (!r.Ok) { _dirSub.text = "Could not load the teams."; return; }
                 // The manager's own team is filtered out, so the shown count can be lower than
                 // _dirTotal, which keeps the server's total.
                 _dirTeams = (r.Data.teams ?? Array.Empty<TeamListItemDto>()).Where(t => !t.isMine).ToArray();
@@ -108,23 +110,33 @@ namespace EVTATRO.Client.UI
         {
             string problem = LineupProblem();
             if (problem != null) { Toast(problem); return; }
+            // Coordinates are pulled 2 percent in from every edge before sending, so no starter
+            // is saved on the very border of the pitch.
+            foreach (LineupSlotDto s in _starters)
+            {
+                s.x = Mathf.Clamp(s.x, 2f, 98f);
+                s.y = Mathf.Clamp(s.y, 2f, 98f);
+            }
             // Re-enabling save is left to the state or requirements rerender; the failure path
             // calls RenderRequirements for that.
             _lnSave.SetEnabled(false);
             var r = await _game.SaveLineupAsync(
                 _starters.Select(s => new LineupSlotDto { accountId = s.accountId, x = s.x, y = s.y }).ToArray(), _subs.ToArray());
-            if (!r.Ok) { Toast(r.ErrorMessage); RenderRequirements(); return; }
+            if (!r.Ok) { Toast(r.ErrorMessage); AudioManager.Play(Sfx.UiError); RenderRequirements(); return; }
             // Cleared only after the server accepts, so a failed save keeps the lineup marked as
             // unsaved.
             _lineupDirty = false;
             Toast("Lineup saved.");
+            AudioManager.Play(Sfx.UiSuccess);
             await ApplyStateAsync(r.Data);
         }
 
         private async Awaitable SetTacticAsync(string key)
         {
             var r = await _game.SetTacticAsync(key);
-            if (!r.Ok) { Toast(r.ErrorMessage); return; }
+            // The server error "locked" gets its own message.
+            if (!r.Ok) { Toast(r.ErrorCode == "locked" ? "Tactic locked. Contact moderator if you need to change it." : r.ErrorMessage); return; }
+            AudioManager.Play(Sfx.UiSuccess);
             Toast("Tactic updated.");
             await ApplyStateAsync(r.Data);
         }
@@ -154,7 +166,7 @@ namespace EVTATRO.Client.UI
                 league = _crLeague
             });
             _crSubmit.SetEnabled(true);
-            if (!r.Ok) { _crError.text = r.ErrorMessage; return; }
+            if (!r.Ok) { _crError.text = r.ErrorMessage ?? "Could not create the team."; return; }
             Toast("Team created. You are the captain.");
             // Reset so ApplyStateAsync picks the mode afresh from the new team state instead of
             // staying on the create form.

@@ -112,58 +112,8 @@ namespace EVTATRO.Client.UI
                 return;
             }
 
-            // The load is started and not awaited; its errors are handled inside
-            // LoadTeamPageAsync.
-            _ = LoadTeamPageAsync(teamId);
-        }
-
-        /// <summary>Loads a team from the server and shows its detail page.</summary>
-        private async Awaitable LoadTeamPageAsync(string teamId)
-        {
-            // A second open while a load is running is dropped, not queued.
-            if (BusySet.Busy)
-            {
-                return;
-            }
-
-            try
-            {
-                // The page is cleared and the back bar added before the request, so a failed or
-                // null result leaves only the back bar, plus a notice card when an API exception
-                // is caught.
-                BusySet.Busy = true;
-                _page.Clear();
-                _page.Add(BackBar(() => BuildUI(_snap, _match)));
-
-                var t = await _game.GetTeamHandledAsync(_data, teamId);
-                if (t == null)
-                {
-                    // A null team is taken as already handled by GetTeamHandledAsync, so nothing
-                    // more is shown here.
-                    return;
-                }
-
-                // The scroll is reset before the new page is added, so the team page opens at its
-                // top and not at the directory's old offset.
-                var tv = _root.Q<ScrollView>(null, "tm-tabpage-scroll");
-                if (tv != null && !tv.scrollOffset.Equals(Vector2.zero))
-                {
-                    tv.scrollOffset = Vector2.zero;
-                }
-
-                _page.Add(BuildTeamPage(t));
-            }
-            catch (GameApiException ex)
-            {
-                Debug.LogWarning($"[EVTATRO] team page: {GameApi.Describe(ex)}");
-                _page.Add(NoticeCard(GameApi.Describe(ex)));
-            }
-            finally
-            {
-                // Busy is cleared in every path, including the early null return, so later
-                // navigation is not blocked.
-                BusySet.Busy = false;
-            }
+            // The load is started and not awaited; its errors are handled inside Populate.
+            _ = Populate(teamId);
         }
 
         /// <summary>Detail page for a team, organised in tabs: a common header (captain, overall,
@@ -213,7 +163,7 @@ namespace EVTATRO.Client.UI
             // views, so exactly one pair is marked on.
             void Select(string k)
             {
-                ClickSfx.Play();
+                AudioManager.Play(Sfx.UiTab);
                 foreach (var kv in buttons)
                 {
                     kv.Value.EnableInClassList("tm-tab-on", kv.Key == k);
@@ -379,7 +329,7 @@ namespace EVTATRO.Client.UI
                     string tid = mm.accountId;
                     tok.RegisterCallback<ClickEvent>(_ =>
                     {
-                        AudioManager.Play(Sfx.Click, 0.8f, 1f);
+                        AudioManager.Play(Sfx.UiClick, 0.8f, 1f);
                         OpenProfile(tid);
                     });
                     pitch.Add(tok);
@@ -414,7 +364,7 @@ namespace EVTATRO.Client.UI
                     string tid = subM.accountId;
                     tok.RegisterCallback<ClickEvent>(_ =>
                     {
-                        AudioManager.Play(Sfx.Click, 0.8f, 1f);
+                        AudioManager.Play(Sfx.UiClick, 0.8f, 1f);
                         OpenProfile(tid);
                     });
                     slot.Add(tok);

@@ -251,15 +251,8 @@ namespace EVTATRO.Client.UI
         {
             // A null or empty id opens nothing.
             if (string.IsNullOrEmpty(accountId)) return;
-            // The load is fire-and-forget; its own try/catch turns failures into a toast, so
-            // nothing escapes unobserved.
-            _ = LoadProfileAsync(accountId);
-        }
-
-        private async Awaitable LoadProfileAsync(string accountId)
-        {
-            try { ShowProfile(await _game.GetProfile(accountId)); }
-            catch (Exception e) { Toast(StatusMessages.From(e)); }
+            // The load is fire-and-forget; ShowProfileAsync turns failures into a toast.
+            _ = ShowProfileAsync(accountId);
         }
 
         private void CloseProfile(bool goBack = true)
@@ -455,16 +448,6 @@ namespace EVTATRO.Client.UI
             return root;
         }
 
-        private async Awaitable LoadRequestsAsync()
-        {
-            try
-            {
-                var list = await _game.GetJoinRequests(includeRead: false);
-                RenderRequests(list);
-            }
-            catch (Exception e) { Toast(StatusMessages.From(e)); }
-        }
-
         private void RenderRequests(JoinRequestDto[] requests)
         {
             _reqList.Clear();
@@ -495,30 +478,13 @@ namespace EVTATRO.Client.UI
 
                 // Ids are copied per iteration so each row's buttons act on their own request.
                 string reqId = r.id;
-                row.Add(TeamUi.Btn("ACCEPT", () => _ = DecideAsync(reqId, true),
+                row.Add(TeamUi.Btn("ACCEPT", () => _ = DecideRequestAsync(reqId, true),
                                    "btn-primary", "btn-sm"));
-                row.Add(TeamUi.Btn("REJECT", () => _ = DecideAsync(reqId, false),
+                row.Add(TeamUi.Btn("REJECT", () => _ = DecideRequestAsync(reqId, false),
                                    "btn-ghost", "btn-sm"));
 
                 _reqList.Add(row);
             }
-        }
-
-        private async Awaitable DecideAsync(string requestId, bool accept)
-        {
-            try
-            {
-                // After an accept or reject, requests are reloaded first and then the roster,
-                // because an accepted player joins the roster; any failure stops the sequence and
-                // is shown as a toast.
-                await (accept ? _game.AcceptJoinRequest(requestId)
-                              : _game.RejectJoinRequest(requestId));
-                Toast(accept ? "Player accepted." : "Request rejected.");
-                await LoadRequestsAsync();
-                await LoadRosterAsync();   // an accepted request changes the roster
-                NavRefresh?.Invoke();
-            }
-            catch (Exception e) { Toast(StatusMessages.From(e)); }
         }
 
         // ---------------------------------------------------------------- tactics tab

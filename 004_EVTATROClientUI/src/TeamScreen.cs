@@ -84,10 +84,16 @@ namespace EVTATRO.Client.UI
         private VisualElement _tabBar;
         private VisualElement _tabHost;
         private Label _requestsBadge;
-        private static readonly string[] TabOrder;
+        private static readonly string[] TabOrder =
+            { "details", "lineup", "tactics", "calendar", "locker", "chemistry", "chat", "requests", "teams" };
         private TeamLockerView _lockerView;
         private ChemistryView _chemView;
-        private static readonly Dictionary<string, string> TabTitle;
+        private static readonly Dictionary<string, string> TabTitle = new Dictionary<string, string>
+        {
+            ["details"] = "DETAILS", ["lineup"] = "LINEUP", ["tactics"] = "TACTICS", ["calendar"] = "CALENDAR",
+            ["locker"] = "LOCKER", ["chemistry"] = "CHEMISTRY", ["chat"] = "CHAT", ["requests"] = "REQUESTS",
+            ["teams"] = "TEAMS",
+        };
 
         // ----- lineup tab --------------------------------------------------
 
@@ -201,40 +207,6 @@ namespace EVTATRO.Client.UI
             _calendarBuilt = true;
             RenderCalendar();
             return root;
-        }
-
-        private async Awaitable LoadCalendarAsync()
-        {
-            var state = await _game.GetChatAsync();
-            // The screen or the tab may have changed while the request was in flight. In that case
-            // the result is dropped instead of being drawn into a hidden tab.
-            if (!_visible || _tab != "calendar")
-            {
-                return;
-            }
-            if (state is null)
-            {
-                _fixtures = Array.Empty<FixtureDto>();
-                RenderCalendar();
-                _calUpcoming.Clear();
-                _calUpcoming.Add(TeamUi.Text("Sign in to use the fixture calendar.", "hint"));
-                return;
-            }
-            // The team already held in _state takes priority over the chat response's team. The
-            // response's own team is used only when no state is loaded.
-            state.team = _state?.team ?? state.team;
-            ApplyChat(state, forceScroll: false);
-            _fixtures = state.fixtures ?? Array.Empty<FixtureDto>();
-            // Clearing the stored signature makes the next ApplyChat repaint the chat list, even
-            // if the messages are unchanged.
-            _chatSignature = "";
-            RenderCalendar();
-            // Polling is started here only if the chat tab was never built. The poll callback does
-            // nothing unless the chat tab is showing.
-            if (!_chatBuilt)
-            {
-                StartChatPolling();
-            }
         }
 
         private void ShiftMonth(int delta)
@@ -488,7 +460,7 @@ namespace EVTATRO.Client.UI
                 // Only poll while the chat tab is on screen.
                 if (_visible && _tab == "chat")
                 {
-                    PollChatAsync();
+                    LoadChatAsync();
                 }
             }).Every(2000).StartingIn(0);
         }
@@ -512,19 +484,10 @@ namespace EVTATRO.Client.UI
             }
         }
 
-        private async Awaitable PollChatAsync()
-        {
-            var state = await _game.GetChatAsync();
-            if (state != null)
-            {
-                ApplyChat(state, forceScroll: false);
-            }
-        }
-
         private void ApplyChat(ChatStateDto s, bool forceScroll)
         {
-            // This is a no-op until the chat tab exists, so a calendar load that arrives first
-            // does not touch controls that were never built.
+            // This is a no-op until the chat tab exists, so a reply that arrives first does not
+            // touch controls that were never built.
             if (!_chatBuilt || s is null)
             {
                 return;

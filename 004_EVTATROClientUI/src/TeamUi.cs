@@ -62,7 +62,7 @@ internal static class TeamUi
         l.RegisterCallback<ClickEvent>(_ =>
         {
             // The click sound plays before the callback, so it still plays if onClick throws.
-            AudioManager.Play(Sfx.Click, 0.8f);
+            AudioManager.Play(Sfx.UiClick, 0.8f);
             onClick();
         });
         return l;

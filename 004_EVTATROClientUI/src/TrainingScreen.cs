@@ -141,7 +141,7 @@ namespace EVTATRO.Client.UI
             // Countdown and per-module progress refresh every 250 ms. OnTick returns at once when
             // nothing is running.
             _timerTick = root.schedule.Execute(OnTick).Every(250);
-            root.TrimLastMargins();
+            UiUtil.TrimLastMargins(root);
         }
 
         // ------------------------------------------------------------ state
@@ -260,7 +260,7 @@ namespace EVTATRO.Client.UI
                 }
                 _grid.Add(rowEl);
             }
-            _grid.TrimLastMargins();
+            UiUtil.TrimLastMargins(_grid);
         }
 
         private static Color LevelColor(string level)
@@ -492,7 +492,7 @@ namespace EVTATRO.Client.UI
             }
             LayoutGrid(_category);
             RefreshCardStates();
-            _grid.TrimLastMargins();
+            UiUtil.TrimLastMargins(_grid);
         }
 
         // Proficiency and playstyle focuses get their own card: art, a
@@ -636,7 +636,7 @@ namespace EVTATRO.Client.UI
 
         private void BeginDrag(string id)
         {
-            AudioManager.Play(Sfx.TrainGrab, 1f, 1f);
+            AudioManager.Play(Sfx.DragPick, 1f, 1f);
             _lastHoverSlot = -1;
             _dragging = true;
             TrainingModuleDto m = _byId[id];
@@ -702,7 +702,7 @@ namespace EVTATRO.Client.UI
             if (id == null) { return; }
             if (slot >= 0)
             {
-                AudioManager.Play(Sfx.TrainDrop, 1f, 1f);
+                AudioManager.Play(Sfx.DragDrop, 1f, 1f);
                 PlaceInSlot(id, slot);
             }
             else
@@ -751,7 +751,7 @@ namespace EVTATRO.Client.UI
 
         private void AddToNextSlot(string id)
         {
-            AudioManager.Play(Sfx.TrainClick, 1f, 1f);
+            AudioManager.Play(Sfx.UiClick, 1f, 1f);
             PlaceInSlot(id, _selected.Count);
         }
 
@@ -1158,7 +1158,7 @@ namespace EVTATRO.Client.UI
 
             if (st.character != null) { CharacterChanged?.Invoke(st.character); }
             UnreadChanged?.Invoke(st.unreadMessages);
-            _root.TrimLastMargins();
+            UiUtil.TrimLastMargins(_root);
         }
 
         private void BuildRunList(TrainingSessionDto s)

@@ -210,7 +210,7 @@ namespace EVTATRO.Client.UI
             bool wasTeam = _tab == "team";
             _tab = tab;
             RefreshTabs();
-            AudioManager.Play(Sfx.UiTap, 0.6f);
+            AudioManager.Play(Sfx.UiClick, 0.6f);
             // The team screen is hidden only when leaving the team tab. Entering it is left to
             // RenderTeam, which decides between the hub and squad views.
             if (wasTeam && tab != "team")
@@ -717,7 +717,7 @@ namespace EVTATRO.Client.UI
         private async Awaitable NominateAsync()
         {
             ApiResult<SocialResultDto> r = await _game.WcNominateAsync();
-            AudioManager.Play(r.Ok ? Sfx.DealSigned : Sfx.NegDecline, 0.8f);
+            AudioManager.Play(r.Ok ? Sfx.UiSuccess : Sfx.UiError, 0.8f);
             Toast(r.Ok ? r.Data.message : r.ErrorMessage);
             await RefreshAsync(rebuild: true);
         }
@@ -725,7 +725,7 @@ namespace EVTATRO.Client.UI
         private async Awaitable VoteAsync(string id)
         {
             ApiResult<SocialResultDto> r = await _game.WcVoteAsync(id);
-            AudioManager.Play(r.Ok ? Sfx.DealSigned : Sfx.NegDecline, 0.8f);
+            AudioManager.Play(r.Ok ? Sfx.UiSuccess : Sfx.UiError, 0.8f);
             Toast(r.Ok ? r.Data.message : r.ErrorMessage);
             await RefreshAsync(rebuild: true);
         }
@@ -743,7 +743,7 @@ namespace EVTATRO.Client.UI
             }
 
             _teamHost = TeamUi.Div("wc-team-host");
-            _teamScreen = new TeamScreen(_teamHost, _game.ForNational(), _data, _meId, nationalTeamsLocked: true);
+            _teamScreen = new TeamScreen(_teamHost, _game.ForNational(), _data, _meId, national: true);
             _teamScreen.ToastRequested += msg => Toast(msg);
             _teamScreen.InboxMayHaveChanged += () => InboxMayHaveChanged?.Invoke();
             _teamScreen.ComposeRequested += (id, name) => ComposeRequested?.Invoke(id, name);
@@ -857,7 +857,7 @@ namespace EVTATRO.Client.UI
         private async Awaitable SquadActionAsync(string action, string id, VisualElement host)
         {
             ApiResult<SocialResultDto> r = await _game.WcSquadAsync(action, id);
-            AudioManager.Play(r.Ok ? Sfx.DealSigned : Sfx.NegDecline, 0.7f);
+            AudioManager.Play(r.Ok ? Sfx.UiSuccess : Sfx.UiError, 0.7f);
             Toast(r.Ok ? r.Data.message : r.ErrorMessage);
             await RenderSquadAsync(host);
         }
@@ -951,7 +951,7 @@ namespace EVTATRO.Client.UI
                 int idx = i;
                 card.RegisterCallback<ClickEvent>(ce =>
                 {
-                    AudioManager.Play(Sfx.UiTap, 0.6f);
+                    AudioManager.Play(Sfx.UiClick, 0.6f);
                     _groupSel = idx;
                     foreach (VisualElement c in grid.Children())
                     {
@@ -1147,7 +1147,7 @@ namespace EVTATRO.Client.UI
 
             filter.Add(TeamUi.Text("Statistics of " + _state.name + "  (top 15 of every category)", "hint", "wc-filter-note"));
             _body.Add(filter);
-            var boards = new BoardsView(grouped: true);
+            var boards = new BoardsView();
             // Player boards open a player; team boards hold team ids, which open the national team
             // page.
             boards.RowClicked += id =>
@@ -1191,9 +1191,9 @@ namespace EVTATRO.Client.UI
                     return;
                 }
 
-                var boards = new BoardsView(grouped: true);
+                var boards = new BoardsView();
                 boards.RowClicked += id => PlayerRequested?.Invoke(id);
-                boards.Set(hr.Data.boards, nationBoards: false);
+                boards.Set(hr.Data.boards, teams: false);
                 _body.Add(boards);
                 return;
             }
@@ -1218,7 +1218,7 @@ namespace EVTATRO.Client.UI
                     var card = TeamUi.Div("card", "wc-trophy-card");
                     var tr = new TrophyView();
                     tr.AddToClassList("wc-trophy");
-                    tr.Set(Palette.Hex("#F5C451"), won: true);
+                    tr.Set(Palette.Hex("#F5C451"), glow: true);
                     card.Add(tr);
                     card.Add(TeamUi.Text(t.name.ToUpperInvariant(), "card-label"));
                     card.Add(SeasonUi.Crest(t.winnerShort, t.winnerColor1, t.winnerColor2, 0, "wc-champ-crest"));
@@ -1232,7 +1232,7 @@ namespace EVTATRO.Client.UI
                 {
                     var rec = new BoardsView();
                     rec.AddToClassList("wc-records");
-                    rec.Set(lr.Data.records, highlight: true);
+                    rec.Set(lr.Data.records, teams: false);
                     scroll.Add(rec);
                 }
 
@@ -1455,7 +1455,7 @@ namespace EVTATRO.Client.UI
                 string code = n.code;
                 row.RegisterCallback<ClickEvent>(ce =>
                 {
-                    AudioManager.Play(Sfx.UiTap, 0.6f);
+                    AudioManager.Play(Sfx.UiClick, 0.6f);
                     _ = OpenNationAsync(code);
                 });
                 _nationList.Add(row);

@@ -1,0 +1,95 @@
+// Test helpers: boot the game as the example does, against the game-server stand-in in this process,
+// and drive it through the stand-in's screen text and input.
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using GameServer;
+using Microsoft.AspNetCore.Builder;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace EVTATRO.Tests
+{
+    // Every test that runs the engine's frame loop or a server on Harness.Url shares one collection:
+    // the engine and the client's server address are process-wide.
+    [CollectionDefinition("Engine", DisableParallelization = true)]
+    public class EngineCollection { }
+
+    public static class Harness
+    {
+        public static readonly string Url;
+        private static readonly string Assets;
+
+        static Harness()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Url = "http://127.0.0.1:" + port;
+            Assets = Path.Combine(Path.GetTempPath(), "evtatro-tests-" + port);
+            Directory.CreateDirectory(Assets);
+            File.WriteAllText(Path.Combine(Assets, "server-url.txt"), Url);
+        }
+
+        /// <summary>The game-server stand-in on <see cref="Url"/> with these NAME:PASSWORD accounts.</summary>
+        public static WebApplication StartServer(params string[] accounts)
+        {
+            var args = new[] { "--urls", Url }.Concat(accounts.SelectMany(a => new[] { "--account", a })).ToArray();
+            var app = ServerApp.Build(args);
+            app.StartAsync().GetAwaiter().GetResult();
+            return app;
+        }
+
+        /// <summary>Starts the engine and the game's own boot methods, as the example does.</summary>
+        public static void Boot()
+        {
+            EngineHost.Start(Assets);
+            EngineHost.RunInitializeMethods(Assembly.Load("Game.Core"), Assembly.Load("EVTATRO.Client.Audio"),
+                Assembly.Load("EVTATRO.Client.Net"), Assembly.Load("EVTATRO.Client.UI"));
+        }
+
+        public static void Stop(WebApplication server)
+        {
+            EngineHost.Shutdown();
+            server?.StopAsync().GetAwaiter().GetResult();
+            server?.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        }
+
+        /// <summary>Runs frames until the condition holds; false after the timeout.</summary>
+        public static bool RunUntil(Func<bool> done, double seconds = 15)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (DateTime.UtcNow < end)
+            {
+                EngineHost.Frame();
+                if (done()) return true;
+                Thread.Sleep(10);
+            }
+            return false;
+        }
+
+        /// <summary>Waits until the screen text holds <paramref name="text"/>; fails with the screen otherwise.</summary>
+        public static void See(string text, double seconds = 15)
+        {
+            if (!RunUntil(() => UiDriver.Screen().Contains(text), seconds))
+                Assert.Fail("'" + text + "' not on screen:\n" + UiDriver.Screen());
+        }
+
+        public static void Click(string nameOrText)
+        {
+            if (!RunUntil(() => UiDriver.Click(nameOrText), 10))
+                Assert.Fail("nothing to click named '" + nameOrText + "':\n" + UiDriver.Screen());
+        }
+
+        public static void Set(string name, string value)
+        {
+            Assert.True(UiDriver.Set(name, value), "no field " + name);
+        }
+    }
+}
