@@ -7,8 +7,10 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using Game.Contracts;
 using GameServer;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
@@ -46,12 +48,55 @@ namespace EVTATRO.Tests
             return app;
         }
 
+        /// <summary>The engine alone, its client pointed at <see cref="Url"/>.</summary>
+        public static void StartEngine() => EngineHost.Start(Assets);
+
         /// <summary>Starts the engine and the game's own boot methods, as the example does.</summary>
         public static void Boot()
         {
-            EngineHost.Start(Assets);
+            StartEngine();
             EngineHost.RunInitializeMethods(Assembly.Load("Game.Core"), Assembly.Load("EVTATRO.Client.Audio"),
                 Assembly.Load("EVTATRO.Client.Net"), Assembly.Load("EVTATRO.Client.UI"));
+        }
+
+        /// <summary>Skips the opening (Escape to its title, then any key) and waits for the login form.</summary>
+        public static void ToLogin()
+        {
+            See("ESC  -  SKIP");
+            Assert.True(UiDriver.Key("Escape"));
+            RunUntil(() => false, 1.5);
+            Assert.True(UiDriver.Key("Return"));
+            See("#btn-login");
+        }
+
+        /// <summary>
+        /// Gives the account's first player a made character straight in the server's state (an
+        /// Academy, Calm striker named after the account), skipping the five creation steps.
+        /// </summary>
+        public static CharacterDto GiveCharacter(WebApplication server, string username, string position = "ST")
+        {
+            var state = server.Services.GetRequiredService<State>();
+            lock (state.Lock)
+            {
+                var account = state.FindAccount(username);
+                return account.Players[0].Character = CharacterRoutes.Create(account, new CreateCharacterRequest
+                {
+                    name = "Player " + username, nickname = username, gender = "male", age = 22, nationality = "ENG",
+                    heightCm = 180, weightKg = 75, preferredFoot = "right", position = position,
+                    background = "Academy", personality = "Calm", playstyle = Seed.Position(position).playstyles[0].id,
+                });
+            }
+        }
+
+        /// <summary>From the login form: logs in, plays the first player and waits for the dashboard.</summary>
+        public static void ToDashboard(string username, string password = "password123")
+        {
+            Set("login-identifier", username);
+            Set("login-password", password);
+            Click("btn-login");
+            See("CHOOSE YOUR PLAYER");
+            Click("PLAY");
+            See("#nav-dashboard");
         }
 
         public static void Stop(WebApplication server)

@@ -20,7 +20,7 @@ namespace EVTATRO.Tests
 
         public NetTests()
         {
-            Harness.Boot();
+            Harness.StartEngine();
             _listener.Prefixes.Add(Harness.Url + "/");
             _listener.Start();
             _listener.BeginGetContext(Serve, null);

@@ -972,10 +972,10 @@ namespace EVTATRO.Client.UI
       _resSizes = DisplayPrefs.Sizes();
       // A horizontal row: label left, dropdown right.
       var rows = _root.Q("set-display-rows");
-      _setMode = new DropdownField(new List<string>(DisplayPrefs.ModeNames), (int)DisplayPrefs.Current);
+      _setMode = new DropdownField(new List<string>(DisplayPrefs.ModeNames), (int)DisplayPrefs.Current) { name = "set-mode" };
       // The size dropdown starts at the first size; SyncDisplayControls then selects the current
       // one.
-      _setRes = new DropdownField(_resSizes.ConvertAll(DisplayPrefs.Label), 0);
+      _setRes = new DropdownField(_resSizes.ConvertAll(DisplayPrefs.Label), 0) { name = "set-size" };
       foreach (var dd in new[] { _setMode, _setRes })
       {
         dd.AddToClassList("set-dd");

@@ -76,7 +76,8 @@ namespace GameServer
         }
 
         // The position's start stats with the body and foot traits applied, at the starting condition.
-        private static CharacterDto Create(Account a, CreateCharacterRequest r)
+        // Public for the tests' shortcut to a made player.
+        public static CharacterDto Create(Account a, CreateCharacterRequest r)
         {
             var pos = Seed.Position(r.position);
             string height = CharacterRules.HeightType(r.heightCm), weight = CharacterRules.WeightType(r.heightCm, r.weightKg);

@@ -50,6 +50,11 @@ namespace GameServer
             PlayerRoutes.Map(app);
             CharacterRoutes.Map(app);
             SupportRoutes.Map(app);
+            SocialRoutes.Map(app);
+            TeamRoutes.Map(app);
+            SeasonRoutes.Map(app);
+            ArenaRoutes.Map(app);
+            TrainingRoutes.Map(app);
             return app;
         }
 

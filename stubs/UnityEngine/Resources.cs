@@ -19,7 +19,7 @@ namespace UnityEngine
             {
                 string dir = Path.GetDirectoryName(full), file = Path.GetFileName(full);
                 var found = Directory.Exists(dir)
-                    ? Directory.EnumerateFiles(dir).FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == file || Path.GetFileName(f) == file)
+                    ? Directory.EnumerateFiles(dir).FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == file)
                     : null;
                 return found == null ? null : (T)(Object)new TextAsset(File.ReadAllBytes(found)) { name = file };
             }

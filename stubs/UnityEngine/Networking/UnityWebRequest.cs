@@ -17,16 +17,15 @@ namespace UnityEngine.Networking
         private static readonly HttpClient _http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         private readonly Dictionary<string, string> _headers = new Dictionary<string, string>();
         private readonly CancellationTokenSource _cancel = new CancellationTokenSource();
+        private readonly string _url, _method;
         private volatile bool _isDone;
 
         public UnityWebRequest(string url, string method)
         {
-            this.url = url;
-            this.method = method;
+            _url = url;
+            _method = method;
         }
 
-        public string url { get; }
-        public string method { get; }
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
         /// <summary>Seconds; 0 means no limit.</summary>
@@ -35,13 +34,12 @@ namespace UnityEngine.Networking
         /// <summary>0 until a reply arrives.</summary>
         public long responseCode { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
-        public string error { get; private set; }
 
         public void SetRequestHeader(string name, string value) => _headers[name] = value;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            var message = new HttpRequestMessage(new HttpMethod(method), url);
+            var message = new HttpRequestMessage(new HttpMethod(_method), _url);
             if (uploadHandler != null) message.Content = new ByteArrayContent(uploadHandler.data);
             foreach (var h in _headers)
                 if (!message.Headers.TryAddWithoutValidation(h.Key, h.Value))
@@ -61,15 +59,13 @@ namespace UnityEngine.Networking
                     if (downloadHandler != null) downloadHandler.data = body;
                     responseCode = (long)response.StatusCode;
                     result = response.IsSuccessStatusCode ? Result.Success : Result.ProtocolError;
-                    if (result == Result.ProtocolError) error = "HTTP/1.1 " + responseCode + " " + response.ReasonPhrase;
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // No reply: refused, unreachable, name not found, or the timeout passed.
                 responseCode = 0;
                 result = Result.ConnectionError;
-                error = e is OperationCanceledException ? "Request timeout" : e.Message;
             }
             finally
             {

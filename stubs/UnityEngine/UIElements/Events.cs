@@ -13,7 +13,7 @@ namespace UnityEngine.UIElements
         internal bool isPropagationStopped;
         internal bool immediatePropagationStopped;
 
-        // Events that go only to their target (attach, detach, geometry, enter/leave, capture out).
+        // Events that go only to their target (attach, detach, geometry, pointer leave, capture out).
         internal virtual bool propagates => true;
 
         public void StopPropagation() => isPropagationStopped = true;
