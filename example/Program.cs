@@ -59,8 +59,10 @@ namespace EVTATRO.Example
                 case "click": found = UiDriver.Click(arg); break;
                 case "key": found = UiDriver.Key(arg); break;
                 case "set":
+                    // A field found by its placeholder may have spaces in its name: the first split that finds one.
                     int split = arg.IndexOf(' ');
-                    found = UiDriver.Set(split < 0 ? arg : arg.Substring(0, split), split < 0 ? "" : arg.Substring(split + 1));
+                    while (!(found = UiDriver.Set(split < 0 ? arg : arg.Substring(0, split), split < 0 ? "" : arg.Substring(split + 1))) && split >= 0)
+                        split = arg.IndexOf(' ', split + 1);
                     break;
                 case "wait":
                     EngineHost.RunFor(double.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out double s) ? s : 1);

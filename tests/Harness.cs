@@ -99,6 +99,15 @@ namespace EVTATRO.Tests
             See("#nav-dashboard");
         }
 
+        /// <summary>Opens a dashboard section by its nav button and waits until it shows alone: the
+        /// section it leaves slides out for a moment and would still take clicks.</summary>
+        public static void Open(string navButton, string section)
+        {
+            Click(navButton);
+            if (!RunUntil(() => { var s = UiDriver.Screen(); return s.Contains("#section-" + section) && s.IndexOf("#section-") == s.LastIndexOf("#section-"); }, 5))
+                Assert.Fail("section-" + section + " not shown alone:\n" + UiDriver.Screen());
+        }
+
         public static void Stop(WebApplication server)
         {
             EngineHost.Shutdown();

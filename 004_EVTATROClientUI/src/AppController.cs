@@ -1012,7 +1012,7 @@ namespace EVTATRO.Client.UI
       _setMode.SetValueWithoutNotify(DisplayPrefs.ModeNames[(int)DisplayPrefs.Current]);
       // A saved size the monitor no longer lists falls back to the first listed size.
       _setRes.SetValueWithoutNotify(DisplayPrefs.Label(_resSizes.Contains(size) ? size : _resSizes[0]));
-      _setRes.SetEnabled(DisplayPrefs.Current != DisplayPrefs.Mode.Fullscreen);   // fullscreen uses the display's own size
+      _setRes.SetEnabled(DisplayPrefs.Current != DisplayPrefs.Mode.Borderless);   // borderless uses the display's own size
     }
 
     private void ApplyDisplayChoice()
@@ -1022,7 +1022,7 @@ namespace EVTATRO.Client.UI
       var picked = Math.Max(0, _setRes.choices.ToList().IndexOf(_setRes.value));
       // The index is clamped so a stale choice cannot read past the size list.
       DisplayPrefs.Set(mode, _resSizes[Mathf.Clamp(picked, 0, _resSizes.Count - 1)]);
-      _setRes.SetEnabled(mode != DisplayPrefs.Mode.Fullscreen);
+      _setRes.SetEnabled(mode != DisplayPrefs.Mode.Borderless);
     }
 
     private void OpenSettings()

@@ -39,7 +39,7 @@ namespace EVTATRO.Client.UI {
         StatsPanel _statsPanel;
         RadarChart _radar;
         VisualElement _summaryHost, _conditionHost, _infoHost; Label _overallLabel, _titleLabel, _subLabel;
-        AvatarView _avatar; Label _teamValue, _jerseyValue;
+        AvatarView _avatar; Label _teamValue, _jerseyValue, _styleValue, _natValue;
         public event Action LogoutRequested, SwitchPlayerRequested, HelpRequested,
             SettingsRequested; // account chip -> Settings section
         /// <summary>Status message for the dashboard's top-right notification.</summary>
@@ -458,7 +458,7 @@ namespace EVTATRO.Client.UI {
             AddInfo(_infoHost, "WEIGHT", c.weightKg + " kg  -  " + c.weightType);
             AddInfo(_infoHost, "BACKGROUND", c.backgroundName);
             AddInfo(_infoHost, "PERSONALITY", c.personalityName);
-            AddInfo(_infoHost, "PLAYSTYLE", c.playstyleName);
+            _styleValue = AddInfo(_infoHost, "PLAYSTYLE", c.playstyleName);
             _teamValue = AddInfo(_infoHost, "TEAM", "...");
             _jerseyValue = AddInfo(_infoHost, "JERSEY NUMBER", "...");
             // Nationality last: flag + name
@@ -467,7 +467,7 @@ namespace EVTATRO.Client.UI {
             var nat = c.nationality;
             var row = new VisualElement { style = { flexDirection = FlexDirection.Row, alignItems = Align.Center } };
             row.Add(NationPicker.FlagElement(nat, "flag"));
-            var natName = new Label(Nation(data, nat)) { style = { marginLeft = 8 } };
+            var natName = _natValue = new Label(Nation(data, nat)) { style = { marginLeft = 8 } };
             natName.AddToClassList("info-val"); row.Add(natName);
             natCell.Add(key); natCell.Add(row);
             _infoHost.Add(natCell);
@@ -541,6 +541,11 @@ namespace EVTATRO.Client.UI {
             }
             _profPitch?.SetData(ProficiencyEntries(c));
             _overallLabel.text = c.overall.ToString();
+            // The locker changes the playstyle and the nationality too.
+            _styleValue.text = c.playstyleName;
+            _natValue.text = Nation(_data, c.nationality);
+            if (_root.Q<VisualElement>("dp-chips") is { childCount: > 1 } natChips && natChips[1] is Label natChip)
+                natChip.text = c.nationality + "  " + Nation(_data, c.nationality).ToUpperInvariant();
             _home?.RefreshPlayer(c);
 
             _summaryHost.Clear();

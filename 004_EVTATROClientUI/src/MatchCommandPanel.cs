@@ -98,11 +98,11 @@ namespace EVTATRO.Client.UI
             finally { _loading = false; }
         }
 
-        /// Hide unless YOU have a player on the pitch (the server only sends "you" then).
+        /// Hide unless YOU have a player on the pitch (slot -1 when you have none).
         public void Apply(MatchStateDto s)
         {
             var me = s?.you;
-            if (me == null || s.finished)
+            if (me == null || me.slot < 0 || s.finished)
             {
                 if (Root.style.display != DisplayStyle.None) Root.style.display = DisplayStyle.None;
                 _you = null;

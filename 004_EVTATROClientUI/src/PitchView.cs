@@ -236,7 +236,9 @@ namespace EVTATRO.Client.UI
         /// </summary>
         public void PushPose(float[] snap)
         {
-            Array.Copy(snap, _cur, 100);
+            // The ball's velocity (91-93) is left to Apply, which detects a kick by its change.
+            Array.Copy(snap, _cur, 91);
+            Array.Copy(snap, 94, _cur, 94, 6);
             if (!_hasData) { Array.Copy(snap, _disp, 100); _hasData = true; }
         }
 
@@ -360,9 +362,9 @@ namespace EVTATRO.Client.UI
                 _parts.Add(new Part { pos = new Vector2(r.xMin + (float)_rnd.NextDouble() * r.width, r.yMin - (float)_rnd.NextDouble() * 60f),
                     vel = new Vector2(((float)_rnd.NextDouble() - 0.5f) * 70f, 70f + (float)_rnd.NextDouble() * 120f),
                     life = 4.2f, max = 4.2f, size = 3f + (float)_rnd.NextDouble() * 3.5f, col = pal[_rnd.Next(pal.Length)], kind = 0, set = (byte)_rnd.Next(pal.Length) });
-            // coloured puffs rise over the scoring team's own supporters
+            // coloured puffs rise over the scoring team's own supporters (PickFan needs at least one fan)
             int nf = big ? 28 : 16;
-            for (int i = 0; i < nf && _parts.Count < 200; i++)
+            for (int i = 0; i < nf && _parts.Count < 200 && _fans.Length > 0; i++)
             {
                 Fan pick = PickFan(team);
                 _parts.Add(new Part { pos = new Vector2(pick.x, pick.y), vel = new Vector2(((float)_rnd.NextDouble() - 0.5f) * 18f, -22f - (float)_rnd.NextDouble() * 40f),

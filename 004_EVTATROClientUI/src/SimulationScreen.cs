@@ -51,9 +51,9 @@ namespace EVTATRO.Client.UI
                 return;
             }
             var d = res.Data;
-            // With no team info the fixture has not been played, so the screen reports the kickoff
-            // time and goes back instead of entering an empty view.
-            if (d.info == null || d.info.teamA == null)
+            // With no team info (no match id) the fixture has not been played, so the screen reports
+            // the kickoff time and goes back instead of entering an empty view.
+            if (d.info == null || d.info.teamA == null || string.IsNullOrEmpty(d.info.id))
             {
                 Toast("This match has not started yet. It kicks off at " + SeasonUi.LocalTime(d.fixture.kickoffAt, "dd MMM HH:mm") + ".");
                 BackRequested?.Invoke();
@@ -76,6 +76,8 @@ namespace EVTATRO.Client.UI
             // The result cannot change any more, so seed it once and do not poll: the snapshot would only
             // replay from tick zero with every event doubled up.
             _stats = d.stats;
+            // Stats first: their holder card refresh would draw over the finished card below.
+            ApplyStats();
             // Events are appended without firing OnEvent, so a finished match shows no banners,
             // flashes or sounds for old goals.
             if (d.events != null) foreach (var e in d.events) _events.Add(e);
@@ -94,7 +96,6 @@ namespace EVTATRO.Client.UI
                 + "   |   " + (string.IsNullOrEmpty(f.stage) ? "" : f.stage);
             _holdNum.text = "";
             _cdBox.style.display = DisplayStyle.None;
-            ApplyStats();
             RenderHighlights();
         }
 

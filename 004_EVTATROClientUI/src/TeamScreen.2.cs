@@ -134,7 +134,7 @@ namespace EVTATRO.Client.UI
             ApplyChat(r.Data, false);
         }
 
-        TeamDto Team { get { return _state != null ? _state.team : null; } }
+        TeamDto Team { get { return _state != null && !string.IsNullOrEmpty(_state.team?.id) ? _state.team : null; } }
 
         bool StaffOnly(string tab)
         {

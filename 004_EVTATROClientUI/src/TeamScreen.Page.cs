@@ -286,9 +286,8 @@ namespace EVTATRO.Client.UI
         private VisualElement BuildTeamPageLineup(TeamDto t)
         {
             var layoutTab = TeamUi.Div("ln-root");
-            // ToDictionary throws on a duplicate accountId, so the team's members must have unique
-            // account ids or the whole lineup tab fails to build.
-            var byId = t.members.ToDictionary(m => m.accountId);
+            // A seeded club's players have no account (an empty id each), so ids are grouped first.
+            var byId = t.members.GroupBy(m => m.accountId).ToDictionary(g => g.Key, g => g.First());
 
             var pitchCard = TeamUi.Div("card", "ln-pitch-card", "ln-pitch-card-wide");
             var head = TeamUi.Div("card-head");

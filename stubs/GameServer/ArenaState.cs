@@ -79,10 +79,5 @@ namespace GameServer
             if (ChallengesOf(t, now).Count() >= FriendliesPerSeason) return "All " + FriendliesPerSeason + " friendlies of this season are used.";
             return ChallengesOf(t, now).Any(c => c.At.Date == at.Date) ? "Your team already has a friendly that day." : null;
         }
-
-        public static int TeamOverall(Team t)
-        {
-            return Overall(t.Squad != null ? t.Squad.Select(p => p.Overall) : t.Members.Select(m => m.Player.Character.overall));
-        }
     }
 }

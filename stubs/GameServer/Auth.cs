@@ -46,7 +46,11 @@ namespace GameServer
         {
             var group = app.MapGroup("");
             group.AddEndpointFilter(async (c, next) =>
-                Find(c.HttpContext) == null ? Error(401, "unauthorized", "Please log in.") : await next(c));
+            {
+                var me = Find(c.HttpContext);
+                if (me == null) return Error(401, "unauthorized", "Please log in.");
+                return me.Account.Disabled ? Error(403, "account_disabled", "This account has been disabled.") : await next(c);
+            });
             return group;
         }
 

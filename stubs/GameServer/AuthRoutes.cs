@@ -21,6 +21,7 @@ namespace GameServer
                     var a = st.FindAccount(req.identifier);
                     if (a == null) return Auth.Error(404, "account_not_found", "No account found for that username or email.");
                     if (a.Password != req.password) return Auth.Error(401, "invalid_credentials", "Incorrect password.");
+                    if (a.Disabled) return Auth.Error(403, "account_disabled", "This account has been disabled.");
                     return Results.Ok(st.OpenSession(a));
                 }
             });

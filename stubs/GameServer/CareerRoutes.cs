@@ -26,7 +26,7 @@ namespace GameServer
 
     public static class CareerRoutes
     {
-        // Individual rankings that give awards to their top three.
+        // Individual rankings of a season (awarded as league honours) that give awards to their top three.
         private static readonly (string Kind, string Title, Func<CareerRowDto, float> Value, string Unit)[] Boards =
         {
             ("top_scorer", "Top Scorer", r => r.goals, " goals"),
@@ -71,7 +71,7 @@ namespace GameServer
                             if (v <= 0 || rank > 3) continue;
                             awards.Add(new AwardDto
                             {
-                                kind = b.Kind, rank = rank, season = season.Key, title = b.Title, competition = "all",
+                                kind = b.Kind, rank = rank, season = season.Key, title = b.Title, competition = "league",
                                 teamName = owner == null ? "" : st.TeamOf(owner)?.Name, value = v.ToString(b.Kind == "best_form" ? "0.00" : "0") + b.Unit,
                             });
                         }

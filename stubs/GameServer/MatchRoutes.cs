@@ -15,12 +15,15 @@ namespace GameServer
         {
             var g = Auth.Game(app);
 
+            // The simulation teams and every club with eleven players.
             g.MapGet("/match/teams", (Caller me) =>
             {
                 lock (me.State.Lock)
                     return Results.Ok(new SimTeamListDto
                     {
-                        teams = me.State.SimTeams.Select(t => new SimTeamOptionDto { id = t.TeamId, name = t.Name, overall = t.Overall, isSim = true, hasLineup = true }).ToArray(),
+                        teams = me.State.SimTeams.Select(t => new SimTeamOptionDto { id = t.TeamId, name = t.Name, overall = t.Overall, isSim = true, hasLineup = true })
+                            .Concat(Clubs(me.State).Select(t => new SimTeamOptionDto { id = t.Id, name = t.Name, overall = State.Side(t).Overall, hasLineup = t.Starters.Length > 0 }))
+                            .ToArray(),
                     });
             });
 
@@ -36,16 +39,16 @@ namespace GameServer
                 }
             });
 
-            // A sandbox match between two simulation teams: it waits paused for "play".
+            // A sandbox match between two of those teams: it waits paused for "play".
             g.MapPost("/match/", (Caller me, CreateMatchRequest req) =>
             {
                 lock (me.State.Lock)
                 {
                     var st = me.State;
-                    var a = st.SimTeams.FirstOrDefault(t => t.TeamId == req.teamA);
-                    var b = st.SimTeams.FirstOrDefault(t => t.TeamId == req.teamB);
-                    if (a == null || b == null) return Auth.Error(404, "team_not_found", "Pick two simulation teams.");
-                    if (a == b) return Auth.Error(400, "same_team", "Choose two different teams.");
+                    if (req.teamA == req.teamB) return Auth.Error(400, "same_team", "Choose two different teams.");
+                    var a = SideOf(st, req.teamA);
+                    var b = SideOf(st, req.teamB);
+                    if (a == null || b == null) return Auth.Error(404, "team_not_found", "Pick two teams with eleven players.");
                     var now = DateTime.UtcNow;
                     var run = st.Match("sbx" + (++st.SandboxCount), a, b, now);
                     run.MakeSandbox(now);
@@ -123,6 +126,14 @@ namespace GameServer
         }
 
         private static IResult NotFound() { return Auth.Error(404, "match_not_found", "That match does not exist."); }
+
+        private static IEnumerable<Team> Clubs(State st) { return st.Teams.Where(t => !t.National && t.Members.Count >= 11); }
+
+        private static MatchSide SideOf(State st, string id)
+        {
+            var club = Clubs(st).FirstOrDefault(t => t.Id == id);
+            return st.SimTeams.FirstOrDefault(t => t.TeamId == id) ?? (club == null ? null : State.Side(club));
+        }
 
         // ---- simulation teams ---------------------------------------------------
 

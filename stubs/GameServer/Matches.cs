@@ -575,55 +575,55 @@ namespace GameServer
         private sealed class Gen
         {
             private readonly MatchRun _m;
-            private readonly Script S = new Script();
-            private readonly Random R;
-            private int t, half = 1, poss, holder, lastPasser = -1, lastComment;
-            private float bx = 52.5f, by = 34f;
-            private readonly int[] score = new int[2];
+            private readonly Script _sc = new Script();
+            private readonly Random _rnd;
+            private int _t, _half = 1, _poss, _holder, _lastPasser = -1, _lastComment;
+            private float _bx = 52.5f, _by = 34f;
+            private readonly int[] _score = new int[2];
 
             public Gen(MatchRun m)
             {
                 _m = m;
                 uint h = 2166136261;
                 foreach (char c in m.Id ?? "") h = (h ^ c) * 16777619;
-                R = new Random((int)(h & 0x7fffffff));
+                _rnd = new Random((int)(h & 0x7fffffff));
             }
 
             public Script Build()
             {
                 Lineups();
-                S.Added1 = 1 + R.Next(3);
-                S.Added2 = 2 + R.Next(4);
+                _sc.Added1 = 1 + _rnd.Next(3);
+                _sc.Added2 = 2 + _rnd.Next(4);
                 Walk('t', 'k', 50, "walkout");
                 Walk('k', 'k', 30, "countdown");
-                S.K1 = t;
+                _sc.K1 = _t;
                 Event("kick_off", 0, -1, -1, "Kick-off! " + Name(0) + " get the match under way.");
                 Say(0, "whistle", "Welcome to " + Name(0) + " against " + Name(1) + ". " + Name(0) + " kick us off.");
-                Say(1, "general", Name(0) + " line up in a " + S.Formation[0] + ", " + Name(1) + " in a " + S.Formation[1] + ".", 30);
-                PlayHalf(0, S.Added1);
-                S.E1 = t;
-                Event("half_time", -1, -1, -1, "Half time: " + Name(0) + " " + score[0] + "-" + score[1] + " " + Name(1) + ".");
-                Say(0, "whistle", "The referee blows for half time. " + Name(0) + " " + score[0] + "-" + score[1] + " " + Name(1) + ".");
+                Say(1, "general", Name(0) + " line up in a " + _sc.Formation[0] + ", " + Name(1) + " in a " + _sc.Formation[1] + ".", 30);
+                PlayHalf(0, _sc.Added1);
+                _sc.E1 = _t;
+                Event("half_time", -1, -1, -1, "Half time: " + Name(0) + " " + _score[0] + "-" + _score[1] + " " + Name(1) + ".");
+                Say(0, "whistle", "The referee blows for half time. " + Name(0) + " " + _score[0] + "-" + _score[1] + " " + Name(1) + ".");
                 Say(1, "general", Leader() + " have seen more of the ball so far, but it is goals that count.", 40);
                 Walk('f', 'f', 20, "whistle", true);
                 Walk('f', 't', 30, "walk_off");
-                half = 2;
-                poss = 1;
+                _half = 2;
+                _poss = 1;
                 Walk('t', 't', 80, "rest");
                 Walk('t', 'k', 30, "return");
                 Walk('k', 'k', 20, "settle");
-                S.K2 = t;
+                _sc.K2 = _t;
                 Event("second_half", 1, -1, -1, "The second half is under way, " + Name(1) + " kick off.");
-                PlayHalf(1, S.Added2);
-                S.E2 = t;
-                Event("full_time", -1, -1, -1, "Full time: " + Name(0) + " " + score[0] + "-" + score[1] + " " + Name(1) + ".");
-                Say(0, "whistle", "That's it, full time! " + Name(0) + " " + score[0] + "-" + score[1] + " " + Name(1) + ".");
-                Say(1, "general", score[0] == score[1] ? "A draw, and on the balance of play a fair one."
-                    : Name(score[0] > score[1] ? 0 : 1) + " take the points. They were the better side when it mattered.", 30);
+                PlayHalf(1, _sc.Added2);
+                _sc.E2 = _t;
+                Event("full_time", -1, -1, -1, "Full time: " + Name(0) + " " + _score[0] + "-" + _score[1] + " " + Name(1) + ".");
+                Say(0, "whistle", "That's it, full time! " + Name(0) + " " + _score[0] + "-" + _score[1] + " " + Name(1) + ".");
+                Say(1, "general", _score[0] == _score[1] ? "A draw, and on the balance of play a fair one."
+                    : Name(_score[0] > _score[1] ? 0 : 1) + " take the points. They were the better side when it mattered.", 30);
                 Walk('f', 't', 40, "play", true);
-                S.End = t;
-                S.Comments = S.Comments.OrderBy(c => c.tick).ToList();
-                return S;
+                _sc.End = _t;
+                _sc.Comments = _sc.Comments.OrderBy(c => c.tick).ToList();
+                return _sc;
             }
 
             // ---- lineups --------------------------------------------------------
@@ -631,9 +631,9 @@ namespace GameServer
             private void Lineups()
             {
                 var all = _m.A.Players.Concat(_m.B.Players).ToList();
-                S.Players = all.ToArray();
-                S.SideOf = all.Select((p, i) => i < _m.A.Players.Count ? 0 : 1).ToArray();
-                S.SlotOf = Enumerable.Repeat(-1, all.Count).ToArray();
+                _sc.Players = all.ToArray();
+                _sc.SideOf = all.Select((p, i) => i < _m.A.Players.Count ? 0 : 1).ToArray();
+                _sc.SlotOf = Enumerable.Repeat(-1, all.Count).ToArray();
                 for (int side = 0; side < 2; side++)
                 {
                     int first = side == 0 ? 0 : _m.A.Players.Count;
@@ -646,20 +646,20 @@ namespace GameServer
                     for (int k = 0; k < ordered.Count; k++)
                     {
                         int pid = ordered[k], slot = side * 11 + k;
-                        S.SlotPid[slot] = pid; S.SlotOf[pid] = slot; S.Present[slot] = true;
-                        if (S.Players[pid].Number == 0) S.Players[pid].Number = pid - first + 1;
-                        if (k == 0) { S.U[slot] = 0.04f; S.V[slot] = 0.5f; continue; }
+                        _sc.SlotPid[slot] = pid; _sc.SlotOf[pid] = slot; _sc.Present[slot] = true;
+                        if (_sc.Players[pid].Number == 0) _sc.Players[pid].Number = pid - first + 1;
+                        if (k == 0) { _sc.U[slot] = 0.04f; _sc.V[slot] = 0.5f; continue; }
                         var g = Group(pid) == "GK" ? "DEF" : Group(pid);
                         var line = lines[g];
-                        S.U[slot] = g == "DEF" ? 0.22f : g == "MID" ? 0.42f : 0.6f;
-                        S.V[slot] = (line.IndexOf(pid) + 1f) / (line.Count + 1f);
+                        _sc.U[slot] = g == "DEF" ? 0.22f : g == "MID" ? 0.42f : 0.6f;
+                        _sc.V[slot] = (line.IndexOf(pid) + 1f) / (line.Count + 1f);
                     }
                     int Count(string g) { return lines.TryGetValue(g, out var l) ? l.Count : 0; }
-                    S.Formation[side] = Count("DEF") + "-" + Count("MID") + "-" + Count("FWD");
+                    _sc.Formation[side] = Count("DEF") + "-" + Count("MID") + "-" + Count("FWD");
                 }
             }
 
-            private string Group(int pid) { return Seed.Position(S.Players[pid].Position)?.group ?? "MID"; }
+            private string Group(int pid) { return Seed.Position(_sc.Players[pid].Position)?.group ?? "MID"; }
 
             private static int Line(string g) { return g == "GK" ? 0 : g == "DEF" ? 1 : g == "MID" ? 2 : 3; }
 
@@ -667,30 +667,30 @@ namespace GameServer
 
             private void PlayHalf(int kicker, int added)
             {
-                int start = t, end = t + (45 + added) * 60 / SecPerTick;
+                int start = _t, end = _t + (45 + added) * 60 / SecPerTick;
                 bool told = false;
-                poss = kicker;
+                _poss = kicker;
                 KickOff();
-                while (t < end - 2)
+                while (_t < end - 2)
                 {
-                    if (!told && t - start >= 2640 / SecPerTick)
+                    if (!told && _t - start >= 2640 / SecPerTick)
                     {
                         told = true;
                         Event("added_time", -1, -1, -1, "The fourth official shows " + added + " minutes of added time.", added);
                         Signal(14, 1);
                     }
-                    if (t - lastComment > 150) General();
+                    if (_t - _lastComment > 150) General();
                     Step();
                 }
             }
 
             private void Step()
             {
-                float p = Prog(poss, bx);
-                double adv = Adv(poss);
-                double r = R.NextDouble();
+                float p = Prog(_poss, _bx);
+                double adv = Adv(_poss);
+                double r = _rnd.NextDouble();
                 if (p > 0.7f && r < 0.25 + adv * 0.15) { Shot(false); return; }
-                r = R.NextDouble();
+                r = _rnd.NextDouble();
                 if (r < 0.04) Foul();
                 else if (r < 0.16 - adv * 0.06) Lose();
                 else if (r < 0.19) Out();
@@ -700,167 +700,167 @@ namespace GameServer
 
             private void KickOff()
             {
-                bx = 52.5f; by = 34f;
-                holder = Pick(poss, "FWD", "MID");
+                _bx = 52.5f; _by = 34f;
+                _holder = Pick(_poss, "FWD", "MID");
                 Still("KickOff", 8);
-                Signal(1, Dir(poss, half));
+                Signal(1, Dir(_poss, _half));
                 Pass(false, "MID", "DEF");
             }
 
             private void Carry()
             {
-                int dir = Dir(poss, half);
-                float x = Clamp(bx + dir * (5f + (float)R.NextDouble() * 6f), 3f, 102f);
-                float y = Clamp(by + ((float)R.NextDouble() - 0.5f) * 8f, 3f, 65f);
-                Add(new Act { Kind = 'c', From = holder, X1 = x, Y1 = y }, 5 + R.Next(4));
+                int dir = Dir(_poss, _half);
+                float x = Clamp(_bx + dir * (5f + (float)_rnd.NextDouble() * 6f), 3f, 102f);
+                float y = Clamp(_by + ((float)_rnd.NextDouble() - 0.5f) * 8f, 3f, 65f);
+                Add(new Act { Kind = 'c', From = _holder, X1 = x, Y1 = y }, 5 + _rnd.Next(4));
             }
 
             private void Pass(bool longBall, params string[] prefer)
             {
-                int dir = Dir(poss, half);
-                float p = Prog(poss, bx);
-                var mates = Slots(poss).Where(i => i != holder && i % 11 != 0).ToList();
-                if (prefer.Length > 0 && mates.Any(i => prefer.Contains(Group(S.SlotPid[i]))))
-                    mates = mates.Where(i => prefer.Contains(Group(S.SlotPid[i]))).ToList();
+                int dir = Dir(_poss, _half);
+                float p = Prog(_poss, _bx);
+                var mates = Slots(_poss).Where(i => i != _holder && i % 11 != 0).ToList();
+                if (prefer.Length > 0 && mates.Any(i => prefer.Contains(Group(_sc.SlotPid[i]))))
+                    mates = mates.Where(i => prefer.Contains(Group(_sc.SlotPid[i]))).ToList();
                 else if (!longBall)
                 {
-                    var near = mates.Where(i => { At(i, out var x, out _); float d = Prog(poss, x) - p; return d > -0.12f && d < 0.25f; }).ToList();
+                    var near = mates.Where(i => { At(i, out var x, out _); float d = Prog(_poss, x) - p; return d > -0.12f && d < 0.25f; }).ToList();
                     if (near.Count > 0) mates = near;
                 }
-                int to = mates.Count > 0 ? mates[R.Next(mates.Count)] : holder;
+                int to = mates.Count > 0 ? mates[_rnd.Next(mates.Count)] : _holder;
                 At(to, out var tx, out var ty);
                 tx = Clamp(tx + dir * 2f, 2f, 103f);
-                bool wide = by < 12f || by > 56f;
-                if (p > 0.75f && wide && R.NextDouble() < 0.5) { Cross(); return; }
-                if (Group(S.SlotPid[to]) == "FWD" && Prog(poss, tx) > 0.8f && R.NextDouble() < 0.08) { Offside(to, tx, ty); return; }
-                Tally(holder, "pass");
+                bool wide = _by < 12f || _by > 56f;
+                if (p > 0.75f && wide && _rnd.NextDouble() < 0.5) { Cross(); return; }
+                if (Group(_sc.SlotPid[to]) == "FWD" && Prog(_poss, tx) > 0.8f && _rnd.NextDouble() < 0.08) { Offside(to, tx, ty); return; }
+                Tally(_holder, "pass");
                 Move(to, tx, ty, longBall);
-                lastPasser = S.SlotPid[holder];
-                holder = to;
+                _lastPasser = _sc.SlotPid[_holder];
+                _holder = to;
             }
 
-            // A ball from the holder to slot `to` at (x, y); possession follows the receiver.
+            // A ball from the _holder to slot `to` at (x, y); possession follows the receiver.
             private void Move(int to, float x, float y, bool lofted)
             {
-                float d = (float)Math.Sqrt((x - bx) * (x - bx) + (y - by) * (y - by));
-                Add(new Act { Kind = 'p', From = holder, To = to, X1 = x, Y1 = y, Z = lofted || d > 28f ? d * 0.12f : 0f }, 4 + (int)(d / 7f));
-                if (to >= 0) poss = to / 11;
+                float d = (float)Math.Sqrt((x - _bx) * (x - _bx) + (y - _by) * (y - _by));
+                Add(new Act { Kind = 'p', From = _holder, To = to, X1 = x, Y1 = y, Z = lofted || d > 28f ? d * 0.12f : 0f }, 4 + (int)(d / 7f));
+                if (to >= 0) _poss = to / 11;
             }
 
             private void Lose()
             {
-                int other = 1 - poss;
-                int who = Nearest(other, bx, by);
-                lastPasser = -1;
-                if (R.NextDouble() < 0.5)
+                int other = 1 - _poss;
+                int who = Nearest(other, _bx, _by);
+                _lastPasser = -1;
+                if (_rnd.NextDouble() < 0.5)
                 {
-                    int dir = Dir(poss, half);
-                    Add(new Act { Kind = 'c', From = holder, To = who, X1 = Clamp(bx + dir * 3f, 2f, 103f), Y1 = by }, 4);
+                    int dir = Dir(_poss, _half);
+                    Add(new Act { Kind = 'c', From = _holder, To = who, X1 = Clamp(_bx + dir * 3f, 2f, 103f), Y1 = _by }, 4);
                     Tally(who, "tackle");
                 }
                 else
                 {
                     At(who, out var x, out var y);
-                    Tally(holder, "passFail");
+                    Tally(_holder, "passFail");
                     Tally(who, "interception");
                     Move(who, x, y, false);
                 }
-                poss = other;
-                holder = who;
+                _poss = other;
+                _holder = who;
             }
 
             private void Foul()
             {
-                int other = 1 - poss;
-                int who = Nearest(other, bx, by);
-                Add(new Act { Kind = 'c', From = holder, To = who, X1 = bx, Y1 = by }, 3);
+                int other = 1 - _poss;
+                int who = Nearest(other, _bx, _by);
+                Add(new Act { Kind = 'c', From = _holder, To = who, X1 = _bx, Y1 = _by }, 3);
                 Tally(who, "foul");
-                Tally(holder, "fouled");
-                Event("foul", other, S.SlotPid[who], S.SlotPid[holder], "Foul by " + PName(who) + " on " + PName(holder) + ".");
-                Crowd("boo", poss, 20);
-                bool booked = S.Booked.Any(b => b.Slot == who);
-                if (!booked && R.NextDouble() < 0.22)
+                Tally(_holder, "fouled");
+                Event("foul", other, _sc.SlotPid[who], _sc.SlotPid[_holder], "Foul by " + PName(who) + " on " + PName(_holder) + ".");
+                Crowd("boo", _poss, 20);
+                bool booked = _sc.Booked.Any(b => b.Slot == who);
+                if (!booked && _rnd.NextDouble() < 0.22)
                 {
-                    S.Booked.Add(new Booking { Tick = t, Slot = who });
+                    _sc.Booked.Add(new Booking { Tick = _t, Slot = who });
                     Tally(who, "yellow");
-                    Event("yellow", other, S.SlotPid[who], -1, PName(who) + " is shown a yellow card.");
+                    Event("yellow", other, _sc.SlotPid[who], -1, PName(who) + " is shown a yellow card.");
                     Say(0, "card", PName(who) + " goes into the book. He will have to be careful now.");
-                    Signal(2, Dir(poss, half));
+                    Signal(2, Dir(_poss, _half));
                 }
-                else Signal(5, Dir(poss, half));
-                TeamTally(poss, "freeKick");
+                else Signal(5, Dir(_poss, _half));
+                TeamTally(_poss, "freeKick");
                 Still("FreeKick", 16);
-                if (Prog(poss, bx) > 0.72f && R.NextDouble() < 0.35) Shot(false);
+                if (Prog(_poss, _bx) > 0.72f && _rnd.NextDouble() < 0.35) Shot(false);
                 else Pass(false);
             }
 
             private void Offside(int to, float x, float y)
             {
                 Move(to, x, y, false);
-                TeamTally(poss, "offside");
-                Event("offside", poss, S.SlotPid[to], -1, PName(to) + " is caught offside.");
-                Signal(4, Dir(1 - poss, half));
-                poss = 1 - poss;
-                holder = Nearest(poss, bx, by);
+                TeamTally(_poss, "offside");
+                Event("offside", _poss, _sc.SlotPid[to], -1, PName(to) + " is caught offside.");
+                Signal(4, Dir(1 - _poss, _half));
+                _poss = 1 - _poss;
+                _holder = Nearest(_poss, _bx, _by);
                 Still("FreeKick", 14);
                 Pass(true);
             }
 
             private void Out()
             {
-                int dir = Dir(poss, half);
-                float y = by < 34f ? -0.4f : 68.4f;
-                float x = Clamp(bx + dir * (5f + (float)R.NextDouble() * 10f), 3f, 102f);
-                Tally(holder, "passFail");
-                int thrower = Nearest(1 - poss, x, y);
+                int dir = Dir(_poss, _half);
+                float y = _by < 34f ? -0.4f : 68.4f;
+                float x = Clamp(_bx + dir * (5f + (float)_rnd.NextDouble() * 10f), 3f, 102f);
+                Tally(_holder, "passFail");
+                int thrower = Nearest(1 - _poss, x, y);
                 Move(-1, x, y, false);
-                poss = 1 - poss;
-                holder = -1;
+                _poss = 1 - _poss;
+                _holder = -1;
                 Move(thrower, x, y < 0 ? 0f : 68f, false);
-                holder = thrower;
-                Signal(6, Dir(poss, half));
+                _holder = thrower;
+                Signal(6, Dir(_poss, _half));
                 Still("ThrowIn", 12);
                 Pass(false);
             }
 
             private void Cross()
             {
-                int dir = Dir(poss, half);
+                int dir = Dir(_poss, _half);
                 float gx = dir > 0 ? 105f : 0f;
-                TeamTally(poss, "cross");
-                float x = gx - dir * (6f + (float)R.NextDouble() * 5f), y = 34f + ((float)R.NextDouble() - 0.5f) * 12f;
-                if (R.NextDouble() < 0.45)
+                TeamTally(_poss, "cross");
+                float x = gx - dir * (6f + (float)_rnd.NextDouble() * 5f), y = 34f + ((float)_rnd.NextDouble() - 0.5f) * 12f;
+                if (_rnd.NextDouble() < 0.45)
                 {
-                    int to = Pick(poss, "FWD", "DEF");
-                    Tally(holder, "pass");
-                    lastPasser = S.SlotPid[holder];
+                    int to = Pick(_poss, "FWD", "DEF");
+                    Tally(_holder, "pass");
+                    _lastPasser = _sc.SlotPid[_holder];
                     Move(to, x, y, true);
-                    holder = to;
+                    _holder = to;
                     Shot(true);
                 }
                 else
                 {
-                    int to = Nearest(1 - poss, x, y);
-                    Tally(holder, "passFail");
+                    int to = Nearest(1 - _poss, x, y);
+                    Tally(_holder, "passFail");
                     Tally(to, "interception");
                     Move(to, x, y, true);
-                    holder = to;
-                    lastPasser = -1;
+                    _holder = to;
+                    _lastPasser = -1;
                     Pass(true);
                 }
             }
 
             private void Corner(int side)
             {
-                int dir = Dir(side, half);
+                int dir = Dir(side, _half);
                 float gx = dir > 0 ? 105f : 0f;
-                float y = by < 34f ? 0.5f : 67.5f;
+                float y = _by < 34f ? 0.5f : 67.5f;
                 int taker = Pick(side, "MID", "FWD");
-                holder = -1;
+                _holder = -1;
                 Move(taker, gx, y, false);
-                holder = taker;
+                _holder = taker;
                 TeamTally(side, "corner");
-                Event("corner", side, S.SlotPid[holder], -1, "Corner to " + Name(side) + ".");
+                Event("corner", side, _sc.SlotPid[_holder], -1, "Corner to " + Name(side) + ".");
                 Signal(7, dir);
                 Still("Corner", 18);
                 Cross();
@@ -868,46 +868,46 @@ namespace GameServer
 
             private void Shot(bool header)
             {
-                int side = poss, other = 1 - poss, dir = Dir(side, half);
+                int side = _poss, other = 1 - _poss, dir = Dir(side, _half);
                 float gx = dir > 0 ? 105f : 0f;
-                float dist = (float)Math.Sqrt((gx - bx) * (gx - bx) + (34f - by) * (34f - by));
-                int shooter = holder, keeper = other * 11;
-                int sp = S.SlotPid[shooter];
-                int assist = lastPasser >= 0 && S.SideOf[lastPasser] == side && lastPasser != sp ? lastPasser : -1;
-                float sx = bx, sy = by;
+                float dist = (float)Math.Sqrt((gx - _bx) * (gx - _bx) + (34f - _by) * (34f - _by));
+                int shooter = _holder, keeper = other * 11;
+                int sp = _sc.SlotPid[shooter];
+                int assist = _lastPasser >= 0 && _sc.SideOf[_lastPasser] == side && _lastPasser != sp ? _lastPasser : -1;
+                float sx = _bx, sy = _by;
                 double adv = Adv(side);
                 double goal = (header ? 0.1 : 0.11) + adv * 0.1 + (dist < 14f ? 0.06 : 0);
-                double r = R.NextDouble();
+                double r = _rnd.NextDouble();
                 int ticks = 4 + (int)(dist / 9f);
-                lastPasser = -1;
+                _lastPasser = -1;
                 if (r < goal)
                 {
-                    Add(new Act { Kind = 'p', From = shooter, X1 = gx + dir * 0.8f, Y1 = 34f + ((float)R.NextDouble() - 0.5f) * 5f, Z = header ? 0.4f : 0.8f }, ticks);
+                    Add(new Act { Kind = 'p', From = shooter, X1 = gx + dir * 0.8f, Y1 = 34f + ((float)_rnd.NextDouble() - 0.5f) * 5f, Z = header ? 0.4f : 0.8f }, ticks);
                     Tally(shooter, "goal");
-                    if (assist >= 0) Tally(S.SlotOf[assist], "assist");
-                    score[side]++;
-                    string who = S.Players[sp].Name;
-                    Event("goal", side, sp, assist, "GOAL! " + who + " scores for " + Name(side) + "." + (assist >= 0 ? " Assist: " + S.Players[assist].Name + "." : ""), 0, sx, sy);
-                    Say(0, "goal", "GOAL! " + who + " puts it away for " + Name(side) + "! " + score[0] + "-" + score[1] + ".");
-                    Say(1, "goal", assist >= 0 ? "Lovely ball from " + S.Players[assist].Name + ", and " + who + " made no mistake."
+                    if (assist >= 0) Tally(_sc.SlotOf[assist], "assist");
+                    _score[side]++;
+                    string who = _sc.Players[sp].Name;
+                    Event("goal", side, sp, assist, "GOAL! " + who + " scores for " + Name(side) + "." + (assist >= 0 ? " Assist: " + _sc.Players[assist].Name + "." : ""), 0, sx, sy);
+                    Say(0, "goal", "GOAL! " + who + " puts it away for " + Name(side) + "! " + _score[0] + "-" + _score[1] + ".");
+                    Say(1, "goal", assist >= 0 ? "Lovely ball from " + _sc.Players[assist].Name + ", and " + who + " made no mistake."
                         : who + " did that all on his own.", 25);
                     Signal(10, dir);
                     Crowd("roar", side, 60);
-                    poss = other;
+                    _poss = other;
                     Walk('f', 'k', 30, "reposition");
                     KickOff();
                     return;
                 }
                 if (r < goal + 0.25)
                 {
-                    Add(new Act { Kind = 'p', From = shooter, To = keeper, X1 = gx - dir * 1.2f, Y1 = 34f + ((float)R.NextDouble() - 0.5f) * 5f }, ticks);
+                    Add(new Act { Kind = 'p', From = shooter, To = keeper, X1 = gx - dir * 1.2f, Y1 = 34f + ((float)_rnd.NextDouble() - 0.5f) * 5f }, ticks);
                     Tally(shooter, "onTarget");
                     Tally(keeper, "save");
-                    Event("save", side, S.SlotPid[keeper], sp, "Save! " + PName(keeper) + " keeps out " + S.Players[sp].Name + "'s " + (header ? "header" : "shot") + ".", 0, sx, sy);
-                    Say(0, "chance", "What a save from " + PName(keeper) + "! " + S.Players[sp].Name + " thought he had scored.");
+                    Event("save", side, _sc.SlotPid[keeper], sp, "Save! " + PName(keeper) + " keeps out " + _sc.Players[sp].Name + "'s " + (header ? "header" : "shot") + ".", 0, sx, sy);
+                    Say(0, "chance", "What a save from " + PName(keeper) + "! " + _sc.Players[sp].Name + " thought he had scored.");
                     Crowd("gasp", side, 20);
-                    poss = other; holder = keeper;
-                    if (R.NextDouble() < 0.4) { Corner(side); return; }
+                    _poss = other; _holder = keeper;
+                    if (_rnd.NextDouble() < 0.4) { Corner(side); return; }
                     Still("", 12);
                     Pass(true);
                     return;
@@ -915,15 +915,15 @@ namespace GameServer
                 Tally(shooter, "shot");
                 if (r < goal + 0.28)
                 {
-                    Add(new Act { Kind = 'p', From = shooter, X1 = gx, Y1 = by < 34f ? 30.5f : 37.5f, Z = 1.5f }, ticks);
-                    Event("woodwork", side, sp, -1, "Off the woodwork! " + S.Players[sp].Name + " hits the frame of the goal.", 0, sx, sy);
+                    Add(new Act { Kind = 'p', From = shooter, X1 = gx, Y1 = _by < 34f ? 30.5f : 37.5f, Z = 1.5f }, ticks);
+                    Event("woodwork", side, sp, -1, "Off the woodwork! " + _sc.Players[sp].Name + " hits the frame of the goal.", 0, sx, sy);
                     Say(0, "chance", "Off the post! So close for " + Name(side) + ".");
                     Crowd("gasp", side, 20);
                     int who = Nearest(other, gx - dir * 10f, 34f);
                     At(who, out var wx, out var wy);
-                    holder = -1;
+                    _holder = -1;
                     Move(who, wx, wy, false);
-                    holder = who;
+                    _holder = who;
                     Pass(true);
                     return;
                 }
@@ -931,19 +931,19 @@ namespace GameServer
                 {
                     int who = Nearest(other, sx, sy);
                     Add(new Act { Kind = 'p', From = shooter, To = who, X1 = sx + dir * 3f, Y1 = sy }, 3);
-                    Event("block", side, sp, S.SlotPid[who], PName(who) + " blocks " + S.Players[sp].Name + "'s shot.", 0, sx, sy);
-                    if (R.NextDouble() < 0.45) { Corner(side); return; }
-                    poss = other; holder = who;
+                    Event("block", side, sp, _sc.SlotPid[who], PName(who) + " blocks " + _sc.Players[sp].Name + "'s shot.", 0, sx, sy);
+                    if (_rnd.NextDouble() < 0.45) { Corner(side); return; }
+                    _poss = other; _holder = who;
                     Pass(true);
                     return;
                 }
-                Add(new Act { Kind = 'p', From = shooter, X1 = gx + dir * 1.5f, Y1 = 34f + (by < 34f ? -1 : 1) * (5f + (float)R.NextDouble() * 6f), Z = (float)R.NextDouble() * 3f }, ticks);
-                Event("miss", side, sp, -1, S.Players[sp].Name + (header ? " heads" : " shoots") + " wide.", 0, sx, sy);
-                if (dist < 18f) { Crowd("gasp", side, 15); Say(0, "chance", S.Players[sp].Name + " should have done better there."); }
-                poss = other; holder = -1;
+                Add(new Act { Kind = 'p', From = shooter, X1 = gx + dir * 1.5f, Y1 = 34f + (_by < 34f ? -1 : 1) * (5f + (float)_rnd.NextDouble() * 6f), Z = (float)_rnd.NextDouble() * 3f }, ticks);
+                Event("miss", side, sp, -1, _sc.Players[sp].Name + (header ? " heads" : " shoots") + " wide.", 0, sx, sy);
+                if (dist < 18f) { Crowd("gasp", side, 15); Say(0, "chance", _sc.Players[sp].Name + " should have done better there."); }
+                _poss = other; _holder = -1;
                 Signal(9, -dir);
-                Add(new Act { Kind = 'p', To = keeper, X1 = gx - dir * 5.5f, Y1 = 34f + ((float)R.NextDouble() - 0.5f) * 16f }, 8);
-                holder = keeper;
+                Add(new Act { Kind = 'p', To = keeper, X1 = gx - dir * 5.5f, Y1 = 34f + ((float)_rnd.NextDouble() - 0.5f) * 16f }, 8);
+                _holder = keeper;
                 Still("GoalKick", 15);
                 Pass(true);
             }
@@ -952,47 +952,47 @@ namespace GameServer
 
             private void Add(Act a, int ticks)
             {
-                a.X0 = bx; a.Y0 = by;
-                a.T0 = t; a.T1 = t + ticks; a.Half = half;
-                if (a.Team < 0) a.Team = poss;
-                S.Acts.Add(a);
-                t = a.T1;
-                bx = a.X1; by = a.Y1;
+                a.X0 = _bx; a.Y0 = _by;
+                a.T0 = _t; a.T1 = _t + ticks; a.Half = _half;
+                if (a.Team < 0) a.Team = _poss;
+                _sc.Acts.Add(a);
+                _t = a.T1;
+                _bx = a.X1; _by = a.Y1;
             }
 
             private void Still(string restart, int ticks)
             {
-                Add(new Act { Kind = 'x', From = holder, Restart = restart, X1 = bx, Y1 = by }, ticks);
+                Add(new Act { Kind = 'x', From = _holder, Restart = restart, X1 = _bx, Y1 = _by }, ticks);
             }
 
             // Players walk from one pose to another; the ball goes back to the centre spot unless it stays.
             private void Walk(char from, char to, int ticks, string stage, bool ballStays = false)
             {
-                Add(new Act { Kind = 'w', PoseA = from, PoseB = to, Stage = stage, X1 = ballStays ? bx : 52.5f, Y1 = ballStays ? by : 34f }, ticks);
+                Add(new Act { Kind = 'w', PoseA = from, PoseB = to, Stage = stage, X1 = ballStays ? _bx : 52.5f, Y1 = ballStays ? _by : 34f }, ticks);
             }
 
             private void Event(string kind, int team, int player, int player2, string text, int value = 0, float x = 0, float y = 0)
             {
-                S.Events.Add(new MatchEventDto
+                _sc.Events.Add(new MatchEventDto
                 {
-                    tick = t, clock = _m.ClockAt(S, t), minute = _m.MinuteAt(S, t, half), kind = kind, team = Math.Max(0, team), player = player,
-                    player2 = player2, scoreA = score[0], scoreB = score[1], text = text, value = value, x = x, y = y,
+                    tick = _t, clock = _m.ClockAt(_sc, _t), minute = _m.MinuteAt(_sc, _t, _half), kind = kind, team = Math.Max(0, team), player = player,
+                    player2 = player2, scoreA = _score[0], scoreB = _score[1], text = text, value = value, x = x, y = y,
                 });
             }
 
             private void Say(int speaker, string kind, string text, int delay = 0)
             {
-                S.Comments.Add(new MatchCommentDto
+                _sc.Comments.Add(new MatchCommentDto
                 {
-                    tick = t + delay, minute = _m.MinuteAt(S, t, half), speaker = speaker, name = Voices[speaker], kind = kind, text = text,
+                    tick = _t + delay, minute = _m.MinuteAt(_sc, _t, _half), speaker = speaker, name = Voices[speaker], kind = kind, text = text,
                 });
-                lastComment = t;
+                _lastComment = _t;
             }
 
             private void General()
             {
-                int side = R.Next(2);
-                int slot = Slots(side).Skip(1).OrderBy(_ => R.Next()).FirstOrDefault();
+                int side = _rnd.Next(2);
+                int slot = Slots(side).Skip(1).OrderBy(_ => _rnd.Next()).FirstOrDefault();
                 string[] lines =
                 {
                     Name(side) + " are patient in possession, waiting for an opening.",
@@ -1000,33 +1000,33 @@ namespace GameServer
                     "Plenty of running from both sides in this spell.",
                     Name(side) + " look dangerous every time they get forward.",
                 };
-                Say(R.Next(2), "general", lines[R.Next(lines.Length)]);
+                Say(_rnd.Next(2), "general", lines[_rnd.Next(lines.Length)]);
             }
 
             private void Tally(int slot, string stat)
             {
-                if (slot >= 0 && S.SlotPid[slot] >= 0) S.Tallies.Add(new Tally { Tick = t, Pid = S.SlotPid[slot], Stat = stat });
+                if (slot >= 0 && _sc.SlotPid[slot] >= 0) _sc.Tallies.Add(new Tally { Tick = _t, Pid = _sc.SlotPid[slot], Stat = stat });
             }
 
             // Team-only counts (corners, free kicks, crosses, offsides) under pid -1 - side.
-            private void TeamTally(int side, string stat) { S.Tallies.Add(new Tally { Tick = t, Pid = -1 - side, Stat = stat }); }
+            private void TeamTally(int side, string stat) { _sc.Tallies.Add(new Tally { Tick = _t, Pid = -1 - side, Stat = stat }); }
 
-            private void Signal(int icon, int dir) { S.Ref.Add(new Signal { Tick = t, Icon = icon, Dir = dir }); }
+            private void Signal(int icon, int dir) { _sc.Ref.Add(new Signal { Tick = _t, Icon = icon, Dir = dir }); }
 
-            private void Crowd(string mood, int team, int ticks) { S.Crowd.Add(new Mood { Tick = t, Until = t + ticks, Name = mood, Team = team }); }
+            private void Crowd(string mood, int team, int ticks) { _sc.Crowd.Add(new Mood { Tick = _t, Until = _t + ticks, Name = mood, Team = team }); }
 
-            private IEnumerable<int> Slots(int side) { return Enumerable.Range(side * 11, 11).Where(i => S.Present[i]); }
+            private IEnumerable<int> Slots(int side) { return Enumerable.Range(side * 11, 11).Where(i => _sc.Present[i]); }
 
             // A slot of the side from the first group that has one, else any outfield player.
             private int Pick(int side, params string[] groups)
             {
                 foreach (var g in groups)
                 {
-                    var l = Slots(side).Where(i => i % 11 != 0 && Group(S.SlotPid[i]) == g).ToList();
-                    if (l.Count > 0) return l[R.Next(l.Count)];
+                    var l = Slots(side).Where(i => i % 11 != 0 && Group(_sc.SlotPid[i]) == g).ToList();
+                    if (l.Count > 0) return l[_rnd.Next(l.Count)];
                 }
                 var any = Slots(side).ToList();
-                return any.Count > 1 ? any[1 + R.Next(any.Count - 1)] : any.FirstOrDefault(side * 11);
+                return any.Count > 1 ? any[1 + _rnd.Next(any.Count - 1)] : any.FirstOrDefault(side * 11);
             }
 
             private int Nearest(int side, float x, float y)
@@ -1042,9 +1042,9 @@ namespace GameServer
             }
 
             // Where a slot stands in the shape around the ball now.
-            private void At(int slot, out float x, out float y) { _m.ShapeIn(S, slot, half, bx, by, poss, t, out x, out y); }
+            private void At(int slot, out float x, out float y) { _m.ShapeIn(_sc, slot, _half, _bx, _by, _poss, _t, out x, out y); }
 
-            private float Prog(int side, float x) { return Dir(side, half) > 0 ? x / 105f : (105f - x) / 105f; }
+            private float Prog(int side, float x) { return Dir(side, _half) > 0 ? x / 105f : (105f - x) / 105f; }
 
             private double Adv(int side)
             {
@@ -1054,12 +1054,12 @@ namespace GameServer
 
             private string Name(int side) { return (side == 0 ? _m.A : _m.B).Name; }
 
-            private string PName(int slot) { return S.SlotPid[slot] >= 0 ? S.Players[S.SlotPid[slot]].Name : ""; }
+            private string PName(int slot) { return _sc.SlotPid[slot] >= 0 ? _sc.Players[_sc.SlotPid[slot]].Name : ""; }
 
             private string Leader()
             {
-                int a = S.Tallies.Count(x => x.Pid >= 0 && x.Stat == "pass" && S.SideOf[x.Pid] == 0);
-                int b = S.Tallies.Count(x => x.Pid >= 0 && x.Stat == "pass" && S.SideOf[x.Pid] == 1);
+                int a = _sc.Tallies.Count(x => x.Pid >= 0 && x.Stat == "pass" && _sc.SideOf[x.Pid] == 0);
+                int b = _sc.Tallies.Count(x => x.Pid >= 0 && x.Stat == "pass" && _sc.SideOf[x.Pid] == 1);
                 return Name(a >= b ? 0 : 1);
             }
 

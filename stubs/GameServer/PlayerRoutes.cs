@@ -25,7 +25,7 @@ namespace GameServer
 
             g.MapGet("/players", (Caller me) =>
             {
-                lock (me.State.Lock) return Results.Ok(Players(me.Account));
+                lock (me.State.Lock) return Results.Ok(Players(me.State, me.Account));
             });
 
             // The new access token carries the slot; the session's refresh token keeps it too.
@@ -46,7 +46,7 @@ namespace GameServer
             });
         }
 
-        private static PlayersDto Players(Account a)
+        private static PlayersDto Players(State st, Account a)
         {
             return new PlayersDto
             {
@@ -54,11 +54,11 @@ namespace GameServer
                 kitLimit = State.SlotCount - 1,
                 kitsBought = a.KitsBought,
                 kitsAvailable = a.KitsAvailable,
-                slots = a.Players.Select(p => Slot(a, p)).ToArray(),
+                slots = a.Players.Select(p => Slot(st, a, p)).ToArray(),
             };
         }
 
-        private static PlayerSlotDto Slot(Account a, Player p)
+        private static PlayerSlotDto Slot(State st, Account a, Player p)
         {
             var c = p.Character;
             if (c == null)
@@ -67,7 +67,7 @@ namespace GameServer
             {
                 slot = p.Slot, state = "player", name = c.name, position = c.position, nationality = c.nationality,
                 age = c.age, overall = c.overall, gender = c.gender, skinTone = c.skinTone, eyeColor = c.eyeColor,
-                hairStyle = c.hairStyle, hairColor = c.hairColor, look = c.look,
+                hairStyle = c.hairStyle, hairColor = c.hairColor, look = c.look, teamName = st.TeamOf(p)?.Name,
             };
         }
     }

@@ -173,6 +173,9 @@ namespace GameServer
                     var st = me.State;
                     var now = DateTime.UtcNow;
                     var f = st.FindFixture(id, now);
+                    // The match screen opens World Cup fixtures by this route too.
+                    var wc = f == null ? st.WcFixtureDetail(id, me.Player.Character?.nationality ?? "", now) : null;
+                    if (wc != null) return Results.Ok(wc);
                     if (f == null) return Auth.Error(404, "fixture_not_found", "That match does not exist.");
                     var brief = st.Brief(f, st.TeamOf(me.Player), now);
                     return Results.Ok(f.Kickoff > now ? new FixtureDetailDto { fixture = brief } : st.Run(f).Detail(brief, now));

@@ -215,7 +215,7 @@ namespace GameServer
             {
                 new SupportCategoryDto { id = "account", title = "Account", hint = "Login, password or recovery code." },
                 new SupportCategoryDto { id = "bug", title = "Bug", hint = "Something does not work as it should." },
-                new SupportCategoryDto { id = "gameplay", title = "Gameplay", hint = "Questions about training, matches or teams." },
+                new SupportCategoryDto { id = "game", title = "Gameplay", hint = "Questions about training, matches or teams." },
                 new SupportCategoryDto { id = "other", title = "Other", hint = "Anything else." },
             },
             faq = new[]

@@ -55,6 +55,8 @@ namespace GameServer
             SeasonRoutes.Map(app);
             ArenaRoutes.Map(app);
             TrainingRoutes.Map(app);
+            MatchRoutes.Map(app);
+            WorldCupRoutes.Map(app);
             return app;
         }
 

@@ -153,6 +153,7 @@ namespace GameServer
         public string RecoveryCode;
         public int ActiveSlot = 1;
         public int KitsBought;   // Player Kits are account-wide; the store adds them
+        public bool Disabled;    // banned by the operators: game calls answer account_disabled
         public readonly Player[] Players = new Player[State.SlotCount];
         public SettingsDto Settings = new SettingsDto
         {

@@ -29,8 +29,6 @@ namespace GameServer
         public int Slot;
         public DateTime PlacedAt;
 
-        public IEnumerable<Account> Accounts { get { return Members.Select(m => m.Account); } }
-
         public string RoleOf(string accountId)
         {
             return accountId == CaptainId ? "captain" : accountId == ViceId && ViceId != "" ? "vice" : "player";
@@ -195,7 +193,7 @@ namespace GameServer
                 captainId = t.CaptainId, captainName = cap == null ? "" : NameOf(cap.Player, cap.Account),
                 viceCaptainId = t.ViceId, viceCaptainName = vice == null ? "" : NameOf(vice.Player, vice.Account),
                 pendingRequests = t.Requests.Count, members = members,
-                teamOverall = Overall(members.Select(m => m.overall)),
+                teamOverall = TeamOverall(t),
                 avgOverall = members.Length == 0 ? 0f : (float)Math.Round(members.Average(m => m.overall), 1),
                 lineup = new LineupDto { starters = t.Starters, subs = t.Subs },
             };
@@ -212,6 +210,11 @@ namespace GameServer
         {
             var best = overalls.OrderByDescending(o => o).Take(11).ToList();
             return best.Count == 0 ? 0 : (int)Math.Round(best.Average());
+        }
+
+        public static int TeamOverall(Team t)
+        {
+            return Overall(t.Squad != null ? t.Squad.Select(p => p.Overall) : t.Members.Select(m => m.Player.Character.overall));
         }
 
         private TeamMemberDto MemberDto(Team t, TeamMember m, DateTime now)
@@ -244,7 +247,7 @@ namespace GameServer
             return new TeamListItemDto
             {
                 id = t.Id, name = t.Name, shortName = t.ShortName, color1 = t.Color1, color2 = t.Color2, logoShape = t.LogoShape,
-                league = t.League, teamOverall = Overall(t.Members.Select(m => m.Player.Character.overall)), playerCount = t.Members.Count,
+                league = t.League, teamOverall = TeamOverall(t), playerCount = t.Members.Count,
                 maxPlayers = MaxPlayers, motto = t.Motto, description = t.Description, captainId = t.CaptainId,
                 captainName = cap == null ? "" : NameOf(cap.Player, cap.Account), createdAt = Iso(t.CreatedAt),
                 myRequest = t.Requests.Any(r => r.Player == me) ? "pending" : "", isMine = t.Members.Any(m => m.Player == me),

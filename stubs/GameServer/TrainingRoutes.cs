@@ -124,6 +124,7 @@ namespace GameServer
             CareerRoutes.Map(app);
         }
 
+        private const string Injured = "You are injured. Only recovery regimes are available.";
         private static readonly string UsedUp = "All " + SessionsPerDay + " sessions are used today. Recovery happens overnight.";
 
         public static IResult NoCharacter()
@@ -203,6 +204,7 @@ namespace GameServer
 
             if (ids.Length == 1 && (ids[0].StartsWith("PROF:") || ids[0].StartsWith("STYLE:")))
             {
+                if (c.injuryDays > 0) { problem = Injured; return null; }
                 string color;
                 if (ids[0].StartsWith("PROF:"))
                 {
@@ -236,7 +238,7 @@ namespace GameServer
                 if (mods.Any(m => m == null)) problem = "Unknown training module.";
                 else if (mods.Length > Catalog.modulesPerSession) problem = "A session has at most " + Catalog.modulesPerSession + " modules.";
                 else if (mods.Length > 1 && mods.Any(m => m.special)) problem = "A recovery regime takes the whole session on its own.";
-                else if (c.injuryDays > 0 && !mods[0].special) problem = "You are injured. Only recovery regimes are available.";
+                else if (c.injuryDays > 0 && !mods[0].special) problem = Injured;
                 if (problem != null) return null;
 
                 r.injuryChance = (float)Math.Min(0.9, mods.Sum(m => Risk(m)) * (1f + c.fatigue / 50f));
@@ -255,9 +257,9 @@ namespace GameServer
                         {
                             int k = Array.FindIndex(Seed.Stats, s => s.key == a.key);
                             float before = o.Stats[k], after = Math.Min(pos.maxStats[k], before + LevelGain(m.level) * a.weight * eff);
-                            if (after > before) gains.Add(new StatDeltaDto { label = Seed.Stats[k].label, before = before, after = after, delta = after - before });
-                            else capped = true;
-                            o.Stats[k] = Math.Max(before, after);
+                            if (after <= before) { capped = true; continue; }
+                            gains.Add(new StatDeltaDto { label = Seed.Stats[k].label, before = before, after = after, delta = after - before });
+                            o.Stats[k] = after;
                         }
                         Condition(o, m.fatigue, m.stress, m.morale, m.fitness, m.exp);
                         Nudge(o, ProgressionRoutes.NudgeOf(m.special ? "RECOVERY" : m.intensity));

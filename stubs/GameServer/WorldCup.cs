@@ -66,19 +66,19 @@ namespace GameServer
         private readonly List<WcEdition> _editions = new List<WcEdition>();
 
         /// <summary>The edition under way now (made, with every one before it, on first use).</summary>
-        public WcEdition CurrentEdition(DateTime now)
+        public WcEdition WcCurrentEdition(DateTime now)
         {
             int no = 2 + (int)Math.Floor((now - WorldCupOrigin).TotalMinutes / WcCycle.TotalMinutes);
-            while (_editions.Count < no) _editions.Add(NewEdition(_editions.Count + 1, now));
+            while (_editions.Count < no) _editions.Add(WcNewEdition(_editions.Count + 1));
             var ed = _editions[no - 1];
             WcAdvance(ed, now);
             return ed;
         }
 
         /// <summary>Every edition that has started, newest first.</summary>
-        public List<WcEdition> Editions(DateTime now)
+        public List<WcEdition> WcEditions(DateTime now)
         {
-            CurrentEdition(now);
+            WcCurrentEdition(now);
             foreach (var e in _editions) WcAdvance(e, now);
             return _editions.AsEnumerable().Reverse().ToList();
         }
@@ -94,7 +94,7 @@ namespace GameServer
 
         // ---- nations and their players ------------------------------------------------
 
-        public static readonly string[] WcPositions =
+        private static readonly string[] WcPositions =
             { "GK", "CB", "CB", "FB", "FB", "DM", "CM", "CM", "AM", "WM", "WF", "ST", "GK", "CB", "CF", "WB", "CM", "WF", "LI-D", "SS", "GK", "ST", "DM", "FB" };
 
         // Seeded strength (base overall) and number of seeded players of every nation, in Seed.Nations order.
@@ -105,13 +105,13 @@ namespace GameServer
             (63, 15), (62, 14), (60, 12), (57, 11), (62, 14), (63, 15), (58, 10), (52, 8),
         };
 
-        private static readonly Dictionary<string, List<WcPlayer>> _seeded = new Dictionary<string, List<WcPlayer>>();
+        private static readonly Dictionary<string, List<WcPlayer>> _wcSeeded = new Dictionary<string, List<WcPlayer>>();
 
-        private static List<WcPlayer> Seeded(string code)
+        private static List<WcPlayer> WcSeeded(string code)
         {
-            lock (_seeded)
+            lock (_wcSeeded)
             {
-                if (_seeded.TryGetValue(code, out var l)) return l;
+                if (_wcSeeded.TryGetValue(code, out var l)) return l;
                 int i = Array.FindIndex(Seed.Nations, n => n.code == code);
                 var r = new Random(500 + i);
                 var s = WcStrength[i];
@@ -121,7 +121,7 @@ namespace GameServer
                     Name = MatchRoutes.FirstNames[r.Next(MatchRoutes.FirstNames.Length)] + " " + MatchRoutes.LastNames[r.Next(MatchRoutes.LastNames.Length)],
                     Overall = s.Base + r.Next(-7, 8),
                 }).ToList();
-                return _seeded[code] = l;
+                return _wcSeeded[code] = l;
             }
         }
 
@@ -129,7 +129,7 @@ namespace GameServer
         /// active character has that nationality.</summary>
         public List<WcPlayer> WcPool(string code, WcEdition ed)
         {
-            var l = Seeded(code).ToList();
+            var l = WcSeeded(code).ToList();
             if (ed.Start >= WorldCupOrigin)
                 foreach (var a in Accounts)
                 {
@@ -145,12 +145,12 @@ namespace GameServer
             return WcPool(code, ed).FirstOrDefault(p => p.Id == id);
         }
 
-        public static NationDto Nation(string code) { return Seed.Nations.FirstOrDefault(n => n.code == code); }
+        public static NationDto WcNation(string code) { return Seed.Nations.FirstOrDefault(n => n.code == code); }
 
-        public static string NationName(string code) { return Nation(code)?.name ?? ""; }
+        public static string WcNationName(string code) { return WcNation(code)?.name ?? ""; }
 
         /// <summary>A nation's kit colours, as its national team has them.</summary>
-        public static string[] NationColors(string code)
+        public static string[] WcColors(string code)
         {
             int i = Math.Max(0, Array.FindIndex(Seed.Nations, n => n.code == code));
             return TeamColors[i % TeamColors.Length];
@@ -160,7 +160,7 @@ namespace GameServer
 
         // The draw: nations with 11 players or more ranked by average overall, the best 16 in
         // four groups (pots by rank), and the group matches.
-        private WcEdition NewEdition(int no, DateTime now)
+        private WcEdition WcNewEdition(int no)
         {
             var ed = new WcEdition { No = no, Start = WorldCupOrigin + WcCycle * (no - 2) };
             var rows = Seed.Nations.Select(n => { var p = WcPool(n.code, ed); return new WcNationRow { Code = n.code, Players = p.Count, Avg = (float)Math.Round(p.Average(x => x.Overall), 2) }; })
@@ -184,13 +184,13 @@ namespace GameServer
                     var p = pairs[md - 1];
                     string letter = ((char)('A' + g)).ToString();
                     foreach (var t0 in t) ed.GroupOf[t0] = letter;
-                    AddFixture(ed, md, "Group " + letter, t[p[0]], t[p[1]], letter);
-                    AddFixture(ed, md, "Group " + letter, t[p[2]], t[p[3]], letter);
+                    WcAddFixture(ed, md, "Group " + letter, t[p[0]], t[p[1]], letter);
+                    WcAddFixture(ed, md, "Group " + letter, t[p[2]], t[p[3]], letter);
                 }
             return ed;
         }
 
-        private static void AddFixture(WcEdition ed, int round, string stage, string home, string away, string group = "")
+        private static void WcAddFixture(WcEdition ed, int round, string stage, string home, string away, string group = "")
         {
             ed.Fixtures.Add(new WcFixture
             {
@@ -206,7 +206,7 @@ namespace GameServer
             ed.Start = WorldCupOrigin + WcCycle * (ed.No - 2);
             foreach (var f in ed.Fixtures)
                 if (FindMatch(f.Id.ToString()) == null) f.Kickoff = ed.Start.AddMinutes(WcMinutes[f.Round - 1]);
-            if (ed.Captain == null && now >= ed.VotingEnd) DecideCaptains(ed, now);
+            if (ed.Captain == null && now >= ed.VotingEnd) WcDecideCaptains(ed, now);
             if (now < ed.VotingEnd) return;
             var groupsDone = ed.Fixtures.Where(f => f.Round <= 3).All(f => WcFinished(f, now));
             if (groupsDone && !ed.Fixtures.Any(f => f.Round == 6))
@@ -219,25 +219,25 @@ namespace GameServer
                     first[g.ToString()] = table[0].Code;
                     second[g.ToString()] = table[1].Code;
                 }
-                AddFixture(ed, 6, "Quarter-final", first["A"], second["B"]);
-                AddFixture(ed, 6, "Quarter-final", first["C"], second["D"]);
-                AddFixture(ed, 6, "Quarter-final", first["B"], second["A"]);
-                AddFixture(ed, 6, "Quarter-final", first["D"], second["C"]);
+                WcAddFixture(ed, 6, "Quarter-final", first["A"], second["B"]);
+                WcAddFixture(ed, 6, "Quarter-final", first["C"], second["D"]);
+                WcAddFixture(ed, 6, "Quarter-final", first["B"], second["A"]);
+                WcAddFixture(ed, 6, "Quarter-final", first["D"], second["C"]);
             }
-            NextRound(ed, 6, 7, now, (w, l) => new[] { ("Semi-final", w[0], w[1], 7), ("Semi-final", w[2], w[3], 7) });
-            NextRound(ed, 7, 9, now, (w, l) => new[] { ("Third place", l[0], l[1], 8), ("Final", w[0], w[1], 9) });
+            WcNextRound(ed, 6, 7, now, (w, l) => new[] { ("Semi-final", w[0], w[1], 7), ("Semi-final", w[2], w[3], 7) });
+            WcNextRound(ed, 7, 9, now, (w, l) => new[] { ("Third place", l[0], l[1], 8), ("Final", w[0], w[1], 9) });
         }
 
-        private void NextRound(WcEdition ed, int from, int to, DateTime now, Func<List<string>, List<string>, (string, string, string, int)[]> make)
+        private void WcNextRound(WcEdition ed, int from, int to, DateTime now, Func<List<string>, List<string>, (string, string, string, int)[]> make)
         {
             var done = ed.Fixtures.Where(f => f.Round == from).ToList();
             if (done.Count == 0 || ed.Fixtures.Any(f => f.Round == to) || !done.All(f => WcFinished(f, now))) return;
             var w = done.Select(f => WcWinner(f, now)).ToList();
             var l = done.Select(f => WcWinner(f, now) == f.Home ? f.Away : f.Home).ToList();
-            foreach (var (stage, home, away, round) in make(w, l)) AddFixture(ed, round, stage, home, away);
+            foreach (var (stage, home, away, round) in make(w, l)) WcAddFixture(ed, round, stage, home, away);
         }
 
-        private void DecideCaptains(WcEdition ed, DateTime now)
+        private void WcDecideCaptains(WcEdition ed, DateTime now)
         {
             ed.Captain = new Dictionary<string, string>();
             ed.Vice = new Dictionary<string, string>();
@@ -286,12 +286,12 @@ namespace GameServer
         {
             var run = FindMatch(f.Id.ToString());
             int a = run.ScoreA(now), b = run.ScoreB(now);
-            if (a == b) { Pens(f, out a, out b); }
+            if (a == b) { WcPens(f, out a, out b); }
             return a > b ? f.Home : f.Away;
         }
 
         // A drawn knockout match goes to penalties, decided by a seeded rule.
-        private static void Pens(WcFixture f, out int home, out int away)
+        private static void WcPens(WcFixture f, out int home, out int away)
         {
             int h = (int)(f.Id % 7);
             home = 3 + h % 3;
@@ -299,7 +299,8 @@ namespace GameServer
         }
 
         // The squad's best eleven (a keeper, four defenders, three midfielders, three forwards,
-        // filled from the best left), then five on the bench.
+        // filled from the best left; the squad lists its captain and vice first, so they start),
+        // then five on the bench.
         private List<WcPlayer> WcLineup(WcEdition ed, string code)
         {
             var pool = WcPool(code, ed);
@@ -313,10 +314,10 @@ namespace GameServer
 
         private static MatchSide WcSide(string code, List<WcPlayer> players)
         {
-            var c = NationColors(code);
+            var c = WcColors(code);
             return new MatchSide
             {
-                TeamId = code, Name = NationName(code), ShortName = code, Color1 = c[0], Color2 = c[1],
+                TeamId = code, Name = WcNationName(code), ShortName = code, Color1 = c[0], Color2 = c[1],
                 Overall = (int)Math.Round(players.Take(11).Average(p => p.Overall)),
                 Players = players.Select((p, i) => new MatchPlayer { AccountId = p.Account?.Id ?? "", Name = p.Name, Position = p.Position, Number = i + 1, Overall = p.Overall }).ToList(),
             };
@@ -327,16 +328,16 @@ namespace GameServer
             var run = WcRun(ed, f, now);
             bool done = run != null && run.Finished(now);
             int hp = -1, ap = -1;
-            if (done && f.Round > 3 && run.ScoreA(now) == run.ScoreB(now)) Pens(f, out hp, out ap);
-            var hc = NationColors(f.Home);
-            var ac = NationColors(f.Away);
+            if (done && f.Round > 3 && run.ScoreA(now) == run.ScoreB(now)) WcPens(f, out hp, out ap);
+            var hc = WcColors(f.Home);
+            var ac = WcColors(f.Away);
             return new FixtureBriefDto
             {
                 id = f.Id, status = run == null ? "scheduled" : done ? "finished" : "live", clock = run?.ClockText(now) ?? "",
                 kickoffAt = Iso(f.Kickoff), competition = "worldcup", stage = f.Stage, round = f.Round,
                 mine = f.Home == myNation || f.Away == myNation,
-                homeId = f.Home, homeName = NationName(f.Home), homeShort = f.Home, homeColor1 = hc[0], homeColor2 = hc[1],
-                awayId = f.Away, awayName = NationName(f.Away), awayShort = f.Away, awayColor1 = ac[0], awayColor2 = ac[1],
+                homeId = f.Home, homeName = WcNationName(f.Home), homeShort = f.Home, homeColor1 = hc[0], homeColor2 = hc[1],
+                awayId = f.Away, awayName = WcNationName(f.Away), awayShort = f.Away, awayColor1 = ac[0], awayColor2 = ac[1],
                 homeGoals = run == null ? -1 : run.ScoreA(now), awayGoals = run == null ? -1 : run.ScoreB(now), homePens = hp, awayPens = ap,
             };
         }
@@ -344,7 +345,7 @@ namespace GameServer
         /// <summary>A World Cup fixture's detail for the match screen, or null when the id is no World Cup fixture.</summary>
         public FixtureDetailDto WcFixtureDetail(long id, string myNation, DateTime now)
         {
-            foreach (var ed in Editions(now))
+            foreach (var ed in WcEditions(now))
             {
                 var f = ed.Fixtures.FirstOrDefault(x => x.Id == id);
                 if (f == null) continue;

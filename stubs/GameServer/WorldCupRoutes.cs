@@ -24,14 +24,14 @@ namespace GameServer
             {
                 lock (me.State.Lock)
                 {
-                    var ed = me.State.CurrentEdition(DateTime.UtcNow);
+                    var ed = me.State.WcCurrentEdition(DateTime.UtcNow);
                     var mine = NationOf(me);
                     return Results.Ok(new WcNationsDto
                     {
                         cutoff = ed.Ranking.First(r => r.Code == ed.Qualified.Last()).Rank, locked = true,
                         rows = ed.Ranking.Select(r => new WcNationRowDto
                         {
-                            code = r.Code, name = State.NationName(r.Code), rank = r.Rank, qualified = r.Status == "qualified", status = r.Status,
+                            code = r.Code, name = State.WcNationName(r.Code), rank = r.Rank, qualified = r.Status == "qualified", status = r.Status,
                             players = r.Players, avgOverall = r.Avg, group = ed.GroupOf.TryGetValue(r.Code, out var gr) ? gr : "", mine = r.Code == mine,
                         }).ToArray(),
                     });
@@ -42,7 +42,7 @@ namespace GameServer
             {
                 lock (me.State.Lock)
                 {
-                    if (State.Nation(code) == null) return Auth.Error(404, "nation_not_found", "There is no such nation.");
+                    if (State.WcNation(code) == null) return Auth.Error(404, "nation_not_found", "There is no such nation.");
                     return Results.Ok(NationLocker(me.State, code, DateTime.UtcNow));
                 }
             });
@@ -59,11 +59,11 @@ namespace GameServer
                     var now = DateTime.UtcNow;
                     var c = Captain(me, "", now);
                     if (!c.canNominate) return Auth.Error(409, "cannot_nominate", c.reason.Length > 0 ? c.reason : "You cannot nominate yourself now.");
-                    var ed = me.State.CurrentEdition(now);
+                    var ed = me.State.WcCurrentEdition(now);
                     var code = NationOf(me);
                     if (!ed.Nominees.TryGetValue(code, out var l)) ed.Nominees[code] = l = new List<string>();
                     l.Add(me.Account.Id);
-                    return Results.Ok(new SocialResultDto { message = "You are a candidate for captain of " + State.NationName(code) + "." });
+                    return Results.Ok(new SocialResultDto { message = "You are a candidate for captain of " + State.WcNationName(code) + "." });
                 }
             });
 
@@ -76,7 +76,7 @@ namespace GameServer
                     var n = c.nominees.FirstOrDefault(x => x.accountId == req.accountId);
                     if (!c.canVote) return Auth.Error(409, "cannot_vote", c.reason.Length > 0 ? c.reason : "Voting is not open.");
                     if (n == null) return Auth.Error(404, "not_nominee", "That player is not a nominee of your nation.");
-                    me.State.CurrentEdition(now).Votes[me.Account.Id] = n.accountId;
+                    me.State.WcCurrentEdition(now).Votes[me.Account.Id] = n.accountId;
                     return Results.Ok(new SocialResultDto { message = "Your vote for " + n.name + " has been counted." });
                 }
             });
@@ -93,7 +93,7 @@ namespace GameServer
                     var now = DateTime.UtcNow;
                     var d = Squad(me, "", now);
                     if (!d.canEdit) return Auth.Error(403, "not_allowed", "Only the captain and the vice-captain change the squad.");
-                    var ed = me.State.CurrentEdition(now);
+                    var ed = me.State.WcCurrentEdition(now);
                     var squad = ed.Squads[NationOf(me)];
                     var p = d.players.FirstOrDefault(x => x.accountId == req.accountId);
                     if (p == null) return Auth.Error(404, "player_not_found", "That player does not play for your nation.");
@@ -119,7 +119,7 @@ namespace GameServer
                 {
                     var st = me.State;
                     var now = DateTime.UtcNow;
-                    var ed = st.CurrentEdition(now);
+                    var ed = st.WcCurrentEdition(now);
                     var mine = NationOf(me);
                     var tables = ed.GroupOf.Values.Distinct().OrderBy(x => x).ToDictionary(gr => gr, gr => st.WcTable(ed, gr, now));
                     var groups = tables.Select(t => new WcGroupDto
@@ -141,7 +141,7 @@ namespace GameServer
                 {
                     var st = me.State;
                     var now = DateTime.UtcNow;
-                    var ed = st.CurrentEdition(now);
+                    var ed = st.WcCurrentEdition(now);
                     var mine = NationOf(me);
                     return Results.Ok(new WcFixturesDto
                     {
@@ -159,7 +159,7 @@ namespace GameServer
                 {
                     var st = me.State;
                     var now = DateTime.UtcNow;
-                    var ed = edition > 0 ? st.Editions(now).FirstOrDefault(e => e.No == edition) : st.CurrentEdition(now);
+                    var ed = edition > 0 ? st.WcEditions(now).FirstOrDefault(e => e.No == edition) : st.WcCurrentEdition(now);
                     if (ed == null) return Auth.Error(404, "edition_not_found", "There is no such World Cup.");
                     var eds = new List<WcEdition> { ed };
                     return Results.Ok(new RankingsDto { kind = kind, boards = kind == "teams" ? TeamBoards(st, ed, now) : PlayerBoards(st, eds, now, false) });
@@ -172,7 +172,7 @@ namespace GameServer
                 {
                     var st = me.State;
                     var now = DateTime.UtcNow;
-                    return Results.Ok(new WcHistoryDto { editions = st.Editions(now).Select(e => Edition(st, e, now)).ToArray() });
+                    return Results.Ok(new WcHistoryDto { editions = st.WcEditions(now).Select(e => Edition(st, e, now)).ToArray() });
                 }
             });
 
@@ -181,7 +181,7 @@ namespace GameServer
                 lock (me.State.Lock)
                 {
                     var now = DateTime.UtcNow;
-                    return Results.Ok(new RankingsDto { kind = "players", boards = PlayerBoards(me.State, me.State.Editions(now), now, true) });
+                    return Results.Ok(new RankingsDto { kind = "players", boards = PlayerBoards(me.State, me.State.WcEditions(now), now, true) });
                 }
             });
 
@@ -210,16 +210,16 @@ namespace GameServer
         private static WcStateDto StateOf(Caller me, DateTime now)
         {
             var st = me.State;
-            var ed = st.CurrentEdition(now);
+            var ed = st.WcCurrentEdition(now);
             var phase = st.WcPhase(ed, now);
             var mine = NationOf(me);
             var row = ed.Ranking.FirstOrDefault(r => r.Code == mine);
             var cap = Captain(me, "", now);
             bool decided = ed.Captain != null;
             var squad = decided && ed.Squads.TryGetValue(mine, out var sq) ? sq : new List<string>();
-            var last = st.Editions(now).FirstOrDefault(e => st.WcPhase(e, now) == "finished");
+            var last = st.WcEditions(now).FirstOrDefault(e => st.WcPhase(e, now) == "finished");
             string champion = phase == "finished" ? Champion(st, ed, now) : "";
-            var cc = State.NationColors(champion);
+            var cc = State.WcColors(champion);
             var (next, nextText) = NextEvent(st, ed, phase, now);
             var d = new WcStateDto
             {
@@ -229,12 +229,12 @@ namespace GameServer
                 canNominate = cap.canNominate, canVote = cap.canVote,
                 inSquad = squad.Contains(me.Account.Id), isCaptain = decided && ed.Captain.TryGetValue(mine, out var c) && c == me.Account.Id,
                 isVice = decided && ed.Vice.TryGetValue(mine, out var v) && v == me.Account.Id,
-                myNation = mine, myNationName = State.NationName(mine), myNationQualified = ed.Qualified.Contains(mine),
+                myNation = mine, myNationName = State.WcNationName(mine), myNationQualified = ed.Qualified.Contains(mine),
                 myNationRank = row?.Rank ?? 0, myGroup = ed.GroupOf.TryGetValue(mine, out var gr) ? "Group " + gr : "",
                 captainName = cap.captainName, qualifiedCount = ed.Qualified.Count, minPlayers = State.WcSquadMin,
-                editionsPlayed = st.Editions(now).Count(e => st.WcPhase(e, now) == "finished"),
-                lastChampionName = last == null ? "" : State.NationName(Champion(st, last, now)),
-                championName = State.NationName(champion), championShort = champion, championColor1 = champion == "" ? "" : cc[0], championColor2 = champion == "" ? "" : cc[1],
+                editionsPlayed = st.WcEditions(now).Count(e => st.WcPhase(e, now) == "finished"),
+                lastChampionName = last == null ? "" : State.WcNationName(Champion(st, last, now)),
+                championName = State.WcNationName(champion), championShort = champion, championColor1 = champion == "" ? "" : cc[0], championColor2 = champion == "" ? "" : cc[1],
             };
             var steps = new (string Title, string Text, DateTime From, DateTime To)[]
             {
@@ -278,7 +278,7 @@ namespace GameServer
                 case "voting": return "Every player of a qualified nation votes for one of its nominees.";
                 case "group": return "Four groups of four: the top two of each group reach the quarter-finals.";
                 case "knockout": return "Quarter-finals, semi-finals, the match for third place and the final.";
-                default: return State.NationName(champion) + " are world champions. The next World Cup starts soon.";
+                default: return State.WcNationName(champion) + " are world champions. The next World Cup starts soon.";
             }
         }
 
@@ -293,7 +293,7 @@ namespace GameServer
         private static WcCaptainDto Captain(Caller me, string nation, DateTime now)
         {
             var st = me.State;
-            var ed = st.CurrentEdition(now);
+            var ed = st.WcCurrentEdition(now);
             var phase = st.WcPhase(ed, now);
             var mine = NationOf(me);
             var code = string.IsNullOrEmpty(nation) ? mine : nation;
@@ -305,7 +305,7 @@ namespace GameServer
             var d = new WcCaptainDto
             {
                 stage = phase == "nominations" ? "nominations" : phase == "voting" ? "voting" : "decided",
-                nationName = State.NationName(code), topN = State.WcTopN, maxNominees = State.WcMaxNominees,
+                nationName = State.WcNationName(code), topN = State.WcTopN, maxNominees = State.WcMaxNominees,
                 windowOpensAt = State.Iso(ed.Start), windowClosesAt = State.Iso(ed.NominationsEnd), votingEndsAt = State.Iso(ed.VotingEnd),
                 myNationRank = code == mine ? myRank : 0,
                 voters = ed.Votes.Count(kv => noms.Contains(kv.Value)),
@@ -333,7 +333,7 @@ namespace GameServer
         private static WcSquadDto Squad(Caller me, string search, DateTime now)
         {
             var st = me.State;
-            var ed = st.CurrentEdition(now);
+            var ed = st.WcCurrentEdition(now);
             var code = NationOf(me);
             var phase = st.WcPhase(ed, now);
             bool decided = ed.Captain != null && ed.Captain.ContainsKey(code);
@@ -343,7 +343,7 @@ namespace GameServer
             var q = (search ?? "").Trim();
             return new WcSquadDto
             {
-                count = squad.Count, max = State.WcSquadMax, min = State.WcSquadMin, nationName = State.NationName(code),
+                count = squad.Count, max = State.WcSquadMax, min = State.WcSquadMin, nationName = State.WcNationName(code),
                 canEdit = decided && phase != "finished" && (me.Account.Id == cap || me.Account.Id == vice),
                 note = !ed.Qualified.Contains(code) ? "Your nation did not qualify for " + ed.Name + "."
                     : !decided ? "The squad is chosen when the captains are decided." : "Chosen by " + Name(st, ed, code, cap) + ".",
@@ -360,10 +360,10 @@ namespace GameServer
 
         private static StandingRowDto Row(WcTableRow r, int pos, string mine)
         {
-            var c = State.NationColors(r.Code);
+            var c = State.WcColors(r.Code);
             return new StandingRowDto
             {
-                pos = pos, teamId = r.Code, name = State.NationName(r.Code), shortName = r.Code, color1 = c[0], color2 = c[1],
+                pos = pos, teamId = r.Code, name = State.WcNationName(r.Code), shortName = r.Code, color1 = c[0], color2 = c[1],
                 logoShape = Array.FindIndex(Seed.Nations, n => n.code == r.Code) % 6,
                 played = r.Played, won = r.Won, drawn = r.Drawn, lost = r.Lost, goalsFor = r.For, goalsAgainst = r.Against,
                 goalDiff = r.For - r.Against, points = r.Points, form = r.Form, zone = pos <= 2 ? "knockout" : "", mine = r.Code == mine,
@@ -393,11 +393,11 @@ namespace GameServer
                 key = key, title = title, note = note,
                 rows = rows.Where(r => r.V > 0).OrderByDescending(r => r.V).Take(15).Select((r, i) =>
                 {
-                    var c = State.NationColors(r.P.Nation);
+                    var c = State.WcColors(r.P.Nation);
                     return new RankRowDto
                     {
                         rank = i + 1, id = r.P.Account != null ? r.P.Id : "", name = r.P.Name, shortName = r.P.Nation, color1 = c[0], color2 = c[1],
-                        position = r.P.Position, sub = State.NationName(r.P.Nation), value = value(r.V),
+                        position = r.P.Position, sub = State.WcNationName(r.P.Nation), value = value(r.V),
                     };
                 }).ToArray(),
             };
@@ -456,8 +456,8 @@ namespace GameServer
                     key = key, title = title, note = ed.Name,
                     rows = sorted.Take(15).Select((x, i) =>
                     {
-                        var c = State.NationColors(x.Code);
-                        return new RankRowDto { rank = i + 1, id = x.Code, name = State.NationName(x.Code), shortName = x.Code, color1 = c[0], color2 = c[1], sub = "Group " + ed.GroupOf[x.Code], value = x.V.ToString() };
+                        var c = State.WcColors(x.Code);
+                        return new RankRowDto { rank = i + 1, id = x.Code, name = State.WcNationName(x.Code), shortName = x.Code, color1 = c[0], color2 = c[1], sub = "Group " + ed.GroupOf[x.Code], value = x.V.ToString() };
                     }).ToArray(),
                 };
             }
@@ -511,11 +511,11 @@ namespace GameServer
             var third = ed.Fixtures.First(f => f.Round == 8);
             string champ = st.WcWinner(final, now), runner = champ == final.Home ? final.Away : final.Home;
             string th = st.WcWinner(third, now), fo = th == third.Home ? third.Away : third.Home;
-            var c1 = State.NationColors(champ);
-            var c2 = State.NationColors(runner);
-            d.championName = State.NationName(champ); d.championShort = champ; d.championColor1 = c1[0]; d.championColor2 = c1[1];
-            d.runnerUpName = State.NationName(runner); d.runnerUpShort = runner; d.runnerUpColor1 = c2[0]; d.runnerUpColor2 = c2[1];
-            d.thirdName = State.NationName(th); d.fourthName = State.NationName(fo);
+            var c1 = State.WcColors(champ);
+            var c2 = State.WcColors(runner);
+            d.championName = State.WcNationName(champ); d.championShort = champ; d.championColor1 = c1[0]; d.championColor2 = c1[1];
+            d.runnerUpName = State.WcNationName(runner); d.runnerUpShort = runner; d.runnerUpColor1 = c2[0]; d.runnerUpColor2 = c2[1];
+            d.thirdName = State.WcNationName(th); d.fourthName = State.WcNationName(fo);
             d.finalScore = Score(st, ed, final, now);
             d.championCaptain = Name(st, ed, champ, ed.Captain[champ]);
             return d;
@@ -523,7 +523,7 @@ namespace GameServer
 
         private static WcLockerDto Locker(State st, DateTime now)
         {
-            var eds = st.Editions(now);
+            var eds = st.WcEditions(now);
             var trophies = eds.Where(e => st.WcPhase(e, now) == "finished").Select(e =>
             {
                 var d = Edition(st, e, now);
@@ -539,13 +539,13 @@ namespace GameServer
             var winRows = wins.Select((x, i) =>
             {
                 var w = x.Margin > 0 ? x.f.Home : x.f.Away;
-                var c = State.NationColors(w);
+                var c = State.WcColors(w);
                 return new RankRowDto { rank = i + 1, id = "", name = Score(st, x.e, x.f, now), shortName = w, color1 = c[0], color2 = c[1], sub = x.e.Name + "  |  " + x.f.Stage, value = "+" + Math.Abs(x.Margin) };
             }).ToArray();
             var lines = Lines(st, eds, now).Where(x => x.S.goals >= 2).OrderByDescending(x => x.S.goals).Take(10).ToList();
             var goalRows = lines.Select((x, i) =>
             {
-                var c = State.NationColors(x.P.Nation);
+                var c = State.WcColors(x.P.Nation);
                 return new RankRowDto
                 {
                     rank = i + 1, id = x.P.Account != null ? x.P.Id : "", name = x.P.Name, shortName = x.P.Nation, color1 = c[0], color2 = c[1],
@@ -567,11 +567,11 @@ namespace GameServer
 
         private static WcNationLockerDto NationLocker(State st, string code, DateTime now)
         {
-            var d = new WcNationLockerDto { nation = code, name = State.NationName(code), teamId = code, bestFinish = "-" };
+            var d = new WcNationLockerDto { nation = code, name = State.WcNationName(code), teamId = code, bestFinish = "-" };
             var lines = new List<string>();
             var honours = new List<WcAwardDto>();
             int best = 99;
-            foreach (var ed in st.Editions(now).AsEnumerable().Reverse())
+            foreach (var ed in st.WcEditions(now).AsEnumerable().Reverse())
             {
                 if (!ed.Qualified.Contains(code)) { lines.Add(ed.Name + ": did not qualify"); continue; }
                 d.appearances++;

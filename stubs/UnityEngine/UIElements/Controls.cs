@@ -176,7 +176,11 @@ namespace UnityEngine.UIElements
         {
             if (!multiline) text = text.Replace("\n", "");
             if (maxLength >= 0 && text.Length > maxLength) text = text.Substring(0, maxLength);
-            value = text;
+            // Typed over the old text one character at a time, each a change, as a keyboard does
+            // (a delayed field reports once, at the end).
+            if (isDelayed || text.Length == 0) { value = text; return true; }
+            value = text.Substring(0, 1);
+            for (int i = 1; i < text.Length; i++) value += text[i];
             return true;
         }
     }

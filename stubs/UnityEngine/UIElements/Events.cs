@@ -34,9 +34,31 @@ namespace UnityEngine.UIElements
 
     internal static class EventDispatch
     {
+        private static int _depth;
+        private static readonly Queue<(VisualElement, EventBase)> _queued = new Queue<(VisualElement, EventBase)>();
+
+        internal static void Send(VisualElement target, EventBase e)
+        {
+            _depth++;
+            try { Dispatch(target, e); }
+            finally { _depth--; }
+            while (_depth == 0 && _queued.Count > 0)
+            {
+                var (t, q) = _queued.Dequeue();
+                Send(t, q);
+            }
+        }
+
+        // Sent from inside a handler, the event waits until the one being dispatched is done, as Unity queues it.
+        internal static void Queue(VisualElement target, EventBase e)
+        {
+            if (_depth == 0) Send(target, e);
+            else _queued.Enqueue((target, e));
+        }
+
         // Trickle-down callbacks from the root to the target's parent, both kinds at the target, then
         // bubble-up callbacks back to the root.
-        internal static void Send(VisualElement target, EventBase e)
+        private static void Dispatch(VisualElement target, EventBase e)
         {
             e.target = target;
             if (!e.propagates)
@@ -134,7 +156,7 @@ namespace UnityEngine.UIElements
             Captures.TryGetValue(pointerId, out var old);
             if (old == handler) return;
             Captures[pointerId] = handler;
-            if (old is VisualElement o) EventDispatch.Send(o, new PointerCaptureOutEvent());
+            if (old is VisualElement o) EventDispatch.Queue(o, new PointerCaptureOutEvent());
         }
 
         public static bool HasPointerCapture(this IEventHandler handler, int pointerId) =>
@@ -144,7 +166,7 @@ namespace UnityEngine.UIElements
         {
             if (!HasPointerCapture(handler, pointerId)) return;
             Captures.Remove(pointerId);
-            if (handler is VisualElement e) EventDispatch.Send(e, new PointerCaptureOutEvent());
+            if (handler is VisualElement e) EventDispatch.Queue(e, new PointerCaptureOutEvent());
         }
 
         internal static IEventHandler GetCapturingElement(int pointerId) =>

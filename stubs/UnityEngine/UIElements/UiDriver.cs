@@ -36,11 +36,14 @@ namespace UnityEngine.UIElements
             foreach (var c in e.hierarchyChildren) Print(c, depth, sb);
         }
 
-        // Pointer down, up and click on the first visible, enabled element with that name or text.
+        // Pointer down, up and click on the first visible, enabled element with that name or text;
+        // "ANCHOR > NAME|TEXT" clicks the first one after the element ANCHOR names (e.g. a card's button).
         public static bool Click(string nameOrText)
         {
-            var key = nameOrText.Trim();
-            var el = Find(e => e.name == key || e.displayText?.Trim() == key);
+            var parts = nameOrText.Split(" > ");
+            var key = parts[parts.Length - 1].Trim();
+            Func<VisualElement, bool> match = e => Names(e, key);
+            var el = parts.Length == 1 ? Find(match) : After(parts[0].Trim()).FirstOrDefault(e => e.enabledInHierarchy && match(e));
             // The pointer lands on the element, or on the nearest ancestor that takes the pointer.
             var target = el;
             while (target != null && target.pickingMode == PickingMode.Ignore) target = target.parent;
@@ -54,12 +57,14 @@ namespace UnityEngine.UIElements
 
             var wb = target.worldBound;
             var pos = new Vector3(wb.x + wb.width / 2f, wb.y + wb.height / 2f, 0f);
-            EventDispatch.Send(target, new PointerDownEvent { position = pos });
+            var down = new PointerDownEvent { position = pos };
+            EventDispatch.Send(target, down);
             var up = PointerCaptureHelper.GetCapturingElement(0) as VisualElement ?? target;
             EventDispatch.Send(up, new PointerUpEvent { position = pos });
             PointerCaptureHelper.GetCapturingElement(0)?.ReleasePointer(0);
-            // A Button fires clicked (a Toggle flips) on the release, then the ClickEvent follows.
-            for (var e = target; e != null; e = e.parent)
+            // A Button fires clicked (a Toggle flips) on the release, then the ClickEvent follows;
+            // a press stopped on its way up never reaches the button around the target.
+            for (var e = target; e != null && (e == target || !down.isPropagationStopped); e = e.parent)
                 if (e.OnClick()) break;
             if (target.panel != null) EventDispatch.Send(target, new ClickEvent { position = pos });
             return true;
@@ -68,7 +73,9 @@ namespace UnityEngine.UIElements
         // Sets a field's value as a user would, so its ChangeEvent fires.
         public static bool Set(string name, string value)
         {
-            var el = Find(e => e.name == name && e is IField);
+            // A field without a name is found by its placeholder (what the empty field shows) or one of its classes.
+            var el = Find(e => e is IField && (e.name == name || (string.IsNullOrEmpty(e.name)
+                && ((e as ITextEdition)?.placeholder == name || e.ClassListContains(name)))));
             if (el == null) return false;
             el.Focus();
             return ((IField)el).SetFromText(value);
@@ -85,6 +92,24 @@ namespace UnityEngine.UIElements
             EventDispatch.Send(target, new KeyDownEvent { keyCode = code });
             EventDispatch.Send(target, new KeyUpEvent { keyCode = code });
             return true;
+        }
+
+        // The visible elements that follow the first one with that name or text, in tree order.
+        private static IEnumerable<VisualElement> After(string anchor) =>
+            Panels().SelectMany(p => Visible(p.visualTree))
+                .SkipWhile(e => !Names(e, anchor)).Skip(1);
+
+        // An element goes by its name or text; one with neither name nor text also by one of its classes.
+        private static bool Names(VisualElement e, string key) =>
+            e.name == key || e.displayText?.Trim() == key
+            || (string.IsNullOrEmpty(e.name) && string.IsNullOrEmpty(e.displayText) && e.ClassListContains(key));
+
+        private static IEnumerable<VisualElement> Visible(VisualElement e)
+        {
+            if (e.computedStyle.display == DisplayStyle.None) yield break;
+            if (!e.isInternal) yield return e;
+            foreach (var c in e.hierarchyChildren)
+                foreach (var d in Visible(c)) yield return d;
         }
 
         private static VisualElement Find(Func<VisualElement, bool> match)
