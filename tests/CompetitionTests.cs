@@ -90,7 +90,7 @@ namespace EVTATRO.Tests
             See("\"DAY 10\"");
             Click("TOURNAMENTS + CUPS");
             See("CHAMPIONS TOURNAMENT");
-            Click("Matchday 3");
+            Click("League stage 3");
             See("BACK TO SEASONS");
         }
 
@@ -98,24 +98,68 @@ namespace EVTATRO.Tests
         public void Leagues_show_the_pyramid_a_division_table_its_matchdays_and_players()
         {
             var t = Club("Demo Rovers", "demo");
-            lock (_state.Lock) _state.Place(t, _state.Leagues[0].Divisions[7], DateTime.MinValue);
+            string other;
+            lock (_state.Lock)
+            {
+                var d = _state.Leagues[0].Divisions[7];
+                _state.Place(t, d, DateTime.MinValue);
+                other = d.Slots.First(x => x != null && x != t).Name;
+            }
             Open("demo", "nav-seasons");
             Click("LEAGUES");
             See("TIER IV  -  DIVISION IV.1");
             Click("II.2");
             See("ENGLISH LEAGUE  II.2");
             Click("IV.1");
+            Click(other);
+            See("TEAM PAGE");
+            Click("< BACK");
             Click("TABLE > MATCHES");
             See("MATCHDAY 3 / 30");
             Click("MATCHES > <");
             See("MATCHDAY 2 / 30");
+            Click("Demo Rovers");
+            See("BACK TO SEASONS");
+            Click("BACK TO SEASONS");
             Click("PLAYERS");
             Click("Player demo");
             See("YOUR PUBLIC PROFILE");
-            Click("nav-seasons");
-            Click("TABLE");
-            Click("Demo Rovers");
-            See("XXXX");
+        }
+
+        [Fact]
+        public void Tournaments_show_their_table_matches_players_and_teams()
+        {
+            Open("demo", "nav-seasons");
+            Click("TOURNAMENTS");
+            Click("EUROPA TOURNAMENT");
+            See("The next clubs of Tier I");
+            See("\"GD\"");
+            Click("TABLE > MATCHES");
+            See("LEAGUE STAGE 1  |  DAY 4");
+            Click("FT");
+            See("BACK TO SEASONS");
+            Click("BACK TO SEASONS");
+            Click("PLAYERS");
+            See("TOP SCORERS");
+            Click("TEAMS");
+            See("English League, tier I");
+            Click("English League, tier I");
+            See("XXXX", 3);
+        }
+
+        [Fact]
+        public void Cups_show_their_bracket_players_and_teams()
+        {
+            Open("demo", "nav-seasons");
+            Click("CUPS");
+            See("ROUND OF 16  |  DAY 5");
+            Click("SUPER CUP");
+            See("QUARTER-FINALS  |  DAY 38");
+            Click("CONTINENTAL CUP");
+            Click("PLAYERS");
+            See("TOP SCORERS");
+            Click("TEAMS");
+            See("English League, tier IV");
         }
     }
 }

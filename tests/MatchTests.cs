@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using EVTATRO.Client.Audio;
 using GameServer;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -33,6 +34,7 @@ namespace EVTATRO.Tests
         public void Dispose()
         {
             AudioSource.Played -= OnPlayed;
+            AudioManager.MusicOn = AudioManager.SfxOn = AudioManager.CrowdOn = true;
             Stop(_server);
         }
 
@@ -75,6 +77,8 @@ namespace EVTATRO.Tests
         {
             StartSandbox(60f);
             See("1ST HALF");
+            // Only a player on the pitch gets the command panel.
+            Assert.DoesNotContain("YOUR PLAYER", UiDriver.Screen());
             See("FULL TIME", 30);
             Click("HIGHLIGHTS");
             See("Kick-off!");
@@ -89,6 +93,11 @@ namespace EVTATRO.Tests
             Assert.True(RunUntil(() => _played.Contains("Sting.Kickoff") && _played.Any(n => n.StartsWith("Sfx.Kick"))), string.Join(",", _played));
             Assert.Contains("Music.Match", _played);
             Assert.Contains("CrowdBase", _played);
+
+            Click("MUSIC");
+            Click("FX");
+            _played.Clear();
+            Assert.False(RunUntil(() => _played.Count > 0, 2), string.Join(",", _played));
         }
 
         [Fact]

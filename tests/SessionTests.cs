@@ -60,7 +60,8 @@ namespace EVTATRO.Tests
         public void The_status_light_tells_online_and_offline()
         {
             See("SERVER ONLINE");
-            _server.StopAsync().GetAwaiter().GetResult();
+            // Off the engine's main thread, whose awaits resume only between frames.
+            System.Threading.Tasks.Task.Run(() => _server.StopAsync()).GetAwaiter().GetResult();
             Assert.True(UiDriver.Key("Escape"));
             Click("landing-settings");
             Click("btn-settings-save");
@@ -81,6 +82,7 @@ namespace EVTATRO.Tests
         {
             LogIn("demo");
             Click("btn-settings");
+            See("#set-volume");
             Set("set-volume", "0.5");
             Assert.Equal(0.5f, AudioListener.volume);
             Click("set-tab-sound");
@@ -97,6 +99,7 @@ namespace EVTATRO.Tests
             Click("LOG OUT");
             OnLanding();
             Click("landing-settings");
+            See("#set-volume");
             Set("set-volume", "0.2");
             Click("set-tab-sound");
             Set("set-sfx-on", "on");
@@ -161,6 +164,7 @@ namespace EVTATRO.Tests
 
             GiveCharacter(_server, "demo");
             Click("btn-play");
+            See("#btn-login");
             ToDashboard("demo");
             Click("btn-logout");
             OnLanding();
@@ -213,7 +217,7 @@ namespace EVTATRO.Tests
             See("CREATE YOUR PLAYER");
             Set("f-name", "Robert");
             var demo = Account("demo");
-            Assert.True(RunUntil(() => demo.Players[0].Draft != null), "no draft saved");
+            Assert.True(RunUntil(() => demo.Players[0].Draft?.data?.name == "Robert"), "no draft saved");
             demo.KitsBought = 1;
             Click("create-back");
             See("NOT CREATED YET");
