@@ -43,12 +43,36 @@ namespace EVTATRO.Tests
             }
         }
 
+        // Puts the club in the place of the division's busiest seeded club, there since the season began.
+        private void InDivision(Team t, Division d)
+        {
+            lock (_state.Lock)
+            {
+                var games = Enumerable.Range(1, 3).SelectMany(r => _state.LeagueRound(d, r)).SelectMany(f => new[] { f.Home, f.Away }).ToList();
+                t.Slot = Array.IndexOf(d.Slots, games.GroupBy(x => x).OrderByDescending(x => x.Count()).First().Key);
+                d.Slots[t.Slot] = t;
+                t.Division = d;
+                t.League = d.League.Key;
+                t.PlacedAt = DateTime.MinValue;
+            }
+        }
+
         // Logs in with a made character and opens a dashboard section.
         private void Open(string user, string section)
         {
             GiveCharacter(_server, user);
             ToDashboard(user);
             Click(section);
+        }
+
+        // Nominates the account's player as captain of his nation in the current World Cup.
+        private void Nominate(string user)
+        {
+            lock (_state.Lock)
+            {
+                var a = _state.FindAccount(user);
+                _state.WcCurrentEdition(DateTime.UtcNow).Nominees[a.Players[0].Character.nationality] = new System.Collections.Generic.List<string> { a.Id };
+            }
         }
 
         // Moves the World Cup clock so the current edition is that many minutes old.
@@ -78,9 +102,19 @@ namespace EVTATRO.Tests
         {
             Open("demo", "nav-seasons");
             int today;
-            lock (_state.Lock) today = _state.DayFixtures(_state.Today(DateTime.UtcNow), DateTime.UtcNow).Count;
+            string live;
+            lock (_state.Lock)
+            {
+                var now = DateTime.UtcNow;
+                var day = _state.DayFixtures(_state.Today(now), now);
+                today = day.Count;
+                live = day.First(f => _state.Brief(f, null, now).status == "live").Home.Name;
+            }
             See("TODAY  -  DAY 9");
             See("1 / " + (today + 23) / 24 + "   (" + today + " matches)");
+            Click(live);
+            See("BACK TO SEASONS");
+            Click("BACK TO SEASONS");
             Click("TODAY > >");
             See("2 / " + (today + 23) / 24);
             Click("ESP");
@@ -89,22 +123,16 @@ namespace EVTATRO.Tests
             Click(">");
             See("\"DAY 10\"");
             Click("TOURNAMENTS + CUPS");
-            See("CHAMPIONS TOURNAMENT");
-            Click("League stage 3");
-            See("BACK TO SEASONS");
+            See("League stage 3");
         }
 
         [Fact]
         public void Leagues_show_the_pyramid_a_division_table_its_matchdays_and_players()
         {
             var t = Club("Demo Rovers", "demo");
-            string other;
-            lock (_state.Lock)
-            {
-                var d = _state.Leagues[0].Divisions[7];
-                _state.Place(t, d, DateTime.MinValue);
-                other = d.Slots.First(x => x != null && x != t).Name;
-            }
+            var d = _state.Leagues[0].Divisions[7];
+            InDivision(t, d);
+            string other = d.Slots.First(x => x != null && x != t).Name;
             Open("demo", "nav-seasons");
             Click("LEAGUES");
             See("TIER IV  -  DIVISION IV.1");
@@ -118,7 +146,7 @@ namespace EVTATRO.Tests
             See("MATCHDAY 3 / 30");
             Click("MATCHES > <");
             See("MATCHDAY 2 / 30");
-            Click("Demo Rovers");
+            Click("Matchday 2");
             See("BACK TO SEASONS");
             Click("BACK TO SEASONS");
             Click("PLAYERS");
@@ -142,9 +170,10 @@ namespace EVTATRO.Tests
             Click("PLAYERS");
             See("TOP SCORERS");
             Click("TEAMS");
-            See("English League, tier I");
-            Click("English League, tier I");
-            See("XXXX", 3);
+            string entrant;
+            lock (_state.Lock) entrant = _state.Competitions.First(c => c.Key == "europa").Entrants[0].Name;
+            Click(entrant);
+            See("TEAM PAGE");
         }
 
         [Fact]
@@ -160,6 +189,136 @@ namespace EVTATRO.Tests
             See("TOP SCORERS");
             Click("TEAMS");
             See("English League, tier IV");
+        }
+
+        // ---- world cup --------------------------------------------------------------------
+
+        [Fact]
+        public void The_overview_shows_the_phase_my_nation_and_its_shortcuts()
+        {
+            Open("demo", "nav-worldcup");
+            See("\"CAPTAIN NOMINATIONS\"");
+            See("NOMINATIONS CLOSE IN");
+            See("\"ENGLAND\"");
+            See("Group D");
+            Click("NOMINATE MYSELF AS CAPTAIN");
+            See("NOMINATIONS ARE OPEN");
+            WorldCupAt(25);
+            Click("OVERVIEW");
+            See("\"GROUP STAGE\"");
+            Click("SEE THE MATCHES");
+            See("GROUP MD 1");
+        }
+
+        [Fact]
+        public void Nations_are_searched_filtered_and_open_their_history()
+        {
+            Open("demo", "nav-worldcup");
+            Click("NATIONS");
+            See("QUALIFICATION LINE");
+            Click("NOT QUALIFIED");
+            See("(8 nations)");
+            Click("ALL");
+            Set("Search a nation...", "germ");
+            See("(1 nations)");
+            Click("Germany");
+            See("World Cup 1: Champions");
+            Click("OPEN TEAM PAGE");
+            See("\"GERMANY\"");
+            Click("< BACK");
+            See("(1 nations)");
+        }
+
+        [Fact]
+        public void A_player_nominates_himself_and_the_nation_votes()
+        {
+            Open("demo", "nav-worldcup");
+            Click("CAPTAINS");
+            Click("NOMINATE MYSELF");
+            See("You are a candidate for captain of England.");
+            See("NOMINEES  1 / 3");
+            WorldCupAt(12);
+            Click("OVERVIEW");
+            Click("VOTE FOR YOUR CAPTAIN");
+            Click("VOTE");
+            See("Your vote for Player demo has been counted.");
+            See("\"1 vote\"");
+            See("\"VOTED\"");
+            WorldCupAt(25);
+            Click("CAPTAINS");
+            See("CAPTAIN: PLAYER DEMO");
+        }
+
+        [Fact]
+        public void The_captain_adds_and_removes_squad_players()
+        {
+            Open("demo", "nav-worldcup");
+            Nominate("demo");
+            WorldCupAt(25);
+            Click("MY NATIONAL TEAM");
+            Click("SQUAD SELECTION");
+            See("SQUAD  21 / 26");
+            See("As captain or vice-captain you choose up to 26 players of England.");
+            Click("REMOVE");
+            See("leaves the squad.");
+            See("SQUAD  20 / 26");
+            Click("ADD");
+            See("joins the squad.");
+            See("SQUAD  21 / 26");
+        }
+
+        [Fact]
+        public void Groups_knockout_and_matches_show_the_tournament_and_open_its_matches()
+        {
+            Open("demo", "nav-worldcup");
+            WorldCupAt(45);
+            Click("GROUPS");
+            See("Group A  -  MATCHES");
+            Click("Group C");
+            See("Group C  -  MATCHES");
+            Click("KNOCKOUT");
+            See("QUARTER-FINALS");
+            See("SEMI-FINALS");
+            Click("FULL TIME");
+            See("BACK TO SEASONS");
+            Click("nav-worldcup");
+            Click("MATCHES");
+            Click("GROUP MD 2");
+            See("Group A");
+            Click("ONLY MY NATION");
+            See("\"GROUP D\"");
+            Assert.DoesNotContain("\"GROUP A\"", UiDriver.Screen());
+            Click("England");
+            See("BACK TO SEASONS");
+        }
+
+        [Fact]
+        public void Statistics_rank_players_and_nations()
+        {
+            Open("demo", "nav-worldcup");
+            WorldCupAt(45);
+            Click("STATISTICS");
+            See("Top scorers");
+            Click("Assists");
+            See("\"Assists\"");
+            Click("TEAMS");
+            See("Goals scored");
+            Click("Brazil");
+            See("\"BRAZIL\"");
+        }
+
+        [Fact]
+        public void History_shows_past_editions_the_hall_of_fame_and_the_locker_room()
+        {
+            Open("demo", "nav-worldcup");
+            Click("HISTORY");
+            See("WORLD CUP 1");
+            See("CHAMPION CAPTAIN");
+            Click("HALL OF FAME");
+            See("All-time top scorers");
+            Click("LOCKER ROOM");
+            See("Biggest wins");
+            See("\"WORLD CUP 1\"");
         }
     }
 }

@@ -221,8 +221,9 @@ namespace EVTATRO.Client.UI
     {
       el.RemoveFromClassList(gone);
       // The hidden class is removed a frame or so after gone, so the element is laid out first and
-      // the fade-in transition actually runs.
-      el.schedule.Execute(() => el.RemoveFromClassList(hidden)).ExecuteLater(30);
+      // the fade-in transition actually runs. Gone is removed again then, in case an earlier Hide's
+      // delay ended in between and still saw the element hidden.
+      el.schedule.Execute(() => { el.RemoveFromClassList(gone); el.RemoveFromClassList(hidden); }).ExecuteLater(30);
     }
 
     private static void Hide(VisualElement el, string hidden, string gone, long delayMs = 300)
