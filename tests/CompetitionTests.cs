@@ -286,8 +286,8 @@ namespace EVTATRO.Tests
             Click("GROUP MD 2");
             See("Group A");
             Click("ONLY MY NATION");
+            Assert.True(RunUntil(() => !UiDriver.Screen().Contains("\"GROUP A\""), 5));
             See("\"GROUP D\"");
-            Assert.DoesNotContain("\"GROUP A\"", UiDriver.Screen());
             Click("England");
             See("BACK TO SEASONS");
         }
@@ -319,6 +319,156 @@ namespace EVTATRO.Tests
             Click("LOCKER ROOM");
             See("Biggest wins");
             See("\"WORLD CUP 1\"");
+        }
+
+        [Fact]
+        public void A_player_of_the_national_team_is_written_to_from_the_world_cup()
+        {
+            GiveCharacter(_server, "bob");
+            Open("demo", "nav-worldcup");
+            Click("MY NATIONAL TEAM");
+            Click("Player bob");
+            Click("SEND EMAIL");
+            See("NEW EMAIL");
+            See("TextField =Player bob");
+        }
+
+        // ---- arena ------------------------------------------------------------------------
+
+        // A friendly of the club against a seeded club, played an hour ago.
+        private void PlayedFriendly(Team home)
+        {
+            lock (_state.Lock)
+            {
+                var away = _state.Leagues[0].Divisions[0].Slots[0];
+                var at = DateTime.UtcNow.AddHours(-1);
+                var c = new ArenaChallenge { Id = _state.NextArenaSeq(), Home = home, Away = away, At = at, Expires = at };
+                c.Fixture = new Fixture { Id = c.Id, Comp = "friendly", Stage = "Friendly", Home = home, Away = away, Kickoff = at, Day = _state.Today(at) };
+                _state.Challenges.Add(c);
+            }
+        }
+
+        [Fact]
+        public void A_captain_accepts_an_open_challenge()
+        {
+            Club("Demo Rovers", "demo");
+            Open("demo", "nav-arena");
+            See("DEMO ROVERS  |  CAPTAIN");
+            See("Looking for a test before the weekend.");
+            Click("ACCEPT");
+            See("Challenge accepted. The friendly is in your fixtures.");
+            See("ARRANGED");
+            Assert.DoesNotContain("Looking for a test before the weekend.", UiDriver.Screen());
+            Click("FIXTURES");
+            See("Kingsmere United");
+        }
+
+        [Fact]
+        public void A_captain_issues_a_challenge_for_a_day_and_cancels_it()
+        {
+            Club("Demo Rovers", "demo");
+            Open("demo", "nav-arena");
+            Click("ISSUE CHALLENGE");
+            See("Pick a day for the friendly first.");
+            Click("Thu 17 Dec");
+            Set("A short message (optional)", "Who wants a game?");
+            Click("ISSUE CHALLENGE");
+            See("Challenge issued. It stays open for 5 hours.");
+            See("YOUR CHALLENGE");
+            See("Who wants a game?");
+            See("Friendlies this season: 1 of 10");
+            Click("CANCEL");
+            See("Challenge withdrawn.");
+            See("Nothing planned. Accept a challenge or issue your own.");
+        }
+
+        [Fact]
+        public void A_played_friendly_is_in_the_results_and_opens_its_match()
+        {
+            PlayedFriendly(Club("Demo Rovers", "demo"));
+            Open("demo", "nav-arena");
+            Click("FIXTURES");
+            Click("DETAILS");
+            See("MATCH FINISHED");
+        }
+
+        [Fact]
+        public void Rankings_list_players_and_teams_by_stat_and_scope()
+        {
+            PlayedFriendly(Club("Demo Rovers", "demo"));
+            Open("demo", "nav-arena");
+            Click("RANKINGS");
+            See("1 friendlies");
+            Click("FRIENDLIES");
+            See("\"Player demo\"");
+            Click("TEAMS");
+            See("\"WINS\"");
+            See("\"Ashford United\"");
+            Click("THIS SEASON");
+            See("\"Ashford United\"");
+        }
+
+        [Fact]
+        public void Milestones_count_the_friendly_career()
+        {
+            PlayedFriendly(Club("Demo Rovers", "demo"));
+            Open("demo", "nav-arena");
+            Click("MILESTONES");
+            See("YOUR FRIENDLY CAREER");
+            See("\"Demo Rovers\"");
+            See("\"1 / 5\"");
+        }
+
+        [Fact]
+        public void The_hall_of_fame_opens_the_record_match()
+        {
+            PlayedFriendly(Club("Demo Rovers", "demo"));
+            Open("demo", "nav-arena");
+            Click("HALL OF FAME");
+            See("BIGGEST WIN");
+            Click("BIGGEST WIN");
+            See("MATCH FINISHED");
+        }
+
+        [Fact]
+        public void Arena_chat_sends_a_message()
+        {
+            Open("demo", "nav-arena");
+            Click("CHAT");
+            See("Be the first to say something.");
+            Set("Write a message", "Anyone for a friendly?");
+            Click("SEND");
+            See("\"Anyone for a friendly?\"");
+            See("\"Player demo\"");
+        }
+
+        // ---- leaderboards -----------------------------------------------------------------
+
+        [Fact]
+        public void Leaderboards_list_players_and_teams_and_open_them()
+        {
+            GiveCharacter(_server, "bob");
+            Club("Bob United", "bob");
+            InDivision(Club("Demo Rovers", "demo"), _state.Leagues[0].Divisions[7]);
+            Open("demo", "nav-rankings");
+            See("TOP 15 PLAYERS  -  ALL SEASONS");
+            Click("Player bob");
+            See("PLAYER PROFILE");
+            Click("nav-rankings");
+            Click("TEAMS");
+            See("AVERAGE OVERALL");
+            Click("Bob United");
+            See("TEAM PAGE");
+            Click("nav-rankings");
+            Click("LEAGUE");
+            See("TOP 15 TEAMS  -  ALL SEASONS  -  LEAGUE");
+            See("\"Demo Rovers\"");
+            Assert.DoesNotContain("Bob United", UiDriver.Screen());
+            Click("PLAYERS");
+            Click("APPEARANCES");
+            See("\"Player demo\"");
+            Click("CUPS");
+            See("XXXX", 3);
         }
     }
 }

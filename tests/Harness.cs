@@ -42,11 +42,15 @@ namespace EVTATRO.Tests
         /// <summary>The game-server stand-in on <see cref="Url"/> with these NAME:PASSWORD accounts.</summary>
         public static WebApplication StartServer(params string[] accounts)
         {
+            // A test whose constructor failed never reached Dispose: stop what it left running.
+            if (_server != null) Stop(_server);
             var args = new[] { "--urls", Url }.Concat(accounts.SelectMany(a => new[] { "--account", a })).ToArray();
             var app = ServerApp.Build(args);
             app.StartAsync().GetAwaiter().GetResult();
-            return app;
+            return _server = app;
         }
+
+        private static WebApplication _server;
 
         /// <summary>The engine alone, its client pointed at <see cref="Url"/>.</summary>
         public static void StartEngine() => EngineHost.Start(Assets);
@@ -108,9 +112,12 @@ namespace EVTATRO.Tests
                 Assert.Fail("section-" + section + " not shown alone:\n" + UiDriver.Screen());
         }
 
+        /// <summary>Shuts the engine down and stops the server that runs on <see cref="Url"/>.</summary>
         public static void Stop(WebApplication server)
         {
             EngineHost.Shutdown();
+            server = _server;
+            _server = null;
             server?.StopAsync().GetAwaiter().GetResult();
             server?.DisposeAsync().AsTask().GetAwaiter().GetResult();
         }

@@ -20,6 +20,7 @@ namespace EVTATRO.Tests
 
         public NetTests()
         {
+            Harness.Stop(null);   // what a failed test left running on the same address
             Harness.StartEngine();
             _listener.Prefixes.Add(Harness.Url + "/");
             _listener.Start();

@@ -54,6 +54,8 @@ namespace EVTATRO.Tests
             Gone("#screen-players");
             Gone("#screen-create");
             Gone("#screen-dashboard");
+            // A person takes longer than this to log in again; the client empties the left screens meanwhile.
+            RunUntil(() => false, 0.6);
         }
 
         [Fact]

@@ -326,8 +326,8 @@ namespace GameServer
 
             // ---- rankings ----
 
-            // Boards from the players' characters and likes (teams: their members'); the state
-            // keeps no per-competition statistics, so every scope and competition shows these.
+            // Boards from the players' characters and likes (teams: their members'); a competition
+            // shows its match figures instead. One season so far: both scopes show the same.
             g.MapGet("/social/rankings", (Caller me, string kind, string scope, string comp) =>
             {
                 lock (me.State.Lock)
@@ -351,6 +351,15 @@ namespace GameServer
                                 teams.Where(t => t.Any(a => a.Social.LikedBy.Count > 0))
                                     .Select(t => ((double)t.Sum(a => a.Social.LikedBy.Count), TeamRow(t, t.Sum(a => a.Social.LikedBy.Count).ToString())))),
                         };
+                        if (Comps.Contains(comp))
+                        {
+                            var res = teams.Select(t => (t, s: me.State.TeamStats(t.Key, comp, DateTime.UtcNow))).Where(x => x.s.played > 0).ToList();
+                            boards = new[]
+                            {
+                                Board("wins", "WINS", "Matches won.", res.Select(x => ((double)x.s.wins, TeamRow(x.t, x.s.wins.ToString())))),
+                                Board("goals", "GOALS", "Goals scored.", res.Select(x => ((double)x.s.goalsFor, TeamRow(x.t, x.s.goalsFor.ToString())))),
+                            };
+                        }
                     }
                     else
                     {
@@ -373,6 +382,18 @@ namespace GameServer
                             Board("experience", "EXPERIENCE", "Experience earned in training and matches.",
                                 players.Where(a => Character(a).experience > 0).Select(a => ((double)Character(a).experience, PlayerRow(a, Character(a).experience.ToString())))),
                         };
+                        if (Comps.Contains(comp))
+                        {
+                            var lines = CareerRoutes.Appearances(me.State, DateTime.UtcNow).Where(x => x.Kind == comp).GroupBy(x => x.AccountId)
+                                .Select(x => (a: players.FirstOrDefault(p => p.Id == x.Key), goals: x.Sum(y => y.Row.goals), assists: x.Sum(y => y.Row.assists), apps: x.Count()))
+                                .Where(x => x.a != null).ToList();
+                            boards = new[]
+                            {
+                                Board("goals", "GOALS", "Goals scored.", lines.Where(x => x.goals > 0).Select(x => ((double)x.goals, PlayerRow(x.a, x.goals.ToString())))),
+                                Board("assists", "ASSISTS", "Goals set up.", lines.Where(x => x.assists > 0).Select(x => ((double)x.assists, PlayerRow(x.a, x.assists.ToString())))),
+                                Board("apps", "APPEARANCES", "Matches started.", lines.Select(x => ((double)x.apps, PlayerRow(x.a, x.apps.ToString())))),
+                            };
+                        }
                     }
                     return Results.Ok(new RankingsDto { kind = kind == "teams" ? "teams" : "players", scope = scope, comp = comp, seasonNo = 1, boards = boards });
                 }
@@ -468,6 +489,9 @@ namespace GameServer
         }
 
         // The top 15 by value, ranked from 1.
+        // The competitions the leaderboards filter by (the match kinds of the careers).
+        private static readonly string[] Comps = { "league", "cup", "tournament", "worldcup" };
+
         private static RankBoardDto Board(string key, string title, string note, IEnumerable<(double Sort, RankRowDto Row)> rows)
         {
             var top = rows.OrderByDescending(r => r.Sort).Take(15).Select(r => r.Row).ToArray();

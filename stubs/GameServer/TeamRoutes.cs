@@ -172,7 +172,8 @@ namespace GameServer
             {
                 lock (me.State.Lock)
                 {
-                    var t = me.State.FindTeam(id);
+                    // A match between nations links its sides by nation code.
+                    var t = me.State.FindTeam(id) ?? me.State.NationalTeam(id, DateTime.UtcNow);
                     return t == null ? Auth.Error(404, "team_not_found", "That team does not exist.") : Results.Ok(me.State.TeamView(t, me.Account, DateTime.UtcNow));
                 }
             });
