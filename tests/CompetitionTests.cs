@@ -81,6 +81,12 @@ namespace EVTATRO.Tests
             lock (_state.Lock) _state.WorldCupOrigin = DateTime.UtcNow.AddMinutes(-minutes);
         }
 
+        // Waits until the screen no longer holds the text.
+        private static void Gone(string text)
+        {
+            Assert.True(RunUntil(() => !UiDriver.Screen().Contains(text), 5), "'" + text + "' still on screen:\n" + UiDriver.Screen());
+        }
+
         // ---- seasons ----------------------------------------------------------------------
 
         [Fact]
@@ -119,7 +125,7 @@ namespace EVTATRO.Tests
             See("2 / " + (today + 23) / 24);
             Click("ESP");
             See("(30 matches)");
-            Assert.DoesNotContain("ENG  IV.", UiDriver.Screen());
+            Gone("ENG  IV.");
             Click(">");
             See("\"DAY 10\"");
             Click("TOURNAMENTS + CUPS");
@@ -286,7 +292,7 @@ namespace EVTATRO.Tests
             Click("GROUP MD 2");
             See("Group A");
             Click("ONLY MY NATION");
-            Assert.True(RunUntil(() => !UiDriver.Screen().Contains("\"GROUP A\""), 5));
+            Gone("\"GROUP A\"");
             See("\"GROUP D\"");
             Click("England");
             See("BACK TO SEASONS");
@@ -358,7 +364,7 @@ namespace EVTATRO.Tests
             Click("ACCEPT");
             See("Challenge accepted. The friendly is in your fixtures.");
             See("ARRANGED");
-            Assert.DoesNotContain("Looking for a test before the weekend.", UiDriver.Screen());
+            Gone("Looking for a test before the weekend.");
             Click("FIXTURES");
             See("Kingsmere United");
         }
@@ -455,20 +461,21 @@ namespace EVTATRO.Tests
             Click("Player bob");
             See("PLAYER PROFILE");
             Click("nav-rankings");
-            Click("TEAMS");
+            Click("SHOW > TEAMS");
             See("AVERAGE OVERALL");
             Click("Bob United");
             See("TEAM PAGE");
             Click("nav-rankings");
-            Click("LEAGUE");
+            Click("COMPETITION > LEAGUE");
             See("TOP 15 TEAMS  -  ALL SEASONS  -  LEAGUE");
             See("\"Demo Rovers\"");
-            Assert.DoesNotContain("Bob United", UiDriver.Screen());
-            Click("PLAYERS");
+            Gone("Bob United");
+            Click("SHOW > PLAYERS");
             Click("APPEARANCES");
             See("\"Player demo\"");
-            Click("CUPS");
-            See("XXXX", 3);
+            Click("COMPETITION > CUPS");
+            See("TOP 15 PLAYERS  -  ALL SEASONS  -  CUP");
+            Gone("\"Player demo\"");
         }
     }
 }

@@ -95,6 +95,7 @@ namespace EVTATRO.Tests
         /// <summary>From the login form: logs in, plays the first player and waits for the dashboard.</summary>
         public static void ToDashboard(string username, string password = "password123")
         {
+            See("#btn-login");
             Set("login-identifier", username);
             Set("login-password", password);
             Click("btn-login");
@@ -146,6 +147,8 @@ namespace EVTATRO.Tests
         {
             if (!RunUntil(() => UiDriver.Click(nameOrText), 10))
                 Assert.Fail("nothing to click named '" + nameOrText + "':\n" + UiDriver.Screen());
+            // A dashboard section that is being left slides out for a moment and would still take clicks.
+            RunUntil(() => { var s = UiDriver.Screen(); return s.IndexOf("#section-") == s.LastIndexOf("#section-"); }, 2);
         }
 
         public static void Set(string name, string value)

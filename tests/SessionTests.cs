@@ -119,16 +119,16 @@ namespace EVTATRO.Tests
             Assert.True(UiDriver.Key("Escape"));
             Click("btn-settings");
             Click("set-tab-display");
-            Set("set-mode", "Windowed");
-            Set("set-size", "1280 x 720");
-            Assert.Equal(FullScreenMode.Windowed, UnityEngine.Screen.fullScreenMode);
-            Assert.Equal(1280, UnityEngine.Screen.width);
+            Set("set-mode", "Full screen");
+            Set("set-size", "1600 x 900");
+            Assert.Equal(FullScreenMode.ExclusiveFullScreen, UnityEngine.Screen.fullScreenMode);
+            Assert.Equal(1600, UnityEngine.Screen.width);
 
             EngineHost.Shutdown();
             UnityEngine.Screen.SetResolution(1920, 1080, FullScreenMode.FullScreenWindow);
             Boot();
-            Assert.Equal(FullScreenMode.Windowed, UnityEngine.Screen.fullScreenMode);
-            Assert.Equal(720, UnityEngine.Screen.height);
+            Assert.Equal(FullScreenMode.ExclusiveFullScreen, UnityEngine.Screen.fullScreenMode);
+            Assert.Equal(900, UnityEngine.Screen.height);
         }
 
         [Fact]
