@@ -94,13 +94,30 @@ namespace EVTATRO.Tests
         {
             var t = Club("Demo Rovers", "demo");
             Open("demo", "nav-seasons");
-            See("JOIN ENG");
+            See("JOIN ENG", 3);
             Click("LEAGUES");
             Click("Spain");
             Click("JOIN ESP");
             See("Demo Rovers joined the Spanish League, division IV.");
             See("\"ESP IV.");
             Assert.Equal("ESP", t.Division.League.Key);
+        }
+
+        [Fact]
+        public void A_league_full_in_tier_four_cannot_be_joined()
+        {
+            Club("Demo Rovers", "demo");
+            lock (_state.Lock)
+                foreach (var d in _state.Leagues[1].Divisions.Where(d => d.Tier == 4))
+                    for (int i = 0; i < d.Slots.Length; i++)
+                        d.Slots[i] ??= new Team { Id = "full" + d.Index + "-" + i, Name = "Filler", ShortName = "FIL", PlacedAt = DateTime.UtcNow };
+            Open("demo", "nav-seasons");
+            Click("LEAGUES");
+            See("0 free in IV");
+            Click("Spain");
+            See("Spain is full in Tier IV. Select another league below.");
+            See("Button \"JOIN ESP\"");
+            Assert.False(UiDriver.Click("JOIN ESP"));
         }
 
         [Fact]
@@ -119,7 +136,7 @@ namespace EVTATRO.Tests
             See("TODAY  -  DAY 9");
             See("1 / " + (today + 23) / 24 + "   (" + today + " matches)");
             Click(live);
-            See("BACK TO SEASONS");
+            See("\"" + live.ToUpperInvariant() + "\"");
             Click("BACK TO SEASONS");
             Click("TODAY > >");
             See("2 / " + (today + 23) / 24);
@@ -153,7 +170,7 @@ namespace EVTATRO.Tests
             Click("MATCHES > <");
             See("MATCHDAY 2 / 30");
             Click("Matchday 2");
-            See("BACK TO SEASONS");
+            See("MATCH FINISHED");
             Click("BACK TO SEASONS");
             Click("PLAYERS");
             Click("Player demo");
@@ -171,7 +188,7 @@ namespace EVTATRO.Tests
             Click("TABLE > MATCHES");
             See("LEAGUE STAGE 1  |  DAY 4");
             Click("FT");
-            See("BACK TO SEASONS");
+            See("MATCH FINISHED");
             Click("BACK TO SEASONS");
             Click("PLAYERS");
             See("TOP SCORERS");
@@ -256,6 +273,18 @@ namespace EVTATRO.Tests
         }
 
         [Fact]
+        public void Nominations_close_for_a_nation_with_three_nominees()
+        {
+            Open("demo", "nav-worldcup");
+            lock (_state.Lock)
+                _state.WcCurrentEdition(DateTime.UtcNow).Nominees["ENG"] = new System.Collections.Generic.List<string> { "npc-ENG-1", "npc-ENG-2", "npc-ENG-3" };
+            Click("CAPTAINS");
+            See("There are 3 nominees already.");
+            See("NOMINEES  3 / 3");
+            Gone("NOMINATE MYSELF");
+        }
+
+        [Fact]
         public void The_captain_adds_and_removes_squad_players()
         {
             Open("demo", "nav-worldcup");
@@ -286,7 +315,7 @@ namespace EVTATRO.Tests
             See("QUARTER-FINALS");
             See("SEMI-FINALS");
             Click("FULL TIME");
-            See("BACK TO SEASONS");
+            See("MATCH FINISHED");
             Click("nav-worldcup");
             Click("MATCHES");
             Click("GROUP MD 2");
@@ -295,7 +324,7 @@ namespace EVTATRO.Tests
             Gone("\"GROUP A\"");
             See("\"GROUP D\"");
             Click("England");
-            See("BACK TO SEASONS");
+            See("MATCH FINISHED");
         }
 
         [Fact]

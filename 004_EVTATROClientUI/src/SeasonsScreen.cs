@@ -234,6 +234,7 @@ namespace EVTATRO.Client.UI
                     _selLeague = _leagues.leagues[0].key;
             }
 
+            UpdateJoinButton();
             // The current tab is re-shown so that it reloads with the fresh state and league list.
             ShowTab(_tab);
         }

@@ -49,6 +49,9 @@ namespace UnityEngine
         /// <summary>One frame: posted continuations, due waits, pending Start, Update, then the UI.</summary>
         public static void Frame()
         {
+            // The frame's thread is the main thread: whatever context its caller left there (a test
+            // runner's, say), awaits started in the game resume on the frame loop.
+            SynchronizationContext.SetSynchronizationContext(_context);
             Time.Advance();
             _context.RunPosted();
 
