@@ -128,12 +128,16 @@ namespace EVTATRO.Tests
         {
             var now = DateTime.UtcNow;
             var next = Day(0).First(x => x.Kickoff > now.AddSeconds(60));
-            var done = Day(-1).First();
+            int home = 0, away = 0;
+            // A result other than 0-0, so the TEAM STATS headline can't match by chance.
+            var done = Day(-1).First(x => { lock (_state.Lock) _state.Finished(x, now, out home, out away); return home + away > 0; });
             Click("nav-seasons");
             Click("<");
             Click(done.Home.Name);
             See("MATCH FINISHED");
             See("FULL TIME");
+            Click("TEAM STATS");
+            See(home + " - " + away);
 
             Click("BACK TO SEASONS");
             Click("TODAY");

@@ -86,6 +86,7 @@ namespace EVTATRO.Client.UI
             _scoreA.text = Mathf.Max(0, f.homeGoals).ToString();
             _scoreB.text = Mathf.Max(0, f.awayGoals).ToString();
             _clock.text = "FT";
+            _tsScore.text = _scoreA.text + " - " + _scoreB.text;
             // A negative home penalty count means there was no shootout. Zero or more shows the
             // penalty score.
             _phase.text = f.homePens >= 0 ? "PENALTIES " + f.homePens + "-" + f.awayPens : "FULL TIME";
