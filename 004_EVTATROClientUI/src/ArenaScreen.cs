@@ -884,8 +884,11 @@ namespace EVTATRO.Client.UI
         /// <summary>Pulls the messages after the last seen one.</summary>
         private async Awaitable PollChatAsync()
         {
-            ApiResult<ArenaChatDto> res = await _game.GetArenaChatAsync(_chatLast);
+            long since = _chatLast;
+            ApiResult<ArenaChatDto> res = await _game.GetArenaChatAsync(since);
             if (!res.Ok || res.Data == null) return;
+            // Another poll with the same cursor already finished and appended these messages.
+            if (since != _chatLast) return;
             // An empty poll skips the re-render once the list has content. The very first empty
             // poll still renders the "Be the first" hint.
             if (res.Data.messages.Length == 0 && _chatList.childCount > 0) return;
