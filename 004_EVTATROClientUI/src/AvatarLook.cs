@@ -126,7 +126,7 @@ namespace EVTATRO.Client.UI
             var b = v.Length > 2 ? C(v[2]) : Color.white;
             switch (slot)
             {
-                case "hair":  l.DHair = id; return true;
+                case "hair":  l.DHair = id; if (v.Length > 1 && v[1].StartsWith("#")) { l.HasTint = true; l.Tint = a; } return true;
                 case "face":  l.DFace = id; return true;
                 case "shirt": l.ShirtStyle = id; l.ShirtA = a; l.ShirtB = b; return true;
                 case "pants": l.ShortsStyle = id; l.ShortsA = a; l.ShortsB = b; return true;
