@@ -55,7 +55,7 @@ namespace EVTATRO.Client.UI
             body.Add(right);
             Root.Add(body);
             // A purchase or an equip elsewhere re-counts what you own; the grid should too.
-            _m.Changed += () => { if (_m.State == null) return; if (!_built) BuildAll(); else RefreshMakeup(); };
+            _m.Changed += () => { if (_m.State == null) return; if (!_built) BuildAll(); else { BuildGrid(); RefreshMakeup(); } };
         }
         public void Show()
         {
