@@ -76,10 +76,10 @@ namespace EVTATRO.Client.UI
         }
 
         /// <summary>
-        /// Becoming visible triggers an immediate reload rather than waiting up to 8 seconds for
-        /// the next poll.
+        /// Becoming visible on the tickets tab triggers an immediate reload rather than waiting up
+        /// to 8 seconds for the next poll.
         /// </summary>
-        public void SetVisible(bool v) { _visible = v; if (v) _ = RefreshAsync(); }
+        public void SetVisible(bool v) { _visible = v; if (v && _tab == "tickets") _ = RefreshAsync(); }
         private void Toast(string t) { if (!string.IsNullOrEmpty(t)) ToastRequested?.Invoke(t); }
 
         private void RefreshTabs()
