@@ -584,6 +584,7 @@ namespace EVTATRO.Client.UI
             // Must run before ShowTab so the team tab has a screen to render and the call on the
             // next lines has a target.
             EnsureTeamScreen();
+            _teamView = "hub";
             ShowTab("team");
             _teamScreen.OpenTeamPageExternal(teamId, () => ShowTab(from));
         }
