@@ -88,6 +88,7 @@ namespace EVTATRO.Client.UI
             spec.HairColor = Rgb(AvatarPainter.HairColors[Mathf.Clamp(a.HairColor, 0, AvatarPainter.HairColors.Length - 1)]);
             spec.Iris = Rgb(AvatarPainter.EyeColors[Mathf.Clamp(a.Eyes, 0, AvatarPainter.EyeColors.Length - 1)]);
             if (l.DHair >= 0) spec.Hair = l.DHair;
+            if (l.HasTint) spec.HairColor = Rgb(l.Tint);
             if (l.DFace >= 0) spec.Face = l.DFace;
             spec.Shirt = Garment(l.ShirtStyle, l.ShirtA, l.ShirtB, spec.Shirt);
             spec.Shorts = Garment(l.ShortsStyle, l.ShortsA, l.ShortsB, spec.Shorts);
