@@ -253,6 +253,20 @@ namespace EVTATRO.Tests
         }
 
         [Fact]
+        public void A_team_page_opens_after_the_squad_view_was_left_open()
+        {
+            Open("demo", "nav-worldcup");
+            Click("MY NATIONAL TEAM");
+            Click("SQUAD SELECTION");
+            Click("NATIONS");
+            See("QUALIFICATION LINE");
+            Set("Search a nation...", "germ");
+            Click("Germany");
+            Click("OPEN TEAM PAGE");
+            See("\"GERMANY\"");
+        }
+
+        [Fact]
         public void A_player_nominates_himself_and_the_nation_votes()
         {
             Open("demo", "nav-worldcup");
@@ -475,6 +489,14 @@ namespace EVTATRO.Tests
             Click("SEND");
             See("\"Anyone for a friendly?\"");
             See("\"Player demo\"");
+
+            // Two quick clicks on the tab poll twice from the same cursor: bob's line shows once.
+            lock (_state.Lock)
+                _state.ArenaChat.Add(new ArenaLine { Id = _state.NextArenaSeq(), Account = _state.FindAccount("bob"), Name = "bob", TeamShort = "", Text = "Friendly at eight?", At = DateTime.UtcNow });
+            Assert.True(UiDriver.Click("CHAT") && UiDriver.Click("CHAT"));
+            See("\"Friendly at eight?\"");
+            RunUntil(() => false, 1);
+            Assert.Equal(2, UiDriver.Screen().Split("Friendly at eight?").Length);
         }
 
         // ---- leaderboards -----------------------------------------------------------------

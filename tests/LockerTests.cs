@@ -204,6 +204,23 @@ namespace EVTATRO.Tests
         }
 
         [Fact]
+        public void An_item_bought_in_the_store_shows_in_the_open_restroom_slot()
+        {
+            OpenLocker("RESTROOM");
+            Click("slot-socks");
+            Click("STORE");
+            Click("sec-outfit");
+            Click("SOCKS");
+            Click("Black Socks > BUY");
+            RunUntil(() => _player.Training.Items.Contains("socks_black"), 5);
+            Click("RESTROOM");
+            See("1 OF 2 OWNED");
+            Click("Black Socks");
+            RunUntil(() => _player.Training.Worn.ContainsKey("socks"), 5);
+            Assert.Equal("socks_black", _player.Training.Worn["socks"]);
+        }
+
+        [Fact]
         public void A_makeup_kit_changes_the_colours_once()
         {
             int skin = _player.Character.skinTone;

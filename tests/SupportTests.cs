@@ -99,6 +99,11 @@ namespace EVTATRO.Tests
             Click("SUBMIT TICKET");
             See("Write a subject and describe your question.");
             Set("A short summary", "Cannot find the store");
+            // Leaving the screen and coming back keeps what was typed.
+            Open("nav-inbox", "inbox");
+            Open("nav-support", "support");
+            RunUntil(() => false, 2);
+            Assert.Contains("=Cannot find the store", UiDriver.Screen());
             Set("sup-body-field", "Where is it?");
             Click("SUBMIT TICKET");
             See("TICKET #1  -  GAMEPLAY");
