@@ -944,10 +944,10 @@ namespace EVTATRO.Client.Audio {
 
             var mix = new float[n];
             for (int i = 0; i < n; i++) {
-                float smj = sc[i];
+                float duck = sc[i];
                 // Only the tonal tracks take the sidechain gain. Drums pass unducked so the kick
                 // stays in front.
-                mix[i] = (bufPad[i] * gPad + bufPluck[i] * gPluck + bufBass[i] * gBass + bufStab[i] * gStab + bufHook[i] * gHook) * smj + bufD[i] * gDrums;
+                mix[i] = (bufPad[i] * gPad + bufPluck[i] * gPluck + bufBass[i] * gBass + bufStab[i] * gStab + bufHook[i] * gHook) * duck + bufD[i] * gDrums;
             }
             // tanh with a drive of 2.2 saturates the summed tracks, and Norm then sets the final
             // peak.

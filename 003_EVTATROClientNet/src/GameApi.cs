@@ -20,18 +20,18 @@ namespace EVTATRO.Client.Net
         /// Team routes are built from these bases instead of literals, so ForNational can redirect
         /// them. The default instance keeps the club routes.
         /// </summary>
-        private readonly string _tb = "/team";
+        private readonly string _teamBase = "/team";
         /// <summary>
         /// Only GetPublicTeamAsync uses this base. GetTeamsAsync builds "/teams" itself, so listing
         /// is never switched by ForNational.
         /// </summary>
-        private readonly string _tsb = "/teams";
+        private readonly string _teamsBase = "/teams";
 
         /// <summary>
         /// Both route bases are set together so every team call on this instance points at the same
         /// side. Data is passed across so the national view does not refetch it.
         /// </summary>
-        private GameApi(ApiClient api, string teamBase, string teamsBase, GameDataDto data) { _api = api; _tb = teamBase; _tsb = teamsBase; Data = data; }
+        private GameApi(ApiClient api, string teamBase, string teamsBase, GameDataDto data) { _api = api; _teamBase = teamBase; _teamsBase = teamsBase; Data = data; }
 
         /// <summary>Same signed-in client, but aimed at the NATIONAL side — the
         /// worldcup national teams. One sign-in covers both sides, so this is simply
@@ -470,7 +470,7 @@ namespace EVTATRO.Client.Net
             => _api.PostAsync<ProgressionStateDto>("/locker/position", new LockerActionRequest { id = code });
 
         /// <summary>The player's team state; no team until they create/join one.</summary>
-        public Awaitable<ApiResult<TeamStateDto>> GetTeamStateAsync() { return _api.GetAsync<TeamStateDto>(_tb + "/me"); }
+        public Awaitable<ApiResult<TeamStateDto>> GetTeamStateAsync() { return _api.GetAsync<TeamStateDto>(_teamBase + "/me"); }
 
         /// <summary>Team listing (plan4, 2026-07-27) — a paginated search, not the
         /// whole table.</summary>
@@ -482,67 +482,67 @@ namespace EVTATRO.Client.Net
         /// <summary>Profile-grade view of any team (plan4 team-profile, 2026-07-27).
         /// ForNational() points this at /worldcup/teams/{code}.</summary>
         public Awaitable<ApiResult<TeamDto>> GetPublicTeamAsync(string teamId)
-            => _api.GetAsync<TeamDto>(_tsb + "/" + teamId);
+            => _api.GetAsync<TeamDto>(_teamsBase + "/" + teamId);
 
         /// <summary>The squad's own activity diary (plan4, 2026-07-28).</summary>
         public Awaitable<ApiResult<TeamActivityListDto>> GetTeamActivityAsync()
-        { return _api.GetAsync<TeamActivityListDto>(_tb + "/activity"); }
+        { return _api.GetAsync<TeamActivityListDto>(_teamBase + "/activity"); }
 
         /// <summary>
         /// POST goes to the team base itself, so a national instance posts to /worldcup/team.
         /// </summary>
-        public Awaitable<ApiResult<TeamStateDto>> CreateTeamAsync(CreateTeamRequest r) { return _api.PostAsync<TeamStateDto>(_tb, r); }
+        public Awaitable<ApiResult<TeamStateDto>> CreateTeamAsync(CreateTeamRequest r) { return _api.PostAsync<TeamStateDto>(_teamBase, r); }
 
         /// <summary>Asks to join a team (2026-07-28).</summary>
         public Awaitable<ApiResult<TeamStateDto>> JoinTeamAsync(string teamId, string message)
-            => _api.PostAsync<TeamStateDto>(_tb + "/join", new JoinTeamRequest { teamId = teamId, message = message });
+            => _api.PostAsync<TeamStateDto>(_teamBase + "/join", new JoinTeamRequest { teamId = teamId, message = message });
 
         /// <summary>Cancels the logged-in user's pending join request to that
         /// team (plan5, 2026-07-28).</summary>
         public Awaitable<ApiResult<TeamStateDto>> CancelJoinAsync(string teamId)
-            => _api.PostAsync<TeamStateDto>(_tb + "/join/cancel", new JoinTeamRequest { teamId = teamId, message = "" });
+            => _api.PostAsync<TeamStateDto>(_teamBase + "/join/cancel", new JoinTeamRequest { teamId = teamId, message = "" });
 
         /// <summary>Leaves the current team (plan4, 2026-07-27).</summary>
-        public Awaitable<ApiResult<TeamStateDto>> LeaveTeamAsync() { return _api.PostAsync<TeamStateDto>(_tb + "/leave"); }
+        public Awaitable<ApiResult<TeamStateDto>> LeaveTeamAsync() { return _api.PostAsync<TeamStateDto>(_teamBase + "/leave"); }
 
         /// <summary>Pending join requests for the player's team.</summary>
-        public Awaitable<ApiResult<JoinRequestListDto>> GetTeamRequestsAsync() { return _api.GetAsync<JoinRequestListDto>(_tb + "/requests"); }
+        public Awaitable<ApiResult<JoinRequestListDto>> GetTeamRequestsAsync() { return _api.GetAsync<JoinRequestListDto>(_teamBase + "/requests"); }
         /// <summary>Accepts or declines a join request.</summary>
         public Awaitable<ApiResult<JoinRequestListDto>> DecideRequestAsync(string requestId, bool accept)
-            => _api.PostAsync<JoinRequestListDto>(_tb + "/requests/decide", new DecideRequestBody { requestId = requestId, accept = accept });
+            => _api.PostAsync<JoinRequestListDto>(_teamBase + "/requests/decide", new DecideRequestBody { requestId = requestId, accept = accept });
 
         /// <summary>Saves the formation's starters + bench.</summary>
         public Awaitable<ApiResult<TeamStateDto>> SaveLineupAsync(LineupSlotDto[] starters, string[] subs)
-            => _api.PutAsync<TeamStateDto>(_tb + "/lineup", new SaveLineupRequest { starters = starters, subs = subs });
+            => _api.PutAsync<TeamStateDto>(_teamBase + "/lineup", new SaveLineupRequest { starters = starters, subs = subs });
 
         /// <summary>Sets a member's uniform number.</summary>
         public Awaitable<ApiResult<TeamStateDto>> SetJerseyAsync(string accountId, int number)
-            => _api.PutAsync<TeamStateDto>(_tb + "/jersey", new JerseyRequest { accountId = accountId, number = number });
+            => _api.PutAsync<TeamStateDto>(_teamBase + "/jersey", new JerseyRequest { accountId = accountId, number = number });
 
         /// <summary>Sets (or clears, with "") the team's vice captain.</summary>
         public Awaitable<ApiResult<TeamStateDto>> SetViceCaptainAsync(string accountId)
-            => _api.PutAsync<TeamStateDto>(_tb + "/vice", new RoleRequest { accountId = accountId ?? "" });
+            => _api.PutAsync<TeamStateDto>(_teamBase + "/vice", new RoleRequest { accountId = accountId ?? "" });
 
         /// <summary>Selects the team's tactic by key (2026-07-27).</summary>
         public Awaitable<ApiResult<TeamStateDto>> SetTacticAsync(string key)
-            => _api.PutAsync<TeamStateDto>(_tb + "/tactic", new TacticRequest { key = key });
+            => _api.PutAsync<TeamStateDto>(_teamBase + "/tactic", new TacticRequest { key = key });
 
         /// <summary>The team's chat.</summary>
-        public Awaitable<ApiResult<ChatStateDto>> GetChatAsync() { return _api.GetAsync<ChatStateDto>(_tb + "/chat"); }
+        public Awaitable<ApiResult<ChatStateDto>> GetChatAsync() { return _api.GetAsync<ChatStateDto>(_teamBase + "/chat"); }
         /// <summary>Sends a message to the team chat.</summary>
         public Awaitable<ApiResult<ChatStateDto>> SendChatAsync(string text, string emote, string replyTo)
-            => _api.PostAsync<ChatStateDto>(_tb + "/chat", new SendChatRequest { text = text ?? "", emote = emote ?? "", replyTo = replyTo ?? "" });
+            => _api.PostAsync<ChatStateDto>(_teamBase + "/chat", new SendChatRequest { text = text ?? "", emote = emote ?? "", replyTo = replyTo ?? "" });
         /// <summary>Reacts to one message (plan4, 2026-07-25).</summary>
         public Awaitable<ApiResult<ChatStateDto>> ReactAsync(string messageId, string emote)
-            => _api.PostAsync<ChatStateDto>(_tb + "/chat/react", new ReactRequest { messageId = messageId, emote = emote });
+            => _api.PostAsync<ChatStateDto>(_teamBase + "/chat/react", new ReactRequest { messageId = messageId, emote = emote });
         /// <summary>
         /// The chat state is returned after a broadcast, like the other team chat calls.
         /// </summary>
         public Awaitable<ApiResult<ChatStateDto>> BroadcastAsync(string subject, string body)
-            => _api.PostAsync<ChatStateDto>(_tb + "/broadcast", new BroadcastRequest { subject = subject, body = body });
+            => _api.PostAsync<ChatStateDto>(_teamBase + "/broadcast", new BroadcastRequest { subject = subject, body = body });
 
         /// <summary>The player's own season board (plan3 4.1, 2026-07-22).</summary>
-        public Awaitable<ApiResult<FixtureListDto>> GetFixturesAsync() { return _api.GetAsync<FixtureListDto>(_tb + "/fixtures"); }
+        public Awaitable<ApiResult<FixtureListDto>> GetFixturesAsync() { return _api.GetAsync<FixtureListDto>(_teamBase + "/fixtures"); }
 
         /// <summary>Profile-grade view of another account (plan3 4.4, 2026-07-22).</summary>
         public Awaitable<ApiResult<PublicProfileDto>> GetPlayerProfileAsync(string accountId) { return _api.GetAsync<PublicProfileDto>("/players/" + accountId); }

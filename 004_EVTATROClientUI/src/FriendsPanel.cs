@@ -124,12 +124,12 @@ namespace EVTATRO.Client.UI
                 row.EnableInClassList("fr-row-on", id == _sel);
                 row.Add(TeamUi.Text(SocialUi.Initial(f.name), "fr-avatar"));
                 var col = TeamUi.Div("fr-col");
-                var nmLlink = TeamUi.LinkLabel(f.name, () => ProfileRequested?.Invoke(id));
-                nmLlink.AddToClassList("fr-name");
+                var nameLink = TeamUi.LinkLabel(f.name, () => ProfileRequested?.Invoke(id));
+                nameLink.AddToClassList("fr-name");
                 // Stops the click from bubbling to the row, so opening the profile does not also
                 // select the chat.
-                nmLlink.RegisterCallback<ClickEvent>(ce => ce.StopPropagation());
-                col.Add(nmLlink);
+                nameLink.RegisterCallback<ClickEvent>(ce => ce.StopPropagation());
+                col.Add(nameLink);
                 // Position and overall appear only together; with no position the line shows just
                 // the team, and with neither it is empty.
                 var sub = (string.IsNullOrEmpty(f.position) ? "" : f.position + "  |  OVR " + f.overall) + (string.IsNullOrEmpty(f.teamName) ? "" : "  |  " + f.teamName);

@@ -85,13 +85,13 @@ namespace EVTATRO.Client.UI
             _root.AddToClassList("lk-root");
 
             // Header with the wallet at the top.
-            var health = Div("tm-header");
+            var header = Div("tm-header");
             var left = Div();
             left.Add(Text("PLAYER LOCKER", "kicker"));
             left.Add(Text("LOCKER", "dash-title"));
             _sub = Text("Playstyles, position and nationality, the store and the restroom", "dash-sub");
             left.Add(_sub);
-            health.Add(left);
+            header.Add(left);
 
             var wallet = Div("lk-wallet");
             var coin = Div("lk-coin");
@@ -111,8 +111,8 @@ namespace EVTATRO.Client.UI
             visaBox.Add(_visas);
             visaBox.Add(Text("VISA KITS", "tm-mini-key"));
             wallet.Add(visaBox);
-            health.Add(wallet);
-            _root.Add(health);
+            header.Add(wallet);
+            _root.Add(header);
 
             var body = Div("lk-body");
             _lkBody = body;
@@ -472,11 +472,11 @@ namespace EVTATRO.Client.UI
 
         private async Awaitable LoadNationCountsAsync()
         {
-            var my = await _game.GetNationCountsAsync();
-            if (!my.Ok || my.Data?.nations == null) return;
+            var counts = await _game.GetNationCountsAsync();
+            if (!counts.Ok || counts.Data?.nations == null) return;
             var d = new Dictionary<string, int>();
             // If a code appears twice, the later entry's count wins.
-            foreach (var n in my.Data.nations) d[n.code] = n.players;
+            foreach (var n in counts.Data.nations) d[n.code] = n.players;
             _nationPicker?.SetCounts(d);
         }
 

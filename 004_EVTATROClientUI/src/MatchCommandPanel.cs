@@ -118,7 +118,7 @@ namespace EVTATRO.Client.UI
 
             // A kick-off is not offered as a set piece. The set tab needs an active restart where
             // this player is the taker or the restart is his side's.
-            var setping = me.restart != "" && me.restart != "KickOff" && (me.taker || me.restartMine);
+            var setPiece = me.restart != "" && me.restart != "KickOff" && (me.taker || me.restartMine);
             // A tab picked by hand holds only until possession or the restart type changes. Then
             // the tab is chosen automatically again.
             if (me.hasBall != _lastHasBall || me.restart != _lastRestart) _manualTab = false;
@@ -126,13 +126,13 @@ namespace EVTATRO.Client.UI
             _lastRestart = me.restart;
 
             if (!_manualTab)
-                _tab = setping ? "set" : me.hasBall ? "ball" : "off";
+                _tab = setPiece ? "set" : me.hasBall ? "ball" : "off";
 
             // If the piece ended with the set-piece tab open, fall back.
-            if (_tab == "set" && !setping) _tab = me.hasBall ? "ball" : "off";
+            if (_tab == "set" && !setPiece) _tab = me.hasBall ? "ball" : "off";
 
-            Rebuild(setping);
-            Refresh(setping);
+            Rebuild(setPiece);
+            Refresh(setPiece);
         }
 
         private IEnumerable<MatchCommandDto> Visible(string tab)

@@ -303,9 +303,9 @@ namespace EVTATRO.Client.UI
             // Abs of sine gives a bounce that touches the ground twice per sine period and never
             // goes below it.
             float h = Mathf.Abs(Mathf.Sin(_t * 2.2f));
-            Vector2 karl = P(0.5f, 0.78f - h * 0.42f);
-            Dot(karl, S * 0.07f, A(1f));
-            Stroke(A(0.4f), 3f, karl + new Vector2(0f, S * 0.07f), P(0.5f, 0.82f)); // стрелочка вниз
+            Vector2 jumper = P(0.5f, 0.78f - h * 0.42f);
+            Dot(jumper, S * 0.07f, A(1f));
+            Stroke(A(0.4f), 3f, jumper + new Vector2(0f, S * 0.07f), P(0.5f, 0.82f)); // стрелочка вниз
             // мячик на верхотуре
             Ball(P(0.72f, 0.30f + Mathf.Sin(_t * 2.2f + 1f) * 0.05f), S * 0.045f);
         }

@@ -264,9 +264,9 @@ namespace EVTATRO.Client.UI
             if (_sheetsAdded) return;
             // Set before loading, so the sheets are attempted once even if some fail to load.
             _sheetsAdded = true;
-            foreach (var ext in new[] { "Game", "Game2", "Game3", "Game4", "Game9" })
+            foreach (var sheetName in new[] { "Game", "Game2", "Game3", "Game4", "Game9" })
             {
-                var sheet = Resources.Load<StyleSheet>($"EVTATRO/UI/{ext}");
+                var sheet = Resources.Load<StyleSheet>($"EVTATRO/UI/{sheetName}");
                 // Sheets that do not exist are skipped; the Contains check prevents double-adding.
                 if (sheet != null && !_modal.styleSheets.Contains(sheet)) _modal.styleSheets.Add(sheet);
             }

@@ -18,7 +18,7 @@ namespace EVTATRO.Client.UI
         private float _targetAlpha, _targetAlphaShown, _appear;        // 0..1 — the shape grows out of the centre
         private float _time; private IVisualElementScheduledItem _anim;
         private UnityEngine.Color _color = new UnityEngine.Color(0.00f, 0.90f, 0.46f);    // the player's own identity (team colour), not a fixed one
-        private UnityEngine.Color Amber2 = Amber;                 // …and the target's club, so both shapes speak the selected colour
+        private UnityEngine.Color _targetColor = Amber;                 // …and the target's club, so both shapes speak the selected colour
         private static readonly UnityEngine.Color Amber = new UnityEngine.Color(0.96f, 0.77f, 0.32f);
 
         public void SetAccent(UnityEngine.Color c) { _color = c; MarkDirtyRepaint(); }
@@ -64,7 +64,7 @@ namespace EVTATRO.Client.UI
             }
             // With no target the target shape fades out instead of vanishing.
             _targetAlpha = target != null ? 1f : 0f;
-            Amber2 = targetColor;
+            _targetColor = targetColor;
             MarkDirtyRepaint();
         }
 
@@ -161,7 +161,7 @@ namespace EVTATRO.Client.UI
             if (_targetAlphaShown > 0.02f)
             {
                 float pulse = 0.65f + 0.35f * UnityEngine.Mathf.Sin(_time * 3f);
-                var a = Amber2;
+                var a = _targetColor;
                 Polygon(p, c, R, _targetShown, ease,
                     new UnityEngine.Color(a.r, a.g, a.b, 0.07f * _targetAlphaShown),
                     new UnityEngine.Color(a.r, a.g, a.b, 0.90f * pulse * _targetAlphaShown), 2.5f);

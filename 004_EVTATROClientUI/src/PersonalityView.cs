@@ -311,19 +311,19 @@ namespace EVTATRO.Client.UI {
             int shown = 0;
             foreach (var c in s.candidates) {
                 shown++;
-                var ring = RarityColor(c.rarity);
+                var rarityColor = RarityColor(c.rarity);
                 var box = TeamUi.Div("pd-cand");
                 if (c.leading) box.AddToClassList("pd-cand-lead");
                 box.Add(TeamUi.Text(c.name, "pd-cand-name"));
                 // Shows only the first letter of the rarity, with the full word in the tooltip.
                 // This expects a non-empty rarity.
                 var rarityChip = TeamUi.Chip2(c.rarity.Substring(0, 1).ToUpperInvariant(), false);
-                rarityChip.style.color = ring; rarityChip.style.backgroundColor = new Color(ring.r, ring.g, ring.b, 0.14f);
+                rarityChip.style.color = rarityColor; rarityChip.style.backgroundColor = new Color(rarityColor.r, rarityColor.g, rarityColor.b, 0.14f);
                 rarityChip.tooltip = c.rarity;
                 box.Add(rarityChip);
                 var track = TeamUi.Div("pd-track", "pd-track-thin", "pd-cand-track");
                 var fill = TeamUi.Div("pd-fill"); fill.style.width = Length.Percent(0);
-                fill.style.backgroundColor = c.inReach ? ring : new Color(ring.r, ring.g, ring.b, 0.55f);
+                fill.style.backgroundColor = c.inReach ? rarityColor : new Color(rarityColor.r, rarityColor.g, rarityColor.b, 0.55f);
                 track.Add(fill);
                 // Maps the reach distance onto the closeness bar, taking a distance of 40 as zero
                 // closeness. A reach of 10 puts the marker at 75%, and a reach of 40 or more pins

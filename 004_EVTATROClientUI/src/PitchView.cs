@@ -414,7 +414,7 @@ namespace EVTATRO.Client.UI
             // velocity.
             el = Mathf.Min(el, 0.35f);
 
-            float navk = 0f;
+            float huddlePull = 0f;
             int aimSlot = -1;
             Vector2 aim = Vector2.zero;
             float t = now - _celebT0;
@@ -422,7 +422,7 @@ namespace EVTATRO.Client.UI
             {
                 // Finds the slot currently holding the scorer's player id.
                 for (int i = 0; i < Slots; i++) if (_slotPart[i] == _celebPid) { aimSlot = i; break; }
-                if (aimSlot >= 0) { navk = 0f; aim = new Vector2(_disp[aimSlot * 4], _disp[aimSlot * 4 + 1]); }
+                if (aimSlot >= 0) { huddlePull = 0f; aim = new Vector2(_disp[aimSlot * 4], _disp[aimSlot * 4 + 1]); }
             }
             if (FeedMode)
             {
@@ -441,21 +441,21 @@ namespace EVTATRO.Client.UI
                 // Projects the last known position forward along its velocity by el seconds.
                 float tx = _cur[b] + _cur[b + 2] * el;
                 float ty = _cur[b + 1] + _cur[b + 3] * el;
-                if (navk > 0f && i != aimSlot)
+                if (huddlePull > 0f && i != aimSlot)
                 {
                     if (((i < 11 ? 0 : 1) == _celebTeam) && (_flags[i] & 2) == 0)
                     {
                         // 2.399 rad is about the golden angle, which spreads teammates evenly
                         // around the target point.
                         float ang = i * 2.399f % 6.283f, rad = 2.2f + (i % 4) * 0.9f;
-                        tx = Mathf.Lerp(tx, aim.x + Mathf.Cos(ang) * rad, navk);
-                        ty = Mathf.Lerp(ty, aim.y + Mathf.Sin(ang) * rad, navk);
+                        tx = Mathf.Lerp(tx, aim.x + Mathf.Cos(ang) * rad, huddlePull);
+                        ty = Mathf.Lerp(ty, aim.y + Mathf.Sin(ang) * rad, huddlePull);
                     }
                 }
-                if (navk > 0f && i == aimSlot) { tx = aim.x; ty = aim.y; }
+                if (huddlePull > 0f && i == aimSlot) { tx = aim.x; ty = aim.y; }
                 // Frame-rate independent easing: at dt = 0.016 and rate 11, k is about 0.16, so
                 // each tick covers 16% of the remaining gap.
-                float k = 1f - Mathf.Exp(-dt * (navk > 0f ? 4.5f : 11f));
+                float k = 1f - Mathf.Exp(-dt * (huddlePull > 0f ? 4.5f : 11f));
                 _disp[b] = Mathf.Lerp(_disp[b], tx, k);
                 _disp[b + 1] = Mathf.Lerp(_disp[b + 1], ty, k);
             }
@@ -505,7 +505,7 @@ namespace EVTATRO.Client.UI
             }
         }
 
-        Frame2 GetFrame()
+        PitchFrame GetFrame()
         {
             var r = contentRect;
             // Uniform scale fits the pitch into the padded box, with a floor of 1 px per metre.
@@ -514,7 +514,7 @@ namespace EVTATRO.Client.UI
             float scale = Mathf.Max(Mathf.Min((r.width - 2f * PadSide) / L, (r.height - PadTop - PadBottom) / W), 1f);
             // The pitch is centred inside the padded box, and the shake offset shifts everything
             // drawn through this frame.
-            return new Frame2 { scale = scale, ox = r.xMin + (r.width - L * scale) * 0.5f + _jx, oy = r.yMin + PadTop + ((r.height - PadTop - PadBottom) - W * scale) * 0.5f + _jy };
+            return new PitchFrame { scale = scale, ox = r.xMin + (r.width - L * scale) * 0.5f + _jx, oy = r.yMin + PadTop + ((r.height - PadTop - PadBottom) - W * scale) * 0.5f + _jy };
         }
 
         void UpdateLabels()
@@ -622,13 +622,13 @@ namespace EVTATRO.Client.UI
                     if (rnd.NextDouble() < 0.12) g = (byte)(4 + rnd.Next(4));
                     else
                     {
-                        // Despite its name, this is the probability of a home group. It is 0.92
+                        // The probability of a home group. It is 0.92
                         // behind the left goal, 0.08 behind the right, and linear in between; for
                         // example nxn = 0.4 gives 0.66.
-                        double toAway = nxn < 0.3f ? 0.92 : (nxn > 0.7f ? 0.08 : 0.5 + (0.5 - nxn) * 1.6);
+                        double homeChance = nxn < 0.3f ? 0.92 : (nxn > 0.7f ? 0.08 : 0.5 + (0.5 - nxn) * 1.6);
                         // A further 30% chance moves the fan to the second colour group of the
                         // same side.
-                        g = (byte)((rnd.NextDouble() < toAway ? 0 : 2) + (rnd.NextDouble() < 0.3 ? 1 : 0));   // home groups 0/1, away groups 2/3
+                        g = (byte)((rnd.NextDouble() < homeChance ? 0 : 2) + (rnd.NextDouble() < 0.3 ? 1 : 0));   // home groups 0/1, away groups 2/3
                     }
                     list.Add(new Fan { x = px, y = py, phase = (float)rnd.NextDouble() * 6.28f, group = g,
                         xn = nxn, flag = (byte)(rnd.NextDouble() < 0.06 ? 1 : 0), skin = (byte)rnd.Next(3) });
@@ -659,9 +659,9 @@ namespace EVTATRO.Client.UI
             if (_fans.Length == 0 || _palette == null) return;
             // A mood affects poses only for 14 s after it is set; after that the crowd looks calm,
             // although the mood string is unchanged.
-            bool dh = Time.realtimeSinceStartup - _moodSince < 14f;
-            bool cheer = dh && _mood == "cheer", roar = dh && _mood == "roar", boo = dh && _mood == "boo",
-                 anx = dh && _mood == "anxious", gasp = dh && _mood == "gasp";
+            bool moodActive = Time.realtimeSinceStartup - _moodSince < 14f;
+            bool cheer = moodActive && _mood == "cheer", roar = moodActive && _mood == "roar", boo = moodActive && _mood == "boo",
+                 anx = moodActive && _mood == "anxious", gasp = moodActive && _mood == "gasp";
             float size = Mathf.Clamp(GetFrame().scale * 0.5f, 2.6f, 4.0f);
             // A wave crosses the pitch length in 7 s and stays live until 1.25, so it runs off the
             // far end before stopping.
@@ -736,19 +736,19 @@ namespace EVTATRO.Client.UI
             if (roar || cheer || _mood == "calm")
             {
                 // The scarf team is clamped to 0 or 1 so it can index the kit arrays.
-                int home = (roar || cheer) ? Mathf.Clamp(_moodTeam, 0, 1) : -1;
+                int scarfTeam = (roar || cheer) ? Mathf.Clamp(_moodTeam, 0, 1) : -1;
                 for (int tm = 0; tm < 2; tm++)
                 {
-                    if (home >= 0 && tm != home) continue;
+                    if (scarfTeam >= 0 && tm != scarfTeam) continue;
                     p.fillColor = _c1[tm];
                     p.BeginPath();
                     for (int i = 0; i < _fans.Length; i++)
                     {
                         var f = _fans[i];
                         if (f.flag == 0) continue;
-                        bool fs = f.group < 2, fe = f.group >= 2 && f.group < 4;
-                        if (tm == 0 && !fs) continue;
-                        if (tm == 1 && !fe) continue;
+                        bool isHome = f.group < 2, isAway = f.group >= 2 && f.group < 4;
+                        if (tm == 0 && !isHome) continue;
+                        if (tm == 1 && !isAway) continue;
                         float sw = Mathf.Sin(t * (roar ? 6f : 2.4f) + f.phase) * 2f;
                         // Scarves are drawn from the fan's base position, not the posed one, so
                         // they do not bounce with the fan.
@@ -952,7 +952,7 @@ namespace EVTATRO.Client.UI
         /// <summary>
         /// Pitch-metres to pixels using the uniform scale and offset from GetFrame.
         /// </summary>
-        struct Frame2 { public float scale, ox, oy; public Vector2 P(float x, float y) => new Vector2(ox + x * scale, oy + y * scale); }
+        struct PitchFrame { public float scale, ox, oy; public Vector2 P(float x, float y) => new Vector2(ox + x * scale, oy + y * scale); }
         private struct Face { public Vector2 pos; public float t0; public byte kind; public float drift; }
         /// <summary>
         /// group is 0/1 for home colours, 2/3 for away colours, and 4-7 for neutrals, and it
@@ -1121,7 +1121,7 @@ namespace EVTATRO.Client.UI
             p.Fill();
         }
 
-        void DrawRefIcon(Painter2D p, Frame2 f, float pr, float t)
+        void DrawRefIcon(Painter2D p, PitchFrame f, float pr, float t)
         {
             if (_refIcon <= 0) return;
             int b = 88;
@@ -1259,7 +1259,7 @@ namespace EVTATRO.Client.UI
             }
         }
 
-        void DrawActors(Painter2D p, Frame2 f, float t)
+        void DrawActors(Painter2D p, PitchFrame f, float t)
         {
             // Actor radius in pixels: 0.95 m, but never under 5.5 px, so players stay visible on a
             // small pitch.
@@ -1364,9 +1364,9 @@ namespace EVTATRO.Client.UI
             {
                 // The stored assistant value is the position along the length; the cross-pitch
                 // coordinate is fixed just outside each touchline.
-                float ay = _disp[bb + 8 + ai * 2];
-                float ax = ai == 0 ? -1.7f : 69.7f;
-                var pp = f.P(ay, ax);
+                float along = _disp[bb + 8 + ai * 2];
+                float across = ai == 0 ? -1.7f : 69.7f;
+                var pp = f.P(along, across);
                 p.fillColor = new Color(.98f, .90f, .10f);
                 Disc(p, pp, ar * .7f);
                 p.fillColor = new Color(.05f, .05f, .05f);

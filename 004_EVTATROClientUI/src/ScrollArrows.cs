@@ -42,13 +42,13 @@ namespace EVTATRO.Client.UI
 
             // One step is 80% of the visible height, so a little of the previous page stays in
             // view.
-            float Step() => sv.contentViewport.layout.height;
+            float ViewportHeight() => sv.contentViewport.layout.height;
             // The furthest the content can scroll; zero when everything fits.
-            float Max() => Mathf.Max(0f, sv.contentContainer.layout.height - Step());
+            float Max() => Mathf.Max(0f, sv.contentContainer.layout.height - ViewportHeight());
 
             // Scrolling resets x to zero; only vertical scrolling is handled.
-            up.clicked += () => { sv.scrollOffset = new Vector2(0f, Mathf.Max(0f, sv.scrollOffset.y - Step() * 0.8f)); };
-            down.clicked += () => { sv.scrollOffset = new Vector2(0f, Mathf.Min(Max(), sv.scrollOffset.y + Step() * 0.8f)); };
+            up.clicked += () => { sv.scrollOffset = new Vector2(0f, Mathf.Max(0f, sv.scrollOffset.y - ViewportHeight() * 0.8f)); };
+            down.clicked += () => { sv.scrollOffset = new Vector2(0f, Mathf.Min(Max(), sv.scrollOffset.y + ViewportHeight() * 0.8f)); };
 
             // Polled every 120 ms rather than driven by events; the 2 px margin hides an arrow
             // once the list is nearly at its end.

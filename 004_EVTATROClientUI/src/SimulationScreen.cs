@@ -1437,9 +1437,9 @@ namespace EVTATRO.Client.UI
         {
             if (_info == null) return;
             // With no state yet the match counts as paused, so the first press sends play.
-            bool playing = _last == null || _last.paused;
-            _game.MatchControlAsync(_info.id, playing ? "play" : "pause", 0);
-            _playBtn.text = playing ? "PAUSE" : "PLAY";
+            bool paused = _last == null || _last.paused;
+            _game.MatchControlAsync(_info.id, paused ? "play" : "pause", 0);
+            _playBtn.text = paused ? "PAUSE" : "PLAY";
         }
 
         private void SetSpeed(float s)
@@ -1651,7 +1651,7 @@ namespace EVTATRO.Client.UI
             return pid >= 0 && _pinfo.TryGetValue(pid, out var p) ? p.name : "";
         }
 
-        private Color TeamHex(int team)
+        private Color FlashColor(int team)
         {
             // Clamping means an event with an unexpected team value still gets a colour.
             var c = _pitch.TeamColor(Mathf.Clamp(team, 0, 1));
@@ -1705,13 +1705,13 @@ namespace EVTATRO.Client.UI
             var tm = st == 0 ? _info.teamA : _info.teamB;
             string who = PlayerName(e.player);
             bool og = e.value == 1;
-            int scorerSide = st == 0 ? e.scoreA : e.scoreB;
-            int concSide = st == 0 ? e.scoreB : e.scoreA;
+            int scorerGoals = st == 0 ? e.scoreA : e.scoreB;
+            int concededGoals = st == 0 ? e.scoreB : e.scoreA;
             // The difference is measured from before this goal: the scorer's total minus one, less
             // the other side's. So -1 means this goal levelled the score and 0 means it put the
             // side ahead. For example, 2-2 after the goal gives diff -1, which makes it an
             // equaliser.
-            int diff = scorerSide - 1 - concSide;
+            int diff = scorerGoals - 1 - concededGoals;
             // The goal is measured to the centre of the nearer goal line on a 105 x 68 pitch. For
             // example, x=80 and y=34 measures 25 m from the goal at x=105.
             float gx = e.x < 52.5f ? 0f : 105f;
@@ -1752,12 +1752,12 @@ namespace EVTATRO.Client.UI
             else if (prior >= 3) { title = "HAT-TRICK!"; sub = "Three goals for " + Surname(who); big = true; }
             else if (poss < 35f && shotDiff < -3) { title = "AGAINST THE RUN OF PLAY"; sub = "Unexpected, and so clinical"; big = true; }
             else if (diff == -1) { title = "EQUALISER!"; }
-            else if (scorerSide == 1 && concSide == 0) { title = "OPENING GOAL!"; }
+            else if (scorerGoals == 1 && concededGoals == 0) { title = "OPENING GOAL!"; }
             else if (diff == 0) { title = "GOES AHEAD!"; }
             // The brace line is added only when no earlier rule has already set a subtitle.
             if (prior == 2 && !og && sub.Length == 0) sub = "A brace for " + Surname(who);
 
-            var col = TeamHex(st);
+            var col = FlashColor(st);
             _pitch.Celebrate(st, e.player, big);
             _pitch.React("goal", st);
             // The conceding side gets the miss reaction.

@@ -81,14 +81,14 @@ namespace EVTATRO.Client.UI
             if (w < 4 || h < 4) return;
             // The foot's pixels end near the bottom of the art, with a small margin
             // under them.
-            float pitch = h * 0.9f;
+            float maxFigH = h * 0.9f;
             // The figure is 90% of the height, or narrower if 96% of the width can't fit that at
             // the art's aspect.
-            float figH = Mathf.Min(pitch, w * 0.96f / _set.Aspect);
+            float figH = Mathf.Min(maxFigH, w * 0.96f / _set.Aspect);
             float figW = figH * _set.Aspect;
             float left = (w - figW) * 0.5f;
             // Bottom-aligned: a 4.5% top margin plus whatever height the width limit left unused.
-            float top = h * 0.045f + (pitch - figH);
+            float top = h * 0.045f + (maxFigH - figH);
             _figH = figH;
             // Screen pixels per sprite row; every band edge is scaled from sprite rows by this.
             float sc = figH / _set.H;

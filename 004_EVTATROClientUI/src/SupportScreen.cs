@@ -398,8 +398,8 @@ namespace EVTATRO.Client.UI
                     cats.Add(ch);
                 }
             card.Add(cats);
-            var hint = _info?.categories?.FirstOrDefault(c => c.id == _newCategory);
-            if (hint != null) card.Add(TeamUi.Text(hint.hint, "hint", "sup-cat-hint"));
+            var category = _info?.categories?.FirstOrDefault(c => c.id == _newCategory);
+            if (category != null) card.Add(TeamUi.Text(category.hint, "hint", "sup-cat-hint"));
 
             var subject = TeamUi.Field(card, "SUBJECT", "A short summary", 80);
             card.Add(TeamUi.Text("DESCRIBE YOUR QUESTION OR PROBLEM", "field-label"));

@@ -66,7 +66,7 @@ namespace EVTATRO.Client.UI
         /// Phase in [0,1) that loops every 1/speed seconds. With speed .8, the ring grows for 1.25
         /// s and then restarts.
         /// </summary>
-        private static float Pr(float time, float speed) => Mathf.Repeat(time * speed, 1f);
+        private static float Cycle(float time, float speed) => Mathf.Repeat(time * speed, 1f);
 
         private void Draw(MeshGenerationContext mgc)
         {
@@ -123,36 +123,36 @@ namespace EVTATRO.Client.UI
 
             // иллюстрация мотива тактики
             var ball = pitch.center;
-            var tac = new Color(_accent.r, _accent.g, _accent.b, .85f);
+            var motifColor = new Color(_accent.r, _accent.g, _accent.b, .85f);
             switch (_motif)
             {
                 case "defensive":   // плотный низкий центр
                     ball = At(pitch, .5f + Mathf.Sin(time * 1.1f) * .22f, .64f + Mathf.Sin(time * .7f) * .05f);
-                    Ring(p, Vector2.Lerp(_pos[5], _pos[7], .5f), pitch.width * (.12f + Pr(time, .8f) * .10f), tac, 1f - Pr(time, .8f));
+                    Ring(p, Vector2.Lerp(_pos[5], _pos[7], .5f), pitch.width * (.12f + Cycle(time, .8f) * .10f), motifColor, 1f - Cycle(time, .8f));
                     break;
                 case "attacking":   // центр и оба фланга идут вперёд
                     ball = At(pitch, .5f + Mathf.Sin(time * 1.4f) * .25f, .24f + Mathf.Sin(time * 2.1f) * .05f);
-                    Dashed(p, _pos[6], _pos[9], time, tac);
-                    Dashed(p, _pos[4], _pos[10], time, tac);
-                    Dashed(p, _pos[1], _pos[8], time, tac);
+                    Dashed(p, _pos[6], _pos[9], time, motifColor);
+                    Dashed(p, _pos[4], _pos[10], time, motifColor);
+                    Dashed(p, _pos[1], _pos[8], time, motifColor);
                     break;
                 case "counter":     // отбор у своих ворот, затем длинный выпад вперёд
                 {
                     // One loop lasts about 3.6 s. The first 45% shows the tackle near the own box
                     // and the rest shows the run forward to (.66, .14).
-                    float t = Pr(time, .28f), x, y;
+                    float t = Cycle(time, .28f), x, y;
                     if (t < .45f) { x = .35f; y = Mathf.Lerp(.74f, .80f, t / .45f); }
                     else { x = Mathf.Lerp(.35f, .66f, (t - .45f) / .55f); y = Mathf.Lerp(.80f, .14f, (t - .45f) / .55f); }
                     ball = At(pitch, x, y);
                     // The arrow appears just before the forward run starts, at t .40 rather than
                     // .45, so it is already visible when the ball leaves.
-                    if (t > .40f) Dashed(p, At(pitch, .35f, .80f), At(pitch, .66f, .14f), time * 2f, tac);
+                    if (t > .40f) Dashed(p, At(pitch, .35f, .80f), At(pitch, .66f, .14f), time * 2f, motifColor);
                     break;
                 }
                 case "press":       // нападающие сжимают мяч
                     ball = At(pitch, .5f + Mathf.Sin(time * 1.2f) * .12f, .17f);
-                    for (int i = 8; i < 11; i++) Dashed(p, _pos[i], ball, time * 1.6f, tac);
-                    Ring(p, ball, pitch.width * (.05f + Pr(time, 1.1f) * .16f), tac, 1f - Pr(time, 1.1f));
+                    for (int i = 8; i < 11; i++) Dashed(p, _pos[i], ball, time * 1.6f, motifColor);
+                    Ring(p, ball, pitch.width * (.05f + Cycle(time, 1.1f) * .16f), motifColor, 1f - Cycle(time, 1.1f));
                     break;
                 case "possession":  // передачи по треугольнику в центре
                 {
@@ -162,12 +162,12 @@ namespace EVTATRO.Client.UI
                     int seg = (int)Mathf.Repeat(time * 1.1f, 3f);
                     var a = _pos[cyc[seg]]; var b = _pos[cyc[(seg + 1) % 3]];
                     ball = Vector2.Lerp(a, b, Mathf.SmoothStep(0f, 1f, Mathf.Repeat(time * 1.1f, 1f)));
-                    Dashed(p, _pos[5], _pos[6], 0f, tac); Dashed(p, _pos[6], _pos[7], 0f, tac); Dashed(p, _pos[5], _pos[7], 0f, tac);
+                    Dashed(p, _pos[5], _pos[6], 0f, motifColor); Dashed(p, _pos[6], _pos[7], 0f, motifColor); Dashed(p, _pos[5], _pos[7], 0f, motifColor);
                     break;
                 }
                 case "wings":       // фланг, затем навес на нападающего
                 {
-                    float t = Pr(time, .35f);
+                    float t = Cycle(time, .35f);
                     // Its period of 1/.175 s is twice the cycle of t, so the flank switches sides
                     // after each full cross.
                     bool left = Mathf.Repeat(time * .175f, 1f) < .5f;
@@ -175,20 +175,20 @@ namespace EVTATRO.Client.UI
                     // The first 70% runs up the touchline from y .72 to .22. The last 30% is the
                     // cross in to (.5, .14).
                     ball = t < .70f ? At(pitch, f, Mathf.Lerp(.72f, .22f, t / .7f)) : At(pitch, Mathf.Lerp(f, .5f, (t - .7f) / .3f), Mathf.Lerp(.22f, .14f, (t - .7f) / .3f));
-                    Dashed(p, _pos[left ? 1 : 4], At(pitch, f, .22f), time, tac);
-                    Dashed(p, At(pitch, f, .22f), _pos[9], time, tac);
+                    Dashed(p, _pos[left ? 1 : 4], At(pitch, f, .22f), time, motifColor);
+                    Dashed(p, At(pitch, f, .22f), _pos[9], time, motifColor);
                     break;
                 }
                 case "direct":      // длинный заброс от вратаря на нападающего
                 {
-                    float t = Pr(time, .45f);
+                    float t = Cycle(time, .45f);
                     ball = Vector2.Lerp(_pos[0], _pos[9], t);
-                    Dashed(p, _pos[0], _pos[9], time * 2f, tac);
+                    Dashed(p, _pos[0], _pos[9], time * 2f, motifColor);
                     break;
                 }
                 default:
                     ball = At(pitch, 0.5f + Mathf.Sin(time * 0.9f) * 0.2f, 0.5f + Mathf.Sin(time * 1.3f) * 0.12f);
-                    Dashed(p, _pos[6], _pos[9], time * .6f, new Color(tac.r, tac.g, tac.b, .45f));
+                    Dashed(p, _pos[6], _pos[9], time * .6f, new Color(motifColor.r, motifColor.g, motifColor.b, .45f));
                     break;
             }
 

@@ -108,12 +108,12 @@ namespace EVTATRO.Client.UI
                 // placeholder, and an unknown id leaves its slot blank.
                 if (slot < _subs.Count)
                 {
-                    var row = Member(_subs[slot]);
-                    if (row != null)
+                    var member = Member(_subs[slot]);
+                    if (member != null)
                     {
-                        var token = BuildToken(row);
+                        var token = BuildToken(member);
                         token.AddToClassList("tok-static");   // bench tokens do not breathe
-                        AttachDrag(token, row.accountId);
+                        AttachDrag(token, member.accountId);
                         box.Add(token);
                         box.AddToClassList("bench-slot-filled");
                     }

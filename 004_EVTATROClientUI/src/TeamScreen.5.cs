@@ -436,12 +436,12 @@ namespace EVTATRO.Client.UI
             var tags = TeamUi.Div("tm-row");
             tags.Add(TeamUi.Chip2(t.shortName.ToUpperInvariant(), true));
             tags.Add(TeamUi.Chip2("OVR " + t.teamOverall, false));
-            var ltop = _data.leagues.FirstOrDefault(l => l.key == t.league);
-            if (ltop != null)
+            var league = _data.leagues.FirstOrDefault(l => l.key == t.league);
+            if (league != null)
             {
                 var leagueEl = TeamUi.Div("tm-league");
-                leagueEl.Add(NationPicker.FlagElement(ltop.flag, "flag-sm"));
-                leagueEl.Add(TeamUi.Text(ltop.@short, "tm-league-text"));
+                leagueEl.Add(NationPicker.FlagElement(league.flag, "flag-sm"));
+                leagueEl.Add(TeamUi.Text(league.@short, "tm-league-text"));
                 tags.Add(leagueEl);
             }
             info.Add(tags);

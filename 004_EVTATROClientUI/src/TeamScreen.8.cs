@@ -16,7 +16,7 @@ namespace EVTATRO.Client.UI
 
         private struct Counts { public int Gk, Def, Mid, Fwd; }
 
-        private async Awaitable Populate(string teamId)
+        private async Awaitable LoadTeamPageAsync(string teamId)
         {
             // Each call claims a fresh token, so a reply arriving after a newer open (or a close)
             // sees a mismatch and is dropped rather than pushing a stale page.

@@ -112,8 +112,8 @@ namespace EVTATRO.Client.UI
                 return;
             }
 
-            // The load is started and not awaited; its errors are handled inside Populate.
-            _ = Populate(teamId);
+            // The load is started and not awaited; its errors are handled inside LoadTeamPageAsync.
+            _ = LoadTeamPageAsync(teamId);
         }
 
         /// <summary>Detail page for a team, organised in tabs: a common header (captain, overall,
@@ -147,7 +147,7 @@ namespace EVTATRO.Client.UI
                 actions));
 
             var tabsRow = TeamUi.Div("tm-tabs");
-            var pageHost = TeamUi.Div("tm-tab-host");
+            var tabHost = TeamUi.Div("tm-tab-host");
             // All four tabs are built up front, so the locker load starts even if that tab is
             // never opened.
             var views = new Dictionary<string, VisualElement>
@@ -186,11 +186,11 @@ namespace EVTATRO.Client.UI
                 tabsRow.Add(btn);
 
                 views[k].AddToClassList("tm-tab-view");
-                pageHost.Add(views[k]);
+                tabHost.Add(views[k]);
             }
 
             page.Add(tabsRow);
-            page.Add(pageHost);
+            page.Add(tabHost);
             // Select plays the click sound, so opening the page also plays it once.
             Select("details");
             #endregion
@@ -285,7 +285,7 @@ namespace EVTATRO.Client.UI
         /// matchday squad list (starting XI + substitutes).</summary>
         private VisualElement BuildTeamPageLineup(TeamDto t)
         {
-            var layoutTab = TeamUi.Div("ln-root");
+            var lineupTab = TeamUi.Div("ln-root");
             // A seeded club's players have no account (an empty id each), so ids are grouped first.
             var byId = t.members.GroupBy(m => m.accountId).ToDictionary(g => g.Key, g => g.First());
 
@@ -382,7 +382,7 @@ namespace EVTATRO.Client.UI
                 pitchCard.Add(TeamUi.Text("This team has not set a lineup yet.", "ln-hint"));
             }
 
-            layoutTab.Add(pitchCard);
+            lineupTab.Add(pitchCard);
 
             var listCard = TeamUi.Div("card", "ln-table-card", "ln-list-card");
             listCard.Add(TeamUi.Text("MATCHDAY SQUAD", "card-label"));
@@ -416,9 +416,9 @@ namespace EVTATRO.Client.UI
 
             listScroll.Add(listRoot);
             listCard.Add(listScroll);
-            layoutTab.Add(listCard);
+            lineupTab.Add(listCard);
 
-            return layoutTab;
+            return lineupTab;
         }
 
         /// <summary>The <c>Tactics</c> tab: read-only display of the team's tactic (falls back to the

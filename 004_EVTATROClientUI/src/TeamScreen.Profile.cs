@@ -167,9 +167,9 @@ namespace EVTATRO.Client.UI
             var stats = TeamUi.Scroll("attr-stats");
             if (hasStats)
             {
-                var maxPanel = new StatsPanel(_data);
-                maxPanel.SetValues(p.stats, pos.maxStats);
-                stats.Add(maxPanel);
+                var statsPanel = new StatsPanel(_data);
+                statsPanel.SetValues(p.stats, pos.maxStats);
+                stats.Add(statsPanel);
             }
             attrBody.Add(stats);
 
@@ -194,27 +194,27 @@ namespace EVTATRO.Client.UI
             radarWrap.Add(proficiency);
 
             var pfSwitch = TeamUi.Div("pf-switch");
-            var swA = new Button { text = "ATTRIBUTE WEB" };
-            var swB = new Button { text = "PROFICIENCY" };
-            swA.AddToClassList("pf-switch-btn");
-            swA.AddToClassList("pf-switch-on");
-            swB.AddToClassList("pf-switch-btn");
-            swA.clicked += () =>
+            var webButton = new Button { text = "ATTRIBUTE WEB" };
+            var proficiencyButton = new Button { text = "PROFICIENCY" };
+            webButton.AddToClassList("pf-switch-btn");
+            webButton.AddToClassList("pf-switch-on");
+            proficiencyButton.AddToClassList("pf-switch-btn");
+            webButton.clicked += () =>
             {
-                swA.AddToClassList("pf-switch-on");
-                swB.RemoveFromClassList("pf-switch-on");
+                webButton.AddToClassList("pf-switch-on");
+                proficiencyButton.RemoveFromClassList("pf-switch-on");
                 radar.style.display = DisplayStyle.Flex;
                 proficiency.style.display = DisplayStyle.None;
             };
-            swB.clicked += () =>
+            proficiencyButton.clicked += () =>
             {
-                swB.AddToClassList("pf-switch-on");
-                swA.RemoveFromClassList("pf-switch-on");
+                proficiencyButton.AddToClassList("pf-switch-on");
+                webButton.RemoveFromClassList("pf-switch-on");
                 radar.style.display = DisplayStyle.None;
                 proficiency.style.display = DisplayStyle.Flex;
             };
-            pfSwitch.Add(swA);
-            pfSwitch.Add(swB);
+            pfSwitch.Add(webButton);
+            pfSwitch.Add(proficiencyButton);
             radarHost.Add(pfSwitch);
             radarHost.Add(radarWrap);
             attrBody.Add(radarHost);

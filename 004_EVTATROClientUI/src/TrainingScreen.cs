@@ -973,11 +973,11 @@ namespace EVTATRO.Client.UI
             chips.Add(PvChip("DURATION", r.totalMinutes + " min", "#8B9DC0"));
             foreach (ConditionChangeDto c in r.condition)
             {
-                string hex = "#00E676";
-                string neg = "#FF9F43";
+                string goodHex = "#00E676";
+                string badHex = "#FF9F43";
                 // For Fatigue and Stress a drop is good; for every other condition a rise is good.
                 bool good = (c.name == "Fatigue" || c.name == "Stress") ? c.delta <= 0f : c.delta >= 0f;
-                chips.Add(PvChip(c.name.ToUpperInvariant(), (c.delta >= 0 ? "+" : "") + c.delta.ToString("0.0"), good ? hex : neg));
+                chips.Add(PvChip(c.name.ToUpperInvariant(), (c.delta >= 0 ? "+" : "") + c.delta.ToString("0.0"), good ? goodHex : badHex));
             }
             _preview.Add(chips);
             if (r.injuryChance > 0.0005f)

@@ -51,8 +51,8 @@ namespace EVTATRO.Client.UI
             }
 
             // Base and stem, dimmer so the cup itself reads first.
-            var laurel = new Color(_color.r * 0.62f, _color.g * 0.62f, _color.b * 0.62f);
-            p.fillColor = laurel;
+            var dimColor = new Color(_color.r * 0.62f, _color.g * 0.62f, _color.b * 0.62f);
+            p.fillColor = dimColor;
             Box(p, c.x - 20f * unit, c.y + 34f * unit, 40f * unit, 8f * unit);   // base
             Box(p, c.x - 7f * unit, c.y + 18f * unit, 14f * unit, 17f * unit);   // stem
             // Handles.

@@ -109,9 +109,9 @@ namespace EVTATRO.Client.UI
             var cur = new Label(current.ToString());
             cur.AddToClassList("sum-num");
             cur.style.color = color;
-            var max2 = new Label("/ " + max);
-            max2.AddToClassList("sum-max");
-            nums.Add(cur); nums.Add(max2);
+            var maxLabel = new Label("/ " + max);
+            maxLabel.AddToClassList("sum-max");
+            nums.Add(cur); nums.Add(maxLabel);
             head.Add(name); head.Add(nums);
             block.Add(head);
 

@@ -1241,21 +1241,21 @@ namespace EVTATRO.Client.UI
                 return;
             }
 
-            ApiResult<WcHistoryDto> hr2 = await _game.GetWcHistoryAsync();
-            if (req != _req || !hr2.Ok || _tab != "history")
+            ApiResult<WcHistoryDto> historyResult = await _game.GetWcHistoryAsync();
+            if (req != _req || !historyResult.Ok || _tab != "history")
             {
                 return;
             }
 
-            var scroll2 = TeamUi.Scroll("wc-scroll");
+            var editionScroll = TeamUi.Scroll("wc-scroll");
             // The empty message shows when no edition has finished or played a match; those same
             // editions are skipped by the loop below.
-            if (hr2.Data.editions.Length == 0 || hr2.Data.editions.All(x => !x.finished && x.matches == 0))
+            if (historyResult.Data.editions.Length == 0 || historyResult.Data.editions.All(x => !x.finished && x.matches == 0))
             {
-                scroll2.Add(TeamUi.Text("No World Cup has been played yet. The first one starts in season 2.", "hint"));
+                editionScroll.Add(TeamUi.Text("No World Cup has been played yet. The first one starts in season 2.", "hint"));
             }
 
-            foreach (WcEditionDto e in hr2.Data.editions.Where(x => x.finished || x.matches > 0))
+            foreach (WcEditionDto e in historyResult.Data.editions.Where(x => x.finished || x.matches > 0))
             {
                 var card = TeamUi.Div("card", "wc-edition");
                 var head = TeamUi.Div("wc-edition-head");
@@ -1325,10 +1325,10 @@ namespace EVTATRO.Client.UI
 
                 grid.Add(facts);
                 card.Add(grid);
-                scroll2.Add(card);
+                editionScroll.Add(card);
             }
 
-            _body.Add(scroll2);
+            _body.Add(editionScroll);
         }
 
         private async Awaitable RenderNationsAsync(int req)
