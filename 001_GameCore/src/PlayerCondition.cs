@@ -80,7 +80,7 @@ namespace Game.Core
             // Exactly 90 is Fully Fit. The starting 80 fitness points map to Match Ready, matching
             // StartFitness.
             if (p >= 90f) return FitnessFullyFit;
-            if (p >= StartMoralePoints) return FitnessMatchReady;
+            if (p >= 70f) return FitnessMatchReady;
             if (p >= 50f) return FitnessManaging;
             if (p >= 30f) return FitnessAtRisk;
             return FitnessCompromised;

@@ -385,7 +385,7 @@ namespace EVTATRO.Client.UI
     {
       SwitchTab(startOnLogin);
       OpenModal(_modalAuth);
-      var focus = startOnLogin ? _loginId as TextField : _regUser;
+      var focus = startOnLogin ? _loginId : _regUser;
       _root.schedule.Execute(() => focus.Focus()).ExecuteLater(120);
     }
 

@@ -313,10 +313,9 @@ namespace EVTATRO.Client.UI
                 if (!ch.mine && !ch.canAccept && !string.IsNullOrEmpty(ch.reason)) row.tooltip = ch.reason;
 
                 row.AddToClassList("ar-in");
-                VisualElement rr = row;
                 // Each row is staggered by 50 ms. For example, the 3rd row drops its "ar-in" class
                 // at 30 + 50·2 = 130 ms.
-                rr.schedule.Execute(() => rr.RemoveFromClassList("ar-in")).ExecuteLater(30 + 50 * delay++);
+                row.schedule.Execute(() => row.RemoveFromClassList("ar-in")).ExecuteLater(30 + 50 * delay++);
 
                 _boardList.Add(row);
             }
@@ -585,8 +584,7 @@ namespace EVTATRO.Client.UI
                 row.Add(side);
 
                 row.AddToClassList("ar-in");
-                VisualElement rr = row;
-                rr.schedule.Execute(() => rr.RemoveFromClassList("ar-in")).ExecuteLater(30 + 50 * delay++);
+                row.schedule.Execute(() => row.RemoveFromClassList("ar-in")).ExecuteLater(30 + 50 * delay++);
                 list.Add(row);
             }
             if (ms.Length == 0) list.Add(Text(empty, "hint"));
@@ -839,8 +837,7 @@ namespace EVTATRO.Client.UI
                     row.RegisterCallback<PointerDownEvent>(_ => OpenMatchRequested?.Invoke(id));
 
                 row.AddToClassList("ar-in");
-                VisualElement rr = row;
-                rr.schedule.Execute(() => rr.RemoveFromClassList("ar-in")).ExecuteLater(30 + 70 * delay++);
+                row.schedule.Execute(() => row.RemoveFromClassList("ar-in")).ExecuteLater(30 + 70 * delay++);
                 card.Add(row);
             }
             return card;

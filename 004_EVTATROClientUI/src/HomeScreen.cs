@@ -141,8 +141,8 @@ namespace EVTATRO.Client.UI
             var pos = _data.positions.FirstOrDefault(p => p.code == c.position);
             Color group = pos != null ? Palette.GroupColor(pos.group) : Palette.Accent;
             var display = string.IsNullOrWhiteSpace(c.nickname) ? c.name : c.nickname;
-            ((TextElement)UiUtil.Req<Label>(_root, "home-title")).text = $"WELCOME BACK, {display.ToUpperInvariant()}";
-            ((TextElement)_sub).text = System.DateTime.Now.ToString("dddd d MMMM", CultureInfo.InvariantCulture).ToUpperInvariant();
+            UiUtil.Req<Label>(_root, "home-title").text = $"WELCOME BACK, {display.ToUpperInvariant()}";
+            _sub.text = System.DateTime.Now.ToString("dddd d MMMM", CultureInfo.InvariantCulture).ToUpperInvariant();
 
             var avatar = UiUtil.Req<VisualElement>(_root, "home-avatar");
             avatar.Add(new PitchBackdrop());
@@ -158,10 +158,10 @@ namespace EVTATRO.Client.UI
             LookStage.Apply(avatar, c.look);
 
             var posLabel = UiUtil.Req<Label>(_root, "home-pos");
-            ((TextElement)posLabel).text = c.position + "  " + (pos != null ? pos.name.ToUpperInvariant() : "");
+            posLabel.text = c.position + "  " + (pos != null ? pos.name.ToUpperInvariant() : "");
             posLabel.style.backgroundColor = group;
-            ((TextElement)UiUtil.Req<Label>(_root, "home-name")).text = c.name;
-            ((TextElement)UiUtil.Req<Label>(_root, "home-nick")).text = string.IsNullOrWhiteSpace(c.nickname) ? " " : "\"" + c.nickname + "\"";
+            UiUtil.Req<Label>(_root, "home-name").text = c.name;
+            UiUtil.Req<Label>(_root, "home-nick").text = string.IsNullOrWhiteSpace(c.nickname) ? " " : "\"" + c.nickname + "\"";
 
             RefreshPlayer(c);
         }
@@ -170,17 +170,17 @@ namespace EVTATRO.Client.UI
         {
             if (c == null) return;
             _character = c;
-            ((TextElement)_ovrNum).text = c.overall.ToString();
+            _ovrNum.text = c.overall.ToString();
             var pos = _data.positions.FirstOrDefault(p => p.code == c.position);
             if (pos != null)
             {
                 var posLabel = UiUtil.Req<Label>(_root, "home-pos");
-                ((TextElement)posLabel).text = c.position + "  " + pos.name.ToUpperInvariant();
+                posLabel.text = c.position + "  " + pos.name.ToUpperInvariant();
                 posLabel.style.backgroundColor = Palette.GroupColor(pos.group);
             }
-            ((TextElement)_ovrMax).text = "/ " + c.maxOverall;
+            _ovrMax.text = "/ " + c.maxOverall;
 
-            if (_formValue != null) ((TextElement)_formValue).text = c.form.ToString("0.0") + " / 10";
+            if (_formValue != null) _formValue.text = c.form.ToString("0.0") + " / 10";
 
             _cond.Clear();
             // Unrecognised morale or fitness values show as "high" and "match_ready" instead of
@@ -363,26 +363,26 @@ namespace EVTATRO.Client.UI
 
             if (st == null)
             {
-                ((TextElement)_trainStatus).text = "LOADING";
-                ((TextElement)_trainText).text = "Checking your sessions...";
+                _trainStatus.text = "LOADING";
+                _trainText.text = "Checking your sessions...";
             }
             else if (running)
             {
-                ((TextElement)_trainStatus).text = "IN PROGRESS";
-                ((TextElement)_trainText).text = "Session " + used + " of " + max + " is running. It keeps going even if you log out.";
+                _trainStatus.text = "IN PROGRESS";
+                _trainText.text = "Session " + used + " of " + max + " is running. It keeps going even if you log out.";
             }
             else if (used >= max)
             {
-                ((TextElement)_trainStatus).text = "DONE FOR TODAY";
-                ((TextElement)_trainText).text = "All " + max + " sessions are used. Rest up: recovery happens overnight.";
+                _trainStatus.text = "DONE FOR TODAY";
+                _trainText.text = "All " + max + " sessions are used. Rest up: recovery happens overnight.";
             }
             else
             {
-                ((TextElement)_trainStatus).text = "READY";
-                ((TextElement)_trainText).text = (max - used) + " of " + max + " sessions left today. " +
+                _trainStatus.text = "READY";
+                _trainText.text = (max - used) + " of " + max + " sessions left today. " +
                     (st.injuryDays > 0 ? "You are injured: choose a recovery regime." : "Pick your modules and train.");
             }
-            ((TextElement)_goTraining).text = running ? "WATCH SESSION" : (used >= max ? "OPEN TRAINING" : "START TRAINING");
+            _goTraining.text = running ? "WATCH SESSION" : (used >= max ? "OPEN TRAINING" : "START TRAINING");
         }
 
         /// <summary>
@@ -401,23 +401,23 @@ namespace EVTATRO.Client.UI
             if (_countdown != null && _next != null && DateTime.TryParse(_next.kickoffAt, null, DateTimeStyles.RoundtripKind, out var ko))
             {
                 var diff = ko.ToUniversalTime() - Now;
-                if (_next.status == "live") ((TextElement)_countdown).text = "LIVE  " + _next.clock;
-                else if (diff.TotalSeconds <= 0) ((TextElement)_countdown).text = "STARTING...";
-                else ((TextElement)_countdown).text = Span(diff);
+                if (_next.status == "live") _countdown.text = "LIVE  " + _next.clock;
+                else if (diff.TotalSeconds <= 0) _countdown.text = "STARTING...";
+                else _countdown.text = Span(diff);
             }
             // Season or break countdown.
             if (_season != null && _season.notStarted
                 && DateTime.TryParse(_season.seasonStartsAt, null, DateTimeStyles.RoundtripKind, out var st))
             {
                 var diff = st.ToUniversalTime() - Now;
-                ((TextElement)_seasonLeft).text = "Season " + _season.seasonNo + " starts in " + (diff.TotalSeconds <= 0 ? "a moment" : Span(diff));
+                _seasonLeft.text = "Season " + _season.seasonNo + " starts in " + (diff.TotalSeconds <= 0 ? "a moment" : Span(diff));
             }
             else if (_season != null && DateTime.TryParse(_season.phaseEndsAt, null, DateTimeStyles.RoundtripKind, out var en))
             {
                 var diff = en.ToUniversalTime() - Now;
                 string tail = diff.TotalSeconds <= 0 ? "ending now" : Span(diff);
                 string prefix = _season.phase == "break" ? "Next season starts in " : "Season ends in ";
-                ((TextElement)_seasonLeft).text = prefix + tail;
+                _seasonLeft.text = prefix + tail;
             }
             // Training clock.
             if (_state == null || !Has(_state.running)) return;
@@ -432,7 +432,7 @@ namespace EVTATRO.Client.UI
             // Whole minutes and seconds of what is left. For example, 125.7 s reads "02:05 left".
             int minutes = (int)left / 60;
             int seconds = (int)left % 60;
-            ((TextElement)_trainTimer).text = minutes.ToString("00") + ":" + seconds.ToString("00") + " left";
+            _trainTimer.text = minutes.ToString("00") + ":" + seconds.ToString("00") + " left";
             // At the end of a session a refresh pulls the new state. While it is in flight,
             // _loading turns away the further calls that later ticks make.
             if (left <= 0 && _visible) RefreshAsync();
@@ -795,8 +795,7 @@ namespace EVTATRO.Client.UI
         {
             var row = UI.TeamUi.Div("kv-row");
             row.Add(UI.TeamUi.Text(k, "kv-key"));
-            var val = UI.TeamUi.Text(v, "kv-val");
-            row.Add(val);
+            row.Add(UI.TeamUi.Text(v, "kv-val"));
             _seasonKv.Add(row);
         }
 

@@ -300,7 +300,7 @@ namespace EVTATRO.Client.UI
 
         // Film clock: negative during the logo scenes, past FilmLen on the
         // title card.
-        private float F => _title ? FilmLen + _titleT : _t - 9.4f;
+        private float F => _title ? FilmLen + _titleT : _t - EndStudio;
 
         /// <summary>
         /// One tick: advance the clocks, fire due sound cues, update element styles, then repaint.

@@ -282,8 +282,7 @@ namespace EVTATRO.Client.UI
 
                 if (s.status == "active")
                 {
-                    var tag = Text("ACTIVE", "chip", "chip-accent", "lk-active");
-                    row.Add(tag);
+                    row.Add(Text("ACTIVE", "chip", "chip-accent", "lk-active"));
                 }
                 else
                 {
@@ -296,8 +295,7 @@ namespace EVTATRO.Client.UI
                 row.AddToClassList("lk-in");
                 // Each iteration captures its own row, so every scheduled callback clears the
                 // class on its own element.
-                var rowRef = row;
-                rowRef.schedule.Execute(() => rowRef.RemoveFromClassList("lk-in"))
+                row.schedule.Execute(() => row.RemoveFromClassList("lk-in"))
                     .ExecuteLater(30 + anim * 60);
                 anim++;
                 _styles.Add(row);

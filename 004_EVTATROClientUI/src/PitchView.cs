@@ -147,13 +147,13 @@ namespace EVTATRO.Client.UI
         /// Per-slot bit flags: bit 2 hides the slot, and bits 1, 4, 8 and 16 add a ring, a red dot,
         /// a yellow mark and a motion trail in DrawActors.
         /// </summary>
-        readonly int[] _flags = new int[22];
+        readonly int[] _flags = new int[Slots];
         /// <summary>
         /// Player id occupying each slot; it is used to look up shirt numbers and to find the
         /// scorer.
         /// </summary>
-        readonly int[] _slotPart = new int[22];
-        readonly Label[] _labels = new Label[22];
+        readonly int[] _slotPart = new int[Slots];
+        readonly Label[] _labels = new Label[Slots];
         readonly Label _youLabel, _refLabel;
         bool _hasData;
         float _lastFrame;
@@ -567,8 +567,7 @@ namespace EVTATRO.Client.UI
         {
             float t = Time.realtimeSinceStartup - _celebT0;
             if (_celebTeam < 0 || t > CelebLen || (s < 11 ? 0 : 1) != _celebTeam || t < 0.7f) return 0f;
-            float a = Mathf.Abs(Mathf.Sin(Time.realtimeSinceStartup * 9f + s)) * 5f;
-            return a;
+            return Mathf.Abs(Mathf.Sin(Time.realtimeSinceStartup * 9f + s)) * 5f;
         }
 
         /// <summary>
@@ -635,7 +634,7 @@ namespace EVTATRO.Client.UI
                 }
             }
             // Seat pitch in pixels, 0.8 of a metre, bounded below by 5 px.
-            float seg = Mathf.Clamp(f.scale * .8f, 5f, CelebLen);
+            float seg = Mathf.Clamp(f.scale * .8f, 5f, 7.5f);
             // room between pitch and panel edge decides how many rows fit on each side
             float vSideGap = y0 - contentRect.yMin - gap, vOtherGap = contentRect.yMax - y1 - gap;
             float endGapL = x0 - contentRect.xMin - gap, endGapR = contentRect.xMax - x1 - gap;
@@ -756,7 +755,7 @@ namespace EVTATRO.Client.UI
                         p.MoveTo(new Vector2(x - 3f, y));
                         p.LineTo(new Vector2(x + 8f + sw, y + 1.2f));
                         p.LineTo(new Vector2(x + 7f + sw, y + 4.4f));
-                        p.LineTo(new Vector2(x - 3f, y + WalkM));
+                        p.LineTo(new Vector2(x - 3f, y + 3.4f));
                         p.ClosePath();
                     }
                     p.Fill();

@@ -47,9 +47,8 @@ namespace EVTATRO.Client.UI
 
         VisualElement NewBand()
         {
-            var e = new VisualElement { pickingMode = PickingMode.Ignore,
+            return new VisualElement { pickingMode = PickingMode.Ignore,
                 style = { position = Position.Absolute, unityBackgroundScaleMode = ScaleMode.StretchToFill } };
-            return e;
         }
 
         public bool Set(in AvatarAppearance a)

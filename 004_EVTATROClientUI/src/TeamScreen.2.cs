@@ -273,7 +273,7 @@ namespace EVTATRO.Client.UI
             // The divisor is clamped to at least 1, so a zero or negative maxPlayers cannot divide
             // by zero. The ratio is clamped to 0..1, so an over-full squad fills the bar without
             // overflowing it. For example, 18 of 22 gives about 81.8%, and 25 of 22 gives 100%.
-            _dtCountFill.style.width = Length.Percent(Mathf.Clamp01((float)t.members.Length / (float)Math.Max(1, t.maxPlayers)) * 100f);
+            _dtCountFill.style.width = Length.Percent(Mathf.Clamp01((float)t.members.Length / Math.Max(1, t.maxPlayers)) * 100f);
 
             _dtLeaders.Clear();
             TeamMemberDto cap = t.members.FirstOrDefault(delegate (TeamMemberDto m) { return m.accountId == t.captainId; });

@@ -354,7 +354,7 @@ namespace EVTATRO.Client.UI
                         _starters.Add(new LineupSlotDto { accountId = s.accountId, x = s.x, y = s.y });
             if (team.lineup.subs != null)
                 foreach (var s in team.lineup.subs)
-                    if (members.Contains(s) && _subs.Count < 5) _subs.Add(s);
+                    if (members.Contains(s) && _subs.Count < MaxSubs) _subs.Add(s);
         }
 
         /// <summary>Refresh from server state, but never while the captain has unsaved edits.</summary>

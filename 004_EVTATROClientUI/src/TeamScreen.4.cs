@@ -101,7 +101,7 @@ namespace EVTATRO.Client.UI
         private void RenderBench()
         {
             _lnBench.Clear();
-            for (int slot = 0; slot < 5; slot++)
+            for (int slot = 0; slot < MaxSubs; slot++)
             {
                 var box = TeamUi.Div("bench-slot");
                 // Always five slots are drawn; slots past the subs list show a numbered empty
@@ -153,7 +153,7 @@ namespace EVTATRO.Client.UI
             Counts n = CountLines();
             // Checks run in order and only the first problem is reported, so the hint names one
             // fix at a time.
-            if (_starters.Count < 7) return "Place at least 7 players.";
+            if (_starters.Count < MinStarters) return "Place at least 7 players.";
             if (_starters.Count > MaxStarters) return "At most " + MaxStarters + " starters.";
             // Exactly one goalkeeper: zero and two are both refused.
             if (n.Gk != 1) return "You need exactly 1 goalkeeper.";
@@ -172,7 +172,7 @@ namespace EVTATRO.Client.UI
             _lnReq.Add(ReqChip("DEF", n.Def, need: 3, exact: false));
             _lnReq.Add(ReqChip("MID", n.Mid, need: 2, exact: false));
             _lnReq.Add(ReqChip("FWD", n.Fwd, need: 1, exact: false));
-            _lnReq.Add(ReqChip("TOTAL", _starters.Count, need: 7, exact: false, max: MaxStarters));
+            _lnReq.Add(ReqChip("TOTAL", _starters.Count, need: MinStarters, exact: false, max: MaxStarters));
 
             _lnFormation.text = _starters.Count == 0
                 ? "-"
@@ -405,7 +405,7 @@ namespace EVTATRO.Client.UI
                 // The bench is capped at 5, so a full bench refuses one more instead of
                 // silently dropping it. Dragging a substitute on to the bench is a move,
                 // not a third entry.
-                if (!_subs.Contains(id) && _subs.Count >= 5)
+                if (!_subs.Contains(id) && _subs.Count >= MaxSubs)
                 {
                     Toast("The bench holds at most 5 substitutes.");
                     RenderLineup(false);
@@ -476,7 +476,7 @@ namespace EVTATRO.Client.UI
             // The bench gets the five highest-rated fit members left over; injured members are
             // neither starters nor subs.
             foreach (TeamMemberDto s in members.Where(m => !used.Contains(m.accountId))
-                         .OrderByDescending(m => m.overall).Take(5))
+                         .OrderByDescending(m => m.overall).Take(MaxSubs))
                 _subs.Add(s.accountId);
             MarkDirty();
         }

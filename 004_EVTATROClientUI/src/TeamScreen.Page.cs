@@ -351,7 +351,7 @@ namespace EVTATRO.Client.UI
             string[] subs = hasLine && ln.subs != null ? ln.subs : Array.Empty<string>();
             // The bench always shows five slots; subs beyond the fifth are not drawn here but
             // still appear in the matchday squad list below.
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < MaxSubs; i++)
             {
                 var slot = TeamUi.Div("bench-slot");
                 // A sub id with no matching member leaves its slot empty and numbered, the same as

@@ -44,7 +44,7 @@ namespace EVTATRO.Client.UI
             stage.Add(new HudBrackets());
             LookStage.Apply(stage, p.look);
             var posBadge = TeamUi.Text(p.position, "corner-badge", "corner-left");
-            posBadge.style.backgroundColor = (StyleColor)GroupColorOf(p.position);
+            posBadge.style.backgroundColor = GroupColorOf(p.position);
             stage.Add(posBadge);
             var ovrBadge = TeamUi.Div("corner-badge", "corner-right", "overall-corner");
             ovrBadge.Add(TeamUi.Text(p.overall.ToString(), "corner-overall"));
@@ -324,7 +324,7 @@ namespace EVTATRO.Client.UI
             var pos = PositionOf(p.position);
             var posBadge = TeamUi.Text(p.position + (pos != null ? "  " + pos.name.ToUpperInvariant() : ""),
                                        "tm-pos", "pf-pos");
-            posBadge.style.backgroundColor = (StyleColor)GroupColorOf(p.position);
+            posBadge.style.backgroundColor = GroupColorOf(p.position);
             chips.Add(posBadge);
             var league = TeamUi.Div("tm-league");
             league.Add(NationPicker.FlagElement(p.nationality, "flag-sm"));
