@@ -1,4 +1,4 @@
-// Character creation (jobs D1-D5) through the UI against the game-server stand-in.
+// Character creation through the UI against the game-server stand-in.
 using GameServer;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;

@@ -1,4 +1,4 @@
-// Seasons, World Cup, Arena and leaderboards (jobs L1-L5, O1-O3, O5-O9, P1-P8, Q1) through the UI
+// Seasons, World Cup, Arena and leaderboards through the UI
 // against the game-server stand-in.
 using System;
 using System.Linq;

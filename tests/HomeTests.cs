@@ -1,4 +1,4 @@
-// The dashboard shell, Home and My Player (jobs E1-E5, F1-F3, G1) through the UI against the
+// The dashboard shell, Home and My Player through the UI against the
 // game-server stand-in.
 using System;
 using GameServer;

@@ -1,4 +1,4 @@
-// Messages (jobs I1-I4): read and filter mail, reply, friends and their chat, write an email, through
+// Messages: read and filter mail, reply, friends and their chat, write an email, through
 // the UI against the game-server stand-in.
 using System;
 using GameServer;

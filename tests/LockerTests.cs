@@ -1,4 +1,4 @@
-// The player locker (jobs R1-R10), the player guide (S1) and the public calls no screen makes (W),
+// The player locker, the player guide and the public calls no screen makes,
 // through the UI against the game-server stand-in.
 using System;
 using System.Linq;

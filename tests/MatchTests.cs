@@ -1,4 +1,4 @@
-// Match viewing and the sandbox (jobs M1-M5, the match sounds) through the UI against the
+// Match viewing and the sandbox through the UI against the
 // game-server stand-in.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// The landing, settings and session (jobs A1, A5-A8, B1-B2, C1-C2): server status, help, settings,
+// The landing, settings and session: server status, help, settings,
 // Discord, quit, logging out, a session the server ends and the player slots, through the UI against
 // the game-server stand-in.
 using EVTATRO.Client.Audio;

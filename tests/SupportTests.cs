@@ -1,4 +1,4 @@
-// Support tickets and help (jobs U1-U4) and the Society forum (T1-T4), through the UI against the
+// Support tickets and help and the Society forum, through the UI against the
 // game-server stand-in.
 using System;
 using System.Linq;

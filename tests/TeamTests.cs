@@ -1,4 +1,4 @@
-// Teams, profiles and team pages (jobs J1-J16, K1-K3, O4) through the UI against the game-server stand-in.
+// Teams, profiles and team pages through the UI against the game-server stand-in.
 using System;
 using System.Globalization;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Training (jobs H1-H4): plan a session by click and drag, its preview, a session running to its end
+// Training: plan a session by click and drag, its preview, a session running to its end
 // with the report in the inbox, the dev day advance, and the injured-only-recovery rule, through the UI
 // against the game-server stand-in.
 using System.Linq;

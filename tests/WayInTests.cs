@@ -1,4 +1,4 @@
-// The way in (jobs A2-A4): log in, register with an access code, reset a password, through the UI
+// The way in: log in, register with an access code, reset a password, through the UI
 // against the game-server stand-in.
 using System.Linq;
 using GameServer;

@@ -25,18 +25,18 @@ namespace EVTATRO.Client.Net
     }
 
     /// <summary>
-    /// The game client's (only) network surface (M4): UnityWebRequest + JsonUtility
-    /// (guide §12 — no HttpClient/Newtonsoft on this target), Awaitable throughout.
-    /// The server URL is hardcoded below (M15 – no setup screen, no config UI).
+    /// The game client's (only) network surface: UnityWebRequest + JsonUtility
+    /// (no HttpClient/Newtonsoft on this target), Awaitable throughout.
+    /// The server URL is hardcoded below (no setup screen, no config UI).
     /// </summary>
     public sealed class ApiClient
     {
-        /// <summary>Reserved error code for "server disconnected" (§7 rule 1).</summary>
+        /// <summary>Reserved error code for "server disconnected".</summary>
         public const string NetworkError = "network_error";
         public const string ServerConfigKey = "evtatro.server.url";
         public const string DefaultServerUrl = "http://localhost:5000";
 
-        /// <summary>Release build target (M15).
+        /// <summary>Release build target.
         /// Change here, rebuild, done (no GUI anymore).</summary>
         public const string ReleaseServerUrl = "https://game-server.example";
 
@@ -64,12 +64,12 @@ namespace EVTATRO.Client.Net
             return _fileUrl;
         }
 
-        /// <summary>The release server (M15), unless StreamingAssets/server-url.txt names
+        /// <summary>The release server, unless StreamingAssets/server-url.txt names
         /// another; setting it has no effect.</summary>
         public static string ServerUrl
         {
             get { string file = FileUrl(); return file.Length > 0 ? file : ReleaseServerUrl; }
-            set { /* M15: hardcoded — no config UI, not persisted */ }
+            set { /* hardcoded — no config UI, not persisted */ }
         }
 
         /// <summary>JWT access token; null until you are logged in.</summary>
@@ -83,12 +83,12 @@ namespace EVTATRO.Client.Net
         /// after the refresh attempt, or the account was disabled.</summary>
         public event Action SessionExpired;
 
-        /// <summary>Connectivity state (Desktop §9.5): a call came back as a
+        /// <summary>Connectivity state: a call came back as a
         /// network error → "Server offline".</summary>
         public event Action NetworkProblem;
 
         /// <summary>The two-token rotation performer (AppState wires it to the
-        /// session store + /auth/refresh — guide §8.2: raw tokens exist only
+        /// session store + /auth/refresh — raw tokens exist only
         /// there). Returns true on a usable new access token.</summary>
         public Func<Awaitable<bool>> RefreshHandler;
 
@@ -114,7 +114,7 @@ namespace EVTATRO.Client.Net
             return _lastRefreshOk;
         }
 
-        /// <summary>Drops the session without a new request (§8.3).</summary>
+        /// <summary>Drops the session without a new request.</summary>
         internal void RaiseSessionExpired() { SessionExpired?.Invoke(); }
 
         public async Awaitable<ApiResult<TResp>> PostAsync<TResp>(string path, object body = null, bool auth = true) where TResp : class
@@ -139,7 +139,7 @@ namespace EVTATRO.Client.Net
 
         // --- Internals ------------------------------------------------------
 
-        /// <summary>Two-token rotation (guide §8.2): the preflight refreshes
+        /// <summary>Two-token rotation: the preflight refreshes
         /// proactively under 45 s of life and a 401 on an auth:true call
         /// refreshes, switches the token and retries — once. A 401 that
         /// survives this ends the session. Non-auth calls and /auth/ paths

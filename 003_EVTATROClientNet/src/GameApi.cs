@@ -9,7 +9,6 @@ namespace EVTATRO.Client.Net
     /// Thin, strongly-typed game client over <see cref="ApiClient"/> — the server's
     /// view of the player. Keeps the loaded game data and the current character it
     /// created / fetched. Check <see cref="ApiResult{T}.Ok"/> on every result.
-    /// (plan2 P2-*, 2026-07-22.)
     /// </summary>
     public sealed class GameApi
     {
@@ -39,7 +38,7 @@ namespace EVTATRO.Client.Net
         /// (/worldcup/team, /worldcup/teams). Shares this client's loaded game data.</summary>
         public GameApi ForNational() { return new GameApi(_api, "/worldcup/team", "/worldcup/teams", Data); }
 
-        // ---- World Cup — the whole competition (plan5 exp_wc_*) — /api/v1/worldcup/* ----
+        // ---- World Cup — the whole competition — /api/v1/worldcup/* ----
         public Awaitable<ApiResult<WcStateDto>> GetWcStateAsync() { return _api.GetAsync<WcStateDto>("/worldcup/state"); }
         public Awaitable<ApiResult<WcNationsDto>> GetWcNationsAsync() { return _api.GetAsync<WcNationsDto>("/worldcup/nations"); }
         /// <summary>
@@ -111,9 +110,9 @@ namespace EVTATRO.Client.Net
             return r;
         }
 
-        /// <summary>The player's selectable players (server order). plan1 Slice 9 (2026-07-28).</summary>
+        /// <summary>The player's selectable players (server order).</summary>
         public Awaitable<ApiResult<PlayersDto>> LoadPlayersAsync() { return _api.GetAsync<PlayersDto>("/players"); }
-        /// <summary>Slice 10 (2026-07-29): picking a player swaps in a new access token
+        /// <summary>Picking a player swaps in a new access token
         /// from the server. Only on success: a rejected pick changes nothing and keeps
         /// the current token and character.</summary>
         public async Awaitable<ApiResult<SelectPlayerResponse>> SelectPlayerAsync(int slot)
@@ -155,7 +154,7 @@ namespace EVTATRO.Client.Net
             return _api.PutAsync<NoContent>("/character/draft", new DraftDto { exists = true, step = step, data = data });
         }
 
-        // ---- Settings (server-stored preferences; plan2 P2-SETTINGS, 2026-07-22) --
+        // ---- Settings (server-stored preferences) --
 
         public Awaitable<ApiResult<SettingsDto>> GetSettingsAsync() { return _api.GetAsync<SettingsDto>("/settings"); }
         public Awaitable<ApiResult<NoContent>> SaveSettingsAsync(SettingsDto s) { return _api.PutAsync<NoContent>("/settings", s); }
@@ -183,17 +182,17 @@ namespace EVTATRO.Client.Net
             return r;
         }
 
-        // ---- Mailbox (2026-07-20) — plan2 P2-MAIL1 ---------------------------
+        // ---- Mailbox ---------------------------
 
         public Awaitable<ApiResult<InboxListDto>> GetInboxAsync(string search = "", string kind = "all")
             => _api.GetAsync<InboxListDto>("/inbox/?search=" + UnityEngine.Networking.UnityWebRequest.EscapeURL(search ?? "") + "&kind=" + kind);
 
-        // ---- Live season board (2026-07-20) — plan2 P2-LIVE1 -----------------
+        // ---- Live season board -----------------
         static string Esc(string s) { return UnityEngine.Networking.UnityWebRequest.EscapeURL(s ?? ""); }
         /// <summary>A team's whole season fixture list (GET /season/team/{teamId}/fixtures).</summary>
         public Awaitable<ApiResult<LiveListDto>> GetTeamSeasonFixturesAsync(string teamId) { return _api.GetAsync<LiveListDto>("/season/team/" + teamId + "/fixtures"); }
 
-        // ---- Nationality selection (2026-07-21) — plan2 P2-NAT1 -------------
+        // ---- Nationality selection -------------
         public Awaitable<ApiResult<NationCountsDto>> GetNationCountsAsync() { return _api.GetAsync<NationCountsDto>("/character/nations"); }
         /// <summary>
         /// The nation code is carried in the generic locker request's id field.
@@ -202,12 +201,11 @@ namespace EVTATRO.Client.Net
             => _api.PostAsync<ProgressionStateDto>("/locker/nationality", new LockerActionRequest { id = code });
 
         // ---- Support — FAQ/KnowledgeBase + customer service + 1:1 -----------
-        // Open UX (plan3 4.22, 2026-07-21): the FAQ LOAD works WITHOUT sign-in (it
+        // Open UX: the FAQ LOAD works WITHOUT sign-in (it
         // needs none); on failure the caller offers the log-in proposal.
         public Awaitable<ApiResult<SupportInfoDto>> GetSupportInfoAsync() { return _api.GetAsync<SupportInfoDto>("/support/info", false); }
         // The ticket routes are SIGNED-IN-ONLY, so every use site offers the log-in
-        // proposal on failure instead of assuming the player is there (plan3 4.23/4.24,
-        // 2026-07-21).
+        // proposal on failure instead of assuming the player is there.
         public Awaitable<ApiResult<TicketListDto>> GetTicketsAsync() { return _api.GetAsync<TicketListDto>("/support/tickets"); }
         public Awaitable<ApiResult<TicketDto>> GetTicketAsync(long id) { return _api.GetAsync<TicketDto>("/support/tickets/" + id); }
         public Awaitable<ApiResult<SocialResultDto>> CreateTicketAsync(string category, string subject, string body)
@@ -217,7 +215,7 @@ namespace EVTATRO.Client.Net
         public Awaitable<ApiResult<SocialResultDto>> TicketStateAsync(long id, string action)
             => _api.PostAsync<SocialResultDto>("/support/tickets/" + id + "/" + action);
 
-        // ---- Community and record actions (2026-07-22) — plan1/plan3 SOC-1 ---
+        // ---- Community and record actions ---
         public Awaitable<ApiResult<SocialSummaryDto>> GetSocialSummaryAsync() { return _api.GetAsync<SocialSummaryDto>("/social/summary"); }
         public Awaitable<ApiResult<SocialResultDto>> SendMailAsync(SendMailRequest req) { return _api.PostAsync<SocialResultDto>("/social/mail", req); }
         public Awaitable<ApiResult<WorldChatDto>> GetWorldChatAsync() { return _api.GetAsync<WorldChatDto>("/social/chat"); }
@@ -453,7 +451,7 @@ namespace EVTATRO.Client.Net
             => _api.PostAsync<StoreStateDto>("/restroom/makeup",
                 new MakeupRequest { skinTone = skin, eyeColor = eyes, hairColor = hair });
 
-        // Playing Style Locker (plan4 slice 3, 2026-07-26).
+        // Playing Style Locker.
         public Awaitable<ApiResult<PersonalityStateDto>> GetPersonalityAsync()
             => _api.GetAsync<PersonalityStateDto>("/personality");
 
@@ -472,19 +470,19 @@ namespace EVTATRO.Client.Net
         /// <summary>The player's team state; no team until they create/join one.</summary>
         public Awaitable<ApiResult<TeamStateDto>> GetTeamStateAsync() { return _api.GetAsync<TeamStateDto>(_teamBase + "/me"); }
 
-        /// <summary>Team listing (plan4, 2026-07-27) — a paginated search, not the
+        /// <summary>Team listing — a paginated search, not the
         /// whole table.</summary>
         public Awaitable<ApiResult<TeamListDto>> GetTeamsAsync(string search = "", string league = "ALL",
             string sort = "players", int limit = 60)
             => _api.GetAsync<TeamListDto>("/teams?search=" + UnityEngine.Networking.UnityWebRequest.EscapeURL(search ?? "")
                 + "&league=" + league + "&sort=" + sort + "&limit=" + limit);
 
-        /// <summary>Profile-grade view of any team (plan4 team-profile, 2026-07-27).
+        /// <summary>Profile-grade view of any team.
         /// ForNational() points this at /worldcup/teams/{code}.</summary>
         public Awaitable<ApiResult<TeamDto>> GetPublicTeamAsync(string teamId)
             => _api.GetAsync<TeamDto>(_teamsBase + "/" + teamId);
 
-        /// <summary>The squad's own activity diary (plan4, 2026-07-28).</summary>
+        /// <summary>The squad's own activity diary.</summary>
         public Awaitable<ApiResult<TeamActivityListDto>> GetTeamActivityAsync()
         { return _api.GetAsync<TeamActivityListDto>(_teamBase + "/activity"); }
 
@@ -498,11 +496,11 @@ namespace EVTATRO.Client.Net
             => _api.PostAsync<TeamStateDto>(_teamBase + "/join", new JoinTeamRequest { teamId = teamId, message = message });
 
         /// <summary>Cancels the logged-in user's pending join request to that
-        /// team (plan5, 2026-07-28).</summary>
+        /// team.</summary>
         public Awaitable<ApiResult<TeamStateDto>> CancelJoinAsync(string teamId)
             => _api.PostAsync<TeamStateDto>(_teamBase + "/join/cancel", new JoinTeamRequest { teamId = teamId, message = "" });
 
-        /// <summary>Leaves the current team (plan4, 2026-07-27).</summary>
+        /// <summary>Leaves the current team.</summary>
         public Awaitable<ApiResult<TeamStateDto>> LeaveTeamAsync() { return _api.PostAsync<TeamStateDto>(_teamBase + "/leave"); }
 
         /// <summary>Pending join requests for the player's team.</summary>
@@ -532,7 +530,7 @@ namespace EVTATRO.Client.Net
         /// <summary>Sends a message to the team chat.</summary>
         public Awaitable<ApiResult<ChatStateDto>> SendChatAsync(string text, string emote, string replyTo)
             => _api.PostAsync<ChatStateDto>(_teamBase + "/chat", new SendChatRequest { text = text ?? "", emote = emote ?? "", replyTo = replyTo ?? "" });
-        /// <summary>Reacts to one message (plan4, 2026-07-25).</summary>
+        /// <summary>Reacts to one message.</summary>
         public Awaitable<ApiResult<ChatStateDto>> ReactAsync(string messageId, string emote)
             => _api.PostAsync<ChatStateDto>(_teamBase + "/chat/react", new ReactRequest { messageId = messageId, emote = emote });
         /// <summary>
@@ -541,10 +539,10 @@ namespace EVTATRO.Client.Net
         public Awaitable<ApiResult<ChatStateDto>> BroadcastAsync(string subject, string body)
             => _api.PostAsync<ChatStateDto>(_teamBase + "/broadcast", new BroadcastRequest { subject = subject, body = body });
 
-        /// <summary>The player's own season board (plan3 4.1, 2026-07-22).</summary>
+        /// <summary>The player's own season board.</summary>
         public Awaitable<ApiResult<FixtureListDto>> GetFixturesAsync() { return _api.GetAsync<FixtureListDto>(_teamBase + "/fixtures"); }
 
-        /// <summary>Profile-grade view of another account (plan3 4.4, 2026-07-22).</summary>
+        /// <summary>Profile-grade view of another account.</summary>
         public Awaitable<ApiResult<PublicProfileDto>> GetPlayerProfileAsync(string accountId) { return _api.GetAsync<PublicProfileDto>("/players/" + accountId); }
     }
 }
