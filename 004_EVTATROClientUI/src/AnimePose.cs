@@ -8,8 +8,8 @@ namespace EVTATRO.Client.UI
     public struct AnimePose
     {
         /// <summary>
-        /// Positions are in drawing pixels with Y growing downward, so the feet stand at 452 and
-        /// the raised hands sit near 96 to 105.
+        /// Positions are in drawing pixels with Y growing downward, so the feet stand at 452, the
+        /// lowered hands sit near 96 to 105 and a cheer raises them to -500.
         /// </summary>
         public float rootX, rootY, lean, tilt;
         public Vector2 footL, footR, handL, handR; // where each limb will be moved to
