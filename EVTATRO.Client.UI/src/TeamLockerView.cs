@@ -106,10 +106,9 @@ namespace EVTATRO.Client.UI
                 VisualElement tile = tiles[i];
                 tile.AddToClassList("ss-row-in");
                 _tiles.Add(tile);
-                VisualElement t = tile;
                 // Each tile drops its entry class 30 ms plus 25 ms per position after it is added,
                 // so the tiles animate in one after another. The sixteenth tile goes at 405 ms.
-                t.schedule.Execute(() => t.RemoveFromClassList("ss-row-in")).ExecuteLater(30 + i * 25);
+                tile.schedule.Execute(() => tile.RemoveFromClassList("ss-row-in")).ExecuteLater(30 + i * 25);
             }
 
             _table.Clear();

@@ -410,8 +410,7 @@ namespace EVTATRO.Client.UI
                 var el = BuildTeamCard(list[ci]);
                 el.AddToClassList("tm-card-in");
                 grid.Add(el);
-                var riseEl = el;
-                riseEl.schedule.Execute(() => riseEl.RemoveFromClassList("tm-card-in"))
+                el.schedule.Execute(() => el.RemoveFromClassList("tm-card-in"))
                       .ExecuteLater(40 + System.Math.Min(ci, 10) * 40);
             }
             _browseList.Add(grid);

@@ -538,8 +538,7 @@ namespace EVTATRO.Client.UI
                 token.EnableInClassList("tok-in", !_lnOnPitch.Contains(slot.accountId));
                 if (!_lnOnPitch.Contains(slot.accountId))
                 {
-                    var t = token;
-                    t.schedule.Execute(() => t.RemoveFromClassList("tok-in")).ExecuteLater(30);
+                    token.schedule.Execute(() => token.RemoveFromClassList("tok-in")).ExecuteLater(30);
                 }
                 AttachDrag(token, slot.accountId);
                 _lnPitch.Add(token);

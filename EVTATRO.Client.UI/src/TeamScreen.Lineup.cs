@@ -81,10 +81,9 @@ namespace EVTATRO.Client.UI
             card.userData = m.accountId;
 
             // Every token breathes on its own schedule.
-            var pulse = token;
             // A random start of up to 1.6 s spreads the 1.7 s glow toggles so the tokens do not
             // pulse together.
-            card.schedule.Execute(() => pulse.ToggleInClassList("tc-glow"))
+            card.schedule.Execute(() => token.ToggleInClassList("tc-glow"))
                 .Every(1700).StartingIn(UnityEngine.Random.Range(0, 1600));
             return card;
         }

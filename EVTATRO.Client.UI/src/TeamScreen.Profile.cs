@@ -392,11 +392,8 @@ namespace EVTATRO.Client.UI
 
             // ---- Buttons. ----
             var buttons = TeamUi.Div("pf-buttons");
-            // The profile is captured in a local so the full-page button builds from the same data
-            // shown in this card.
-            var profile = p;
             buttons.Add(TeamUi.Btn("VIEW FULL PROFILE",
-                () => { CloseProfile(false); PushPage(BuildFullProfilePage(profile)); },
+                () => { CloseProfile(false); PushPage(BuildFullProfilePage(p)); },
                 "btn-primary", "btn-sm"));
             buttons.Add(TeamUi.Btn("CLOSE", () => CloseProfile(), "btn-ghost", "btn-sm"));
             panel.Add(buttons);

@@ -317,8 +317,7 @@ namespace EVTATRO.Client.UI
                 tags.Add(rare);
             }
             if (!string.IsNullOrEmpty(t.scope)) tags.Add(TeamUi.Chip2(t.scope.ToUpperInvariant(), false));
-            var x = TeamUi.Btn("X", close, "icon-btn", "tv-close");
-            tags.Add(x);
+            tags.Add(TeamUi.Btn("X", close, "icon-btn", "tv-close"));
             head.Add(tags);
             card.Add(head);
 

@@ -695,8 +695,7 @@ namespace EVTATRO.Client.UI
                 {
                     // Copied into a local so the vote button is tied to this nominee's account id.
                     string id = n.accountId;
-                    Button v = TeamUi.Btn(n.votedByMe ? "VOTED" : "VOTE", () => _ = VoteAsync(id), n.votedByMe ? "btn-ghost" : "btn-primary", "btn-sm", "wc-vote");
-                    row.Add(v);
+                    row.Add(TeamUi.Btn(n.votedByMe ? "VOTED" : "VOTE", () => _ = VoteAsync(id), n.votedByMe ? "btn-ghost" : "btn-primary", "btn-sm", "wc-vote"));
                 }
 
                 board.Add(row);
