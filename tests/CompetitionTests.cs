@@ -371,6 +371,22 @@ namespace EVTATRO.Tests
         }
 
         [Fact]
+        public void A_tab_still_renders_when_the_background_poll_comes_while_it_loads()
+        {
+            Open("demo", "nav-worldcup");
+            Click("HISTORY");
+            See("CHAMPION CAPTAIN");
+            Assert.True(UiDriver.Click("LOCKER ROOM"));
+            // The editions leave in the frame that asks for the locker room; its reply comes in a later one.
+            Assert.True(RunUntil(() => !UiDriver.Screen().Contains("CHAMPION CAPTAIN"), 5));
+            var host = UiHost.Panels.Select(p => p.visualTree.Q("section-worldcup")).First(e => e != null);
+            // The screen's 15-second poll comes due now.
+            foreach (var item in Scheduler.Active.ToArray())
+                if (item.element == host) item.RunIfDue(Scheduler.NowMs + 15000);
+            See("Biggest wins");
+        }
+
+        [Fact]
         public void A_player_of_the_national_team_is_written_to_from_the_world_cup()
         {
             GiveCharacter(_server, "bob");

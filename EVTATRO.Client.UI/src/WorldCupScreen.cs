@@ -253,8 +253,9 @@ namespace EVTATRO.Client.UI
         public async Awaitable RefreshAsync(bool rebuild)
         {
             // Taking the generation before the await lets the check below spot any refresh that
-            // started in the meantime.
-            int req = ++_req;
+            // started in the meantime. A background poll that will leave the tab alone takes none,
+            // so the tab's own render still waiting for its reply keeps it.
+            int req = rebuild || _tab == "overview" || _tab == "captain" ? ++_req : _req;
             ApiResult<WcStateDto> r = await _game.GetWcStateAsync();
             if (req != _req)
             {
