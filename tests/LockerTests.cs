@@ -192,6 +192,18 @@ namespace EVTATRO.Tests
         }
 
         [Fact]
+        public void A_purchase_counts_at_once_in_the_slot_header()
+        {
+            OpenLocker("STORE");
+            Click("sec-outfit");
+            Click("SOCKS");
+            See("0 OF 2 OWNED");
+            Click("Black Socks > BUY");
+            See("Black Socks bought.");
+            See("1 OF 2 OWNED", 3);
+        }
+
+        [Fact]
         public void An_owned_item_is_worn_from_the_restroom()
         {
             _player.Training.Items.Add("socks_black");

@@ -86,6 +86,7 @@ namespace EVTATRO.Client.UI
 				if (item != null)
 					Refresh(kv.Value, item);
 			}
+			ShowCount(_cards.Values.Select(c => c.Item).ToList());
 		}
 
 		private void BuildAll()
@@ -166,9 +167,7 @@ namespace EVTATRO.Client.UI
 			_grid.Clear();
 			_cards.Clear();
 			var items = _m.State.items.Where(i => i.section == _section && i.slot == _slot).ToList();
-			// This uses the same ownership rule as Refresh, so the header count matches the cards.
-			int owned = items.Count(i => i.slot == "kit" ? i.count > 0 : i.owned);
-			_count.text = _slot == "kit" ? items.Count + " KITS" : owned + " OF " + items.Count + " OWNED";
+			ShowCount(items);
 
 			int n = 0;
 			foreach (var item in items)
@@ -185,6 +184,13 @@ namespace EVTATRO.Client.UI
 					el.schedule.Execute(() => el.RemoveFromClassList("st-in")).ExecuteLater(20 + 35 * n++);
 				}
 			}
+		}
+
+		// This uses the same ownership rule as Refresh, so the header count matches the cards.
+		private void ShowCount(List<StoreItemDto> items)
+		{
+			int owned = items.Count(i => i.slot == "kit" ? i.count > 0 : i.owned);
+			_count.text = _slot == "kit" ? items.Count + " KITS" : owned + " OF " + items.Count + " OWNED";
 		}
 
 		private Card Build(StoreItemDto item)
