@@ -3,6 +3,7 @@
 using System;
 using System.Linq;
 using EVTATRO.Client.Net;
+using EVTATRO.Client.UI;
 using GameServer;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -56,6 +57,13 @@ namespace EVTATRO.Tests
                 }).ToList(),
             };
             lock (_state.Lock) _state.Match(id, Side("Alpha", _account.Id), Side("Beta", ""), DateTime.UtcNow.AddHours(-1));
+        }
+
+        // The player's figures on My Player and on Home.
+        private static AvatarView[] Figures()
+        {
+            var root = UiHost.Panels.Select(p => p.visualTree).First(t => t.Q("dash-avatar-stage") != null);
+            return new[] { root.Q("dash-avatar-stage").Q<AvatarView>(), root.Q("home-avatar").Q<AvatarView>() };
         }
 
         private static T Run<T>(Awaitable<T> call)
@@ -213,6 +221,7 @@ namespace EVTATRO.Tests
             RunUntil(() => _player.Training.Worn.ContainsKey("socks"), 5);
             Assert.Equal("socks_black", _player.Training.Worn["socks"]);
             Assert.Contains("socks=#121218", _player.Character.look);
+            Assert.True(RunUntil(() => Figures().All(f => f.Look.Raw == _player.Character.look), 5));
         }
 
         [Fact]
@@ -244,6 +253,7 @@ namespace EVTATRO.Tests
             See("Your new look is applied.");
             Assert.NotEqual(skin, _player.Character.skinTone);
             Assert.Equal(0, _player.Training.MakeupKits);
+            Assert.True(RunUntil(() => Figures().All(f => f.Skin == _player.Character.skinTone), 5));
             See("A Makeup Kit lets you change");
         }
 

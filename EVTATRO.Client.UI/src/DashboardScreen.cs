@@ -546,6 +546,10 @@ namespace EVTATRO.Client.UI {
             _natValue.text = Nation(_data, c.nationality);
             if (_root.Q<VisualElement>("dp-chips") is { childCount: > 1 } natChips && natChips[1] is Label natChip)
                 natChip.text = c.nationality + "  " + Nation(_data, c.nationality).ToUpperInvariant();
+            // The restroom changes the look and the colours.
+            _avatar.SetAppearance(c.gender == "female", c.skinTone, c.eyeColor, c.hairStyle, c.hairColor);
+            _avatar.SetLook(c.look);
+            LookStage.Apply(_root.Q<VisualElement>("dash-avatar-stage"), c.look);
             _home?.RefreshPlayer(c);
 
             _summaryHost.Clear();

@@ -40,6 +40,7 @@ namespace EVTATRO.Client.UI
         private bool _loading;
         private int _round;
 
+        private AvatarView _figure;
         private VisualElement _stats;
         private VisualElement _matchBody;
         private VisualElement _seasonKv;
@@ -152,6 +153,7 @@ namespace EVTATRO.Client.UI
             figure.SetLook(c.look);
             figure.SetBody(c.heightCm, c.weightKg);
             UiUtil.Fill(avatar, figure);
+            _figure = figure;
             avatar.Add(new HudBrackets { Size = 14f, Inset = 6f });
 
             // The whole scene picks up the colours of what the player wears.
@@ -170,6 +172,10 @@ namespace EVTATRO.Client.UI
         {
             if (c == null) return;
             _character = c;
+            // The restroom changes the look and the colours.
+            _figure.SetAppearance(c.gender == "female", c.skinTone, c.eyeColor, c.hairStyle, c.hairColor);
+            _figure.SetLook(c.look);
+            LookStage.Apply(UiUtil.Req<VisualElement>(_root, "home-avatar"), c.look);
             _ovrNum.text = c.overall.ToString();
             var pos = _data.positions.FirstOrDefault(p => p.code == c.position);
             if (pos != null)
