@@ -253,9 +253,11 @@ namespace EVTATRO.Client.UI
         public async Awaitable RefreshAsync(bool rebuild)
         {
             // Taking the generation before the await lets the check below spot any refresh that
-            // started in the meantime. A background poll that will leave the tab alone takes none,
-            // so the tab's own render still waiting for its reply keeps it.
-            int req = rebuild || _tab == "overview" || _tab == "captain" ? ++_req : _req;
+            // started in the meantime. Background polls (rebuild false) leave every tab except the
+            // overview and captain tabs untouched; such a poll takes no generation, so the tab's own
+            // render still waiting for its reply keeps it.
+            bool leavesTab = !rebuild && _tab != "overview" && _tab != "captain";
+            int req = leavesTab ? _req : ++_req;
             ApiResult<WcStateDto> r = await _game.GetWcStateAsync();
             if (req != _req)
             {
@@ -283,9 +285,7 @@ namespace EVTATRO.Client.UI
                 return;
             }
 
-            // Background polls (rebuild false) leave every tab except the overview and captain
-            // tabs untouched.
-            if (!rebuild && _tab != "overview" && _tab != "captain")
+            if (leavesTab)
             {
                 return;
             }
