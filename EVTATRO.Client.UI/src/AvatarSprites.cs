@@ -16,6 +16,7 @@ namespace EVTATRO.Client.UI
         public int HeadBottom;        // output row where the hair band ends
         public DollSpec Spec;
         public bool HasBlink = true;
+        public int Users;             // rigs on a panel that show this set; the cache keeps it
         /// <summary>
         /// Also the downsample factor passed to ToTexture, and reused when the blink head is built
         /// later.
@@ -26,8 +27,8 @@ namespace EVTATRO.Client.UI
 
     /// <summary>
     /// Characters composited from the doll kit (registry and PNGs) in Resources. One
-    /// sprite set is cached per appearance; past 48 the oldest are dropped and their
-    /// textures destroyed.
+    /// sprite set is cached per appearance; past 48 the oldest that no rig on screen shows
+    /// are dropped and their textures destroyed.
     /// </summary>
     public static class AvatarSprites
     {
@@ -183,13 +184,14 @@ namespace EVTATRO.Client.UI
             set.HeadBottom = px.HeadBottom / sc; set.H = px.H / sc;
             Cache[key] = set;
             Order.Enqueue(key);
-            // Oldest-first eviction regardless of use; a set still shown by a SpriteRig can have
-            // its textures destroyed.
-            while (Order.Count > 48)
+            // Oldest-first eviction; a set still shown by a SpriteRig on a panel goes to the back
+            // and keeps its textures.
+            for (int n = Order.Count - 48; n > 0; n--)
             {
                 var old = Order.Dequeue();
                 if (Cache.TryGetValue(old, out var gone))
                 {
+                    if (gone.Users > 0) { Order.Enqueue(old); continue; }
                     Cache.Remove(old);
                     Object.Destroy(gone.Head); Object.Destroy(gone.Hair); Object.Destroy(gone.Outline);
                     Object.Destroy(gone.Torso); Object.Destroy(gone.Legs);

@@ -43,6 +43,8 @@ namespace EVTATRO.Client.UI
             // A random start per rig so crowds don't blink in unison.
             _phase = Random.value * 6.28f; // desynchronised blinking
             RegisterCallback<GeometryChangedEvent>(_ => Layout());
+            RegisterCallback<AttachToPanelEvent>(_ => { if (_set != null) _set.Users++; });
+            RegisterCallback<DetachFromPanelEvent>(_ => { if (_set != null) _set.Users--; });
         }
 
         VisualElement NewBand()
@@ -59,6 +61,7 @@ namespace EVTATRO.Client.UI
             // real change.
             if (!ReferenceEquals(set, _set))
             {
+                if (panel != null) { if (_set != null) _set.Users--; set.Users++; }
                 _set = set;
                 _blinking = false;
                 _head.style.backgroundImage = Background.FromTexture2D(set.Head);
