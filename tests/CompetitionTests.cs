@@ -435,7 +435,7 @@ namespace EVTATRO.Tests
             Open("demo", "nav-arena");
             Click("ISSUE CHALLENGE");
             See("Pick a day for the friendly first.");
-            Click("Thu 17 Dec");
+            Click("ar-slot");
             Set("A short message (optional)", "Who wants a game?");
             Click("ISSUE CHALLENGE");
             See("Challenge issued. It stays open for 5 hours.");
